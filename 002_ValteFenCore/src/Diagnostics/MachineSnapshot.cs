@@ -1,0 +1,81 @@
+using ValteFen.Core.Cleaning;
+using ValteFen.Core.Drivers;
+using ValteFen.Core.Inventory;
+using ValteFen.Core.Network;
+using ValteFen.Core.Protection;
+using ValteFen.Core.Safety;
+using ValteFen.Core.Software;
+using ValteFen.Core.SystemInfo;
+
+namespace ValteFen.Core.Diagnostics;
+
+/// <summary>
+/// A point-in-time picture of the PC, gathered for the health report and the
+/// in-app diagnostics. Every collection is best-effort: a field the WMI query
+/// could not read is left at its default rather than failing the whole scan.
+/// </summary>
+public sealed record MachineSnapshot
+{
+    /// <summary>
+    /// The only member an initializer must set.
+    /// </summary>
+    public required OsInfo Os { get; init; }
+    public ChassisKind Chassis { get; init; } = ChassisKind.Unknown;
+    public CpuInfo Cpu { get; init; }
+    public IReadOnlyList<MemoryModule> MemoryModules { get; init; } = [];
+    /// <summary>
+    /// Null means the slot count was not read, which is distinct from zero slots.
+    /// </summary>
+    public int? MemorySlots { get; init; }
+    public ulong TotalMemoryBytes { get; init; }
+    public uint MemoryLoadPercent { get; init; }
+    public IReadOnlyList<PhysicalDiskInfo> Disks { get; init; } = [];
+    public DriveSpace SystemDrive { get; init; }
+    public IReadOnlyList<GpuInfo> Gpus { get; init; } = [];
+    public DateTime? BiosDate { get; init; }
+    public BatteryInfo Battery { get; init; }
+    public double? CpuPerformanceLimitPercent { get; init; }
+    /// <summary>
+    /// Defaults to true, so a snapshot that could not read the power state reads as running on
+    /// mains power.
+    /// </summary>
+    public bool OnAcPower { get; init; } = true;
+    /// <summary>
+    /// Null means the startup list was not read; zero means it was read and nothing is enabled.
+    /// </summary>
+    public int? EnabledStartupItems { get; init; }
+    public TimeSpan Uptime { get; init; }
+    public ProtectionStatus? SystemProtection { get; init; }
+    public IReadOnlyList<ProblemDevice> ProblemDevices { get; init; } = [];
+    public SecurityStatus Security { get; init; }
+    public StabilityReport Stability { get; init; }
+    public IReadOnlyList<TemperatureReading> Temperatures { get; init; } = [];
+    public IReadOnlyList<NetworkConnection> Connections { get; init; } = [];
+    public BrowserProtectionReport Browsers { get; init; }
+    public IReadOnlyList<FlaggedProgram> UnwantedPrograms { get; init; } = [];
+    public PreviousWindowsInfo PreviousWindows { get; init; }
+    public BackupStatus Backup { get; init; }
+    public FirmwareMode Firmware { get; init; } = FirmwareMode.Unknown;
+    public string? TpmVersion { get; init; }
+    public int? ProcessCount { get; init; }
+    public ActivationStatus Activation { get; init; }
+    public DiskMaintenanceStatus DiskMaintenance { get; init; }
+
+    /// <summary>
+    /// Sections the scan could not read. The report leaves those rows blank;
+    /// this lets a support call say why.
+    /// </summary>
+    public IReadOnlyList<string> CollectionErrors { get; init; } = [];
+}
+
+/// <summary>
+/// One antivirus product registered with Windows.
+/// </summary>
+public sealed record AntivirusProduct(string Name, bool Enabled, bool UpToDate)
+{
+    /// <summary>
+    /// Matches any registered name containing "Defender", ignoring case, so any product whose name
+    /// includes that word counts too, not only the built-in one.
+    /// </summary>
+    public bool IsDefender => Name.Contains("Defender", StringComparison.OrdinalIgnoreCase);
+}

@@ -1,0 +1,3 @@
+using System.Diagnostics.CodeAnalysis;
+
+namespace ValteFen.Core.Model;

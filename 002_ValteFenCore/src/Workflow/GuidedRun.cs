@@ -1,0 +1,23 @@
+using ValteFen.Core.Audit;
+using ValteFen.Core.Logging;
+using ValteFen.Core.Model;
+using ValteFen.Core.Operations;
+
+namespace ValteFen.Core.Workflow;
+
+public sealed record GuidedOptions(
+    bool Cleanup = true,
+    bool Apps = true,
+    bool Startup = true,
+    bool Tweaks = true,
+    bool Maintenance = true);
+
+public sealed record GuidedStepResult(
+    GuidedStep Step,
+    StepState State,
+    string Summary);
+
+public sealed record GuidedProgress(
+    GuidedStep Step,
+    StepState State,
+    string Text);
