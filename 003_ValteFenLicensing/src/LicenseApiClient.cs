@@ -101,7 +101,7 @@ public sealed class LicenseApiClient
             return CatalogResult.Failed(LicenseCallError.InvalidResponse);
         }
         // Statut autre que ok : pas de catalogue complet, sans erreur signalée.
-        if (payload.ParsedStatus != CatalogStatus.Ok)
+        if (payload.ParsedStatus != LicenseServerStatus.Active)
         {
             // The status was not ok, so Error is None but the result carries no catalog.
             return CatalogResult.Failed(LicenseCallError.None);
@@ -168,7 +168,7 @@ public sealed class LicenseApiClient
         validity = TimeSpan.FromSeconds(payload.ExpiresAt - payload.IssuedAt);
         return payload.Version == 1
                && payload.Nonce == nonce
-               && (payload.ParsedStatus != CatalogStatus.Ok || payload.Hwid == hwid)
+               && (payload.ParsedStatus != LicenseServerStatus.Active || payload.Hwid == hwid)
                && validity >= TimeSpan.Zero
                && validity <= MaxValidity;
     }
