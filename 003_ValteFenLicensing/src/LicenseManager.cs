@@ -32,7 +32,7 @@ public sealed class LicenseManager : IDisposable
     private Timer? _timer;
 
     private HardwareId? _hwid; // calcul différé : pas de travail au constructeur
-    private LicenseState _state = LicenseState.Free;
+    private LicenseState _state = LicenseState.Checking;
     /// <summary>
     /// Zero means no token is held. The stopwatch never reads below zero, so an Active state reads
     /// as Unreachable until a server "active" reply sets a later deadline.
