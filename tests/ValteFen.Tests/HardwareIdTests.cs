@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text;
 using ValteFen.Licensing.Hardware;
 using Xunit;
@@ -7,11 +6,8 @@ namespace ValteFen.Tests;
 
 public sealed class HardwareIdTests
 {
-    // HardwareId.Compute is internal (its seeds-only entry point for tests); reached by reflection.
     static HardwareId Compute(SmbiosIdentifiers smbios, string? cpu = "BFEBFBFF000906EA", string? machine = "6c1f7a52-0d1e-4f0b-9a43-2d5e8c7b1a90")
-        => (HardwareId)typeof(HardwareId)
-            .GetMethod("Compute", BindingFlags.NonPublic | BindingFlags.Static)!
-            .Invoke(null, [smbios, (Func<string?>)(() => cpu), (Func<string?>)(() => machine)])!;
+        => HardwareId.Compute(smbios, () => cpu, () => machine);
 
     // One structure: type, formatted area (length includes the 4-byte header), then strings.
     static byte[] Structure(byte type, byte[] formattedTail, params string[] strings)
