@@ -26,13 +26,13 @@ public sealed record DiskLine(string Name, string Description, DiskVerdict Verdi
 public sealed record InterventionReport(
     DateTimeOffset GeneratedAt,
     string ComputerName,
-    HealthSnapshot Before,
+    HealthSnapshot? Before,
     HealthSnapshot After,
     IReadOnlyList<ComparisonRow> Comparison,
     IReadOnlyList<ActivityEntry> Activities,
     long BytesFreed,
-    IReadOnlyList<SnapshotFinding> Fixed,
-    IReadOnlyList<SnapshotFinding> Remaining,
+    IReadOnlyList<Finding> Fixed,
+    IReadOnlyList<Finding> Remaining,
     IReadOnlyList<InfoItem> Computer,
     IReadOnlyList<DiskLine> Disks,
     string? Maintenance = null);

@@ -1,6 +1,5 @@
 using ValteFen.Core.Cleanup;
 using ValteFen.Core.Diagnostics;
-using ValteFen.Core.Health;
 using ValteFen.Core.SystemInfo;
 
 namespace ValteFen.Core.Reports;
@@ -29,7 +28,7 @@ public static class InterventionReportBuilder
         // A problem present before and gone after is not "new" or "remaining"; it is what the
         // intervention is credited with.
         var resolved = before is null
-            ? new List<SnapshotFinding>()
+            ? new List<Finding>()
             : before.Problems.Where(p => !afterIds.Contains(p.Id))
                    .OrderByDescending(p => p.Severity)
                    .ToList();
@@ -41,10 +40,10 @@ public static class InterventionReportBuilder
             ComputerName: inventory?.Windows?.ComputerName ?? Environment.MachineName,
             Before: before,
             After: after,
-            Rows: Compare(before, after),
+            Comparison: Compare(before, after),
             Activities: activities,
-            SpaceFreedBytes: activities.Sum(a => a.BytesFreed),
-            Resolved: resolved,
+            BytesFreed: activities.Sum(a => a.BytesFreed),
+            Fixed: resolved,
             Remaining: after.Problems.OrderByDescending(p => p.Severity).ToList(),
             Computer: inventory is null ? [] : Computer(inventory),
             Disks: inventory is null ? [] : inventory.Disks.Select(Disk).ToList(),
@@ -212,10 +211,10 @@ public static class InterventionReportBuilder
 
         return new DiskLine(
             Name: disk.Model,
-            Detail: InventoryReport.DiskSubtitle(disk),
+            Description: InventoryReport.DiskSubtitle(disk),
             Verdict: assessment.Verdict,
-            Label: assessment.Label,
-            Note: string.Join(" · ", notes));
+            VerdictLabel: assessment.Label,
+            Details: string.Join(" · ", notes));
     }
 
     /// <summary>

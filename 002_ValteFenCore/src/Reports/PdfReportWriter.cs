@@ -280,7 +280,7 @@ public static class PdfReportWriter
         if (report.Fixed.Count > 0)
         {
             section.AddParagraph("Problèmes corrigés", "Heading1");
-            foreach (SnapshotFinding finding in report.Fixed)
+            foreach (Finding finding in report.Fixed)
             {
                 Paragraph line = section.AddParagraph();
                 line.Format.SpaceAfter = Unit.FromPoint(3);
@@ -296,7 +296,7 @@ public static class PdfReportWriter
             return;
         }
 
-        foreach (SnapshotFinding finding in report.Remaining)
+        foreach (Finding finding in report.Remaining)
         {
             (string tag, MigraDocColor color) = finding.Severity switch
             {

@@ -14,6 +14,7 @@ public enum ActivityCategory
     Software,
     Network,
     Browsers,
+    Maintenance,
 }
 /// <summary>How a reading compares to the one before.</summary>
 public enum Trend

@@ -1,7 +1,4 @@
-using ValteFen.Core.Audit;
-using ValteFen.Core.Logging;
 using ValteFen.Core.Model;
-using ValteFen.Core.Operations;
 
 namespace ValteFen.Core.Workflow;
 
