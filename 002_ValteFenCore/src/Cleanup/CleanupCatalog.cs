@@ -33,53 +33,53 @@ public static class CleanupCatalog
         {
             new("temp.user", "Fichiers temporaires de l'utilisateur",
                 "Fichiers laissés par les installations et les applications (plus de 24 h).",
-                Recommended: true, RequiresAdmin: false, [],
-                [new FolderContentsTarget(user.Temp, olderThan: OneDay)]),
+                DefaultSelected: true, RequiresAdmin: false, [],
+                [new FolderContentsTarget(user.Temp, minAge: OneDay)]),
 
             new("temp.windows", "Fichiers temporaires de Windows",
                 "Dossier temporaire du système (plus de 24 h).",
-                Recommended: true, RequiresAdmin: true, [],
-                [new FolderContentsTarget(Path.Combine(windows, "Temp"), olderThan: OneDay)]),
+                DefaultSelected: true, RequiresAdmin: true, [],
+                [new FolderContentsTarget(Path.Combine(windows, "Temp"), minAge: OneDay)]),
 
             new("recycle-bin", "Corbeille", "Éléments déjà supprimés : ils ne pourront plus être récupérés.",
-                Recommended: true, RequiresAdmin: false, [],
+                DefaultSelected: true, RequiresAdmin: false, [],
                 [new RecycleBinTarget()]),
 
             new("thumbnails", "Miniatures des images",
                 "Aperçus des images et vidéos dans l'Explorateur : Windows les recrée automatiquement.",
-                Recommended: true, RequiresAdmin: false, [],
+                DefaultSelected: true, RequiresAdmin: false, [],
                 [new FolderContentsTarget(Path.Combine(localAppData, "Microsoft", "Windows", "Explorer"), "thumbcache_*.db", null, false)]),
 
             new("error-reports", "Rapports d'erreurs et fichiers de plantage",
                 "Rapports envoyés à Microsoft et copies mémoire après un plantage.",
-                Recommended: true, RequiresAdmin: true, [],
+                DefaultSelected: true, RequiresAdmin: true, [],
                 [
                     new FolderContentsTarget(Path.Combine(commonAppData, "Microsoft", "Windows", "WER", "ReportArchive")),
                     new FolderContentsTarget(Path.Combine(commonAppData, "Microsoft", "Windows", "WER", "ReportQueue")),
                     new FolderContentsTarget(Path.Combine(localAppData, "Microsoft", "Windows", "WER")),
                     new FolderContentsTarget(Path.Combine(localAppData, "CrashDumps")),
                     new FolderContentsTarget(Path.Combine(windows, "Minidump")),
-                    new FolderContentsTarget(Path.Combine(windows, "LiveKernelReports"), filter: "*.dmp"),
+                    new FolderContentsTarget(Path.Combine(windows, "LiveKernelReports"), pattern: "*.dmp"),
                     new SingleFileTarget(Path.Combine(windows, "MEMORY.DMP")),
                 ]),
 
             new("logs", "Journaux de Windows",
                 "Anciens journaux d'installation et de maintenance (plus de 7 jours).",
-                Recommended: true, RequiresAdmin: true, [],
+                DefaultSelected: true, RequiresAdmin: true, [],
                 [
-                    new FolderContentsTarget(Path.Combine(windows, "Logs", "CBS"), olderThan: OneWeek),
-                    new FolderContentsTarget(Path.Combine(windows, "Logs", "DISM"), olderThan: OneWeek),
+                    new FolderContentsTarget(Path.Combine(windows, "Logs", "CBS"), minAge: OneWeek),
+                    new FolderContentsTarget(Path.Combine(windows, "Logs", "DISM"), minAge: OneWeek),
                 ]),
 
             new("windows-update", "Téléchargements de Windows Update",
                 "Fichiers de mises à jour déjà installées. Windows les retélécharge si besoin.",
-                Recommended: true, RequiresAdmin: true, [],
+                DefaultSelected: true, RequiresAdmin: true, [],
                 [new ServiceStoppedTarget(["wuauserv", "bits"],
                     new FolderContentsTarget(Path.Combine(windows, "SoftwareDistribution", "Download")))]),
 
             new("delivery-optimization", "Cache d'optimisation de la distribution",
                 "Mises à jour conservées pour les partager avec d'autres PC.",
-                Recommended: true, RequiresAdmin: true, [],
+                DefaultSelected: true, RequiresAdmin: true, [],
                 [new ServiceStoppedTarget(["DoSvc"],
                     new FolderContentsTarget(Path.Combine(windows, "ServiceProfiles", "NetworkService",
                         "AppData", "Local", "Microsoft", "Windows", "DeliveryOptimization", "Cache")))]),
@@ -91,7 +91,7 @@ public static class CleanupCatalog
         // The category counts as blocked while any of these processes runs. Names are passed to
         // Process.GetProcessesByName, so they carry no ".exe".
         categories.Add(new("apps-cache", "Cache des applications", "Discord, Spotify, Teams (version classique).",
-            Recommended: true, RequiresAdmin: false, BlockingProcesses: ["Discord", "Spotify", "Teams"],
+            DefaultSelected: true, RequiresAdmin: false, BlockingProcesses: ["Discord", "Spotify", "Teams"],
             [.. ChromiumCacheDirs(Path.Combine(roamingAppData, "discord")),
              new FolderContentsTarget(Path.Combine(localAppData, "Spotify", "Data")),
              .. ChromiumCacheDirs(Path.Combine(roamingAppData, "Microsoft", "Teams"))]));
@@ -100,46 +100,46 @@ public static class CleanupCatalog
         // ProgramData.
         categories.Add(new("gpu-installers", "Restes d'installation des pilotes graphiques",
             "Fichiers extraits lors de l'installation des pilotes NVIDIA et AMD.",
-            Recommended: true, RequiresAdmin: true, [],
+            DefaultSelected: true, RequiresAdmin: true, [],
             [new FolderContentsTarget(Path.Combine(drive, "NVIDIA")),
              new FolderContentsTarget(Path.Combine(drive, "AMD")),
              new FolderContentsTarget(Path.Combine(commonAppData, "NVIDIA Corporation", "Downloader"))]));
 
-        // Not recommended: games rebuild these caches on first launch, as WarningText tells the
+        // Not recommended: games rebuild these caches on first launch, as Warning tells the
         // user.
         categories.Add(new("shader-cache", "Cache des shaders (jeux)",
             "Se reconstruit automatiquement.",
-            Recommended: false, RequiresAdmin: false, [],
+            DefaultSelected: false, RequiresAdmin: false, [],
             [new FolderContentsTarget(Path.Combine(localAppData, "D3DSCache")),
              new FolderContentsTarget(Path.Combine(localAppData, "NVIDIA", "DXCache")),
              new FolderContentsTarget(Path.Combine(localAppData, "NVIDIA", "GLCache")),
              new FolderContentsTarget(Path.Combine(localAppData, "AMD", "DxCache"))],
-            WarningText: "Les premiers lancements de jeux peuvent saccader le temps de reconstruire le cache."));
+            Warning: "Les premiers lancements de jeux peuvent saccader le temps de reconstruire le cache."));
 
         // Not recommended and admin-only. Once it runs, installed updates can no longer be
         // uninstalled.
         categories.Add(new("component-store", "Nettoyage des composants de Windows",
             "Supprime les anciennes versions des composants remplacés par les mises à jour (outil officiel DISM).",
-            Recommended: false, RequiresAdmin: true, [],
+            DefaultSelected: false, RequiresAdmin: true, [],
             [new ComponentStoreTarget()],
-            WarningText: "Opération longue (5 à 15 minutes). Les mises à jour déjà installées ne pourront plus être désinstallées."));
+            Warning: "Opération longue (5 à 15 minutes). Les mises à jour déjà installées ne pourront plus être désinstallées."));
 
         // Only the Windows.old folder at the root of the system drive is targeted.
         categories.Add(new("windows-old", "Ancienne installation de Windows (Windows.old)",
             "Copie de la version précédente de Windows, gardée après une mise à jour majeure pour pouvoir revenir en arrière. "
             + "Windows la supprime de lui-même au bout de 10 jours, mais elle reste parfois. Supprimée par le nettoyage de disque de Windows.",
-            Recommended: false, RequiresAdmin: true, [],
+            DefaultSelected: false, RequiresAdmin: true, [],
             [new PreviousWindowsTarget(Path.Combine(drive, "Windows.old"))],
-            WarningText: "Il ne sera plus possible de revenir à la version précédente de Windows "
+            Warning: "Il ne sera plus possible de revenir à la version précédente de Windows "
                 + "(Paramètres > Système > Récupération). À faire seulement si Windows fonctionne bien depuis la mise à jour."));
 
         // Each catalog call creates a new driver store with its own PowerShell runner.
         categories.Add(new("old-drivers", "Anciens pilotes en double (avancé)",
             "Anciennes versions d'un même pilote gardées par Windows après chaque mise à jour (surtout la carte graphique). "
             + "La version la plus récente et celles utilisées par un appareil sont toujours gardées.",
-            Recommended: false, RequiresAdmin: true, [],
+            DefaultSelected: false, RequiresAdmin: true, [],
             [new DuplicateDriversTarget(new WindowsDriverStore(new WindowsPowerShellRunner()))],
-            WarningText: "Il ne sera plus possible de revenir à une ancienne version de ces pilotes depuis le Gestionnaire de périphériques."));
+            Warning: "Il ne sera plus possible de revenir à une ancienne version de ces pilotes depuis le Gestionnaire de périphériques."));
 
         return categories;
     }

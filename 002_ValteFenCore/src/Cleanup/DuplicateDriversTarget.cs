@@ -60,12 +60,12 @@ public sealed partial class DuplicateDriversTarget : ICleanupTarget
         {
             var obsolete = FindObsolete(_store.List(), _store.InUse());
             long bytes = obsolete.Sum(p => _store.FolderSize(p.Folder));
-            // Empty stays false even when nothing is obsolete.
-            return new ScanResult(bytes, obsolete.Count, Empty: false);
+            // SizeUnknown stays false even when nothing is obsolete.
+            return new ScanResult(bytes, obsolete.Count, SizeUnknown: false);
         }
         catch (Exception ex) when (ex is InvalidOperationException or JsonException or ManagementException or COMException)
         {
-            return new ScanResult(0, 0, Empty: true);
+            return new ScanResult(0, 0, SizeUnknown: true);
         }
     }
 

@@ -10,7 +10,7 @@ namespace ValteFen.Core.Cleanup;
 /// <summary>Ancienne installation de Windows.</summary>
 public sealed class PreviousWindowsTarget(string folder, IPreviousWindowsCleaner? cleaner = null) : ICleanupTarget
 {
-    private static readonly EnumerationOptions Options = new()
+    private static readonly System.IO.EnumerationOptions Options = new()
     {
         IgnoreInaccessible = true,
         RecurseSubdirectories = true,
@@ -46,8 +46,8 @@ public sealed class PreviousWindowsTarget(string folder, IPreviousWindowsCleaner
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
         }
-        // An unreadable folder also counts as empty.
-        return new ScanResult(bytes, files, Empty: files == 0);
+        // An unreadable folder also counts as of unknown size.
+        return new ScanResult(bytes, files, SizeUnknown: files == 0);
     }
 
     public CleanResult Clean(CancellationToken ct)
@@ -143,9 +143,9 @@ public sealed class DiskCleanupTool : IPreviousWindowsCleaner
 public sealed class ComponentStoreTarget : ICleanupTarget
 {
     /// <summary>
-    /// The gain cannot be known before DISM runs, so the scan always reports empty.
+    /// The gain cannot be known before DISM runs, so the scan always reports an unknown size.
     /// </summary>
-    public ScanResult Scan(CancellationToken ct) => new(0, 0, Empty: true);
+    public ScanResult Scan(CancellationToken ct) => new(0, 0, SizeUnknown: true);
 
     public CleanResult Clean(CancellationToken ct)
     {

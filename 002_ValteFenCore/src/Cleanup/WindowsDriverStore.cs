@@ -86,8 +86,8 @@ public sealed class WindowsDriverStore : IDriverStore
             .Where(d => !string.IsNullOrEmpty(d.Driver) && !string.IsNullOrEmpty(d.OriginalFileName))
             .Select(d => new DriverPackage(
                 PublishedName: d.Driver,
-                OriginalFileName: Path.GetFileName(d.OriginalFileName),
-                ProviderName: d.ProviderName ?? "",
+                OriginalName: Path.GetFileName(d.OriginalFileName),
+                Provider: d.ProviderName ?? "",
                 ClassName: d.ClassName ?? "",
                 Version: Version.TryParse(d.Version, out var v) ? v : new Version(0, 0),
                 Date: DateTime.TryParseExact(d.Date, "yyyy-MM-dd",

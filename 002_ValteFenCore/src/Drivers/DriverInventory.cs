@@ -165,7 +165,7 @@ public sealed class DriverInventory
     {
         dynamic session = Activator.CreateInstance(Type.GetTypeFromProgID("Microsoft.Update.Session")
             ?? throw new InvalidOperationException("Windows Update est indisponible sur ce PC."))!;
-        session.ClientApplicationID = "Sylvane Maintenance";
+        session.ClientApplicationID = "ValteFen";
         return session;
     }
 
