@@ -14,7 +14,6 @@ public class NavigationService(INavigationViewPageProvider pageProvider) : INavi
     private Frame? _frame;
     private Type? _pending;
 
-    /// <summary>The frame that shows the pages (set by the main window).</summary>
     public void SetNavigationControl(Frame frame)
     {
         _frame = frame;
