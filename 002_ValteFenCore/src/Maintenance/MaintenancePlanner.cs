@@ -116,12 +116,12 @@ public static class MaintenancePlanner
 
     /// <summary>
     /// Ce que Diag détecte qui n'a pas encore été signalé. Seuls les crans au-dessus
-    /// de Notable sont retenus, du plus grave au moins grave ; les simples remarques
+    /// d'Info sont retenus, du plus grave au moins grave ; les simples remarques
     /// attendent l'ouverture normale de Diag.
     /// </summary>
     public static IReadOnlyList<Finding> NewProblems(
         IEnumerable<Finding> problems, IReadOnlyCollection<string> alreadyReported) =>
-        problems.Where(p => p.Severity > Severity.Notable && !alreadyReported.Contains(p.Id))
+        problems.Where(p => p.Severity > Severity.Info && !alreadyReported.Contains(p.Id))
             .OrderByDescending(p => p.Severity)
             .ToList();
 }
