@@ -5,38 +5,14 @@ using Wpf.Ui.Abstractions;
 
 namespace Wpf.Ui;
 
-/// <summary>
-/// Shows in the navigation frame the page that the page provider gives for a type. A request made
-/// before the frame is set is kept and carried out when it is set.
-/// </summary>
+/// <summary>Shows in the navigation frame the page that the page provider gives for a type.</summary>
 public class NavigationService(INavigationViewPageProvider pageProvider) : INavigationService
 {
     private Frame? _frame;
-    private Type? _pending;
 
-    public void SetNavigationControl(Frame frame)
-    {
-        _frame = frame;
-        if (_pending is { } pending)
-        {
-            _pending = null;
-            Navigate(pending);
-        }
-    }
+    public void SetNavigationControl(Frame frame) => _frame = frame;
 
-    public bool Navigate(Type pageType)
-    {
-        if (_frame is null)
-        {
-            _pending = pageType;
-            return false;
-        }
-
-        if (pageProvider.GetPage(pageType) is not { } page)
-        {
-            return false;
-        }
-
-        return _frame.Navigate(page);
-    }
+    /// <summary>False while the main window has not set its frame.</summary>
+    public bool Navigate(Type pageType) =>
+        _frame is not null && pageProvider.GetPage(pageType) is { } page && _frame.Navigate(page);
 }
