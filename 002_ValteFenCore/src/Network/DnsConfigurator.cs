@@ -87,7 +87,7 @@ public sealed partial class DnsConfigurator(IPowerShellRunner powerShell, DnsBac
 
         // A nonzero code ends here, for example when the DoH cmdlets are not available; this is
         // read as "nothing configured".
-        if (result.Code != 0 || string.IsNullOrWhiteSpace(result.Output))
+        if (result.ExitCode != 0 || string.IsNullOrWhiteSpace(result.Output))
         {
             return [];
         }
@@ -208,7 +208,7 @@ public sealed partial class DnsConfigurator(IPowerShellRunner powerShell, DnsBac
     private async Task RunAsync(string script, CancellationToken ct)
     {
         var result = await powerShell.RunAsync(script, ct).ConfigureAwait(false);
-        if (result.Code != 0)
+        if (result.ExitCode != 0)
         {
             throw new InvalidOperationException(string.IsNullOrWhiteSpace(result.Error)
                 ? "Windows a refusé de modifier les serveurs DNS (droits administrateur ?)."
