@@ -14,3 +14,6 @@ public sealed record ApplyResult(
     /// <summary>Vrai seulement si rien n'a été refusé et tous les réglages ont réussi.</summary>
     public bool AllSucceeded => Started && Outcomes.All(o => o.Success);
 }
+
+/// <summary>Résultat d'une annulation : nombre d'opérations remises comme avant et erreurs.</summary>
+public sealed record UndoResult(int Restored, IReadOnlyList<string> Errors);

@@ -30,6 +30,17 @@ public sealed class PowerOperationHandler : IOperationHandler
         operation is PowerSchemeOperation || operation is PowerSettingOperation;
 
     /// <summary>
+    /// A scheme must exist on this PC; a setting must be readable in the active scheme, as Capture
+    /// requires.
+    /// </summary>
+    public bool IsSupported(Operation operation) => operation switch
+    {
+        PowerSchemeOperation scheme => _power.SchemeExists(scheme.Scheme),
+        PowerSettingOperation setting => _power.ReadAcValue(_power.GetActiveScheme(), setting.Subgroup, setting.Setting) != null,
+        _ => false,
+    };
+
+    /// <summary>
     /// Records the currently active scheme. For a setting, it also records that scheme's AC index.
     /// A setting missing from the active scheme throws here, so no state is stored that Restore
     /// could not write back.

@@ -75,6 +75,81 @@ public static class RegistryData
 }
 
 /// <summary>
+/// Écrit ou supprime une valeur de registre ; l'état capturé est un <see cref="RegistryValueState"/>,
+/// qui dit aussi si la clé existait, pour la retirer à l'annulation si elle a été créée.
+/// </summary>
+public sealed class RegistryOperationHandler : IOperationHandler
+{
+    private readonly IRegistry _registry;
+
+    public RegistryOperationHandler(IRegistry registry) => _registry = registry;
+
+    public bool CanHandle(Operation operation) => operation is RegistrySetValue or RegistryDeleteValue;
+
+    /// <summary>Only the value kinds RegistryData can convert are supported.</summary>
+    public bool IsSupported(Operation operation) => operation switch
+    {
+        RegistrySetValue set => set.Kind is RegistryValueKind.DWord or RegistryValueKind.QWord
+            or RegistryValueKind.String or RegistryValueKind.ExpandString
+            or RegistryValueKind.MultiString or RegistryValueKind.Binary,
+        RegistryDeleteValue => true,
+        _ => false,
+    };
+
+    public JsonElement Capture(Operation operation)
+        => JsonSerializer.SerializeToElement(_registry.Read(Target(operation)));
+
+    public void Apply(Operation operation)
+    {
+        switch (operation)
+        {
+            case RegistrySetValue set:
+                _registry.Write(set.Target, set.Kind, set.Value);
+                break;
+            case RegistryDeleteValue delete:
+                _registry.DeleteValue(delete.Target);
+                break;
+            default:
+                throw new NotSupportedException(operation.GetType().Name);
+        }
+    }
+
+    /// <summary>
+    /// A value that existed is written back with its own kind; one that did not is deleted, and a
+    /// key the change created goes too when nothing else is left in it.
+    /// </summary>
+    public void Restore(Operation operation, JsonElement before)
+    {
+        var target = Target(operation);
+        var state = JsonSerializer.Deserialize<RegistryValueState>(before)
+            ?? throw new InvalidDataException("État illisible");
+        if (state is { Exists: true, Kind: RegistryValueKind kind, Data: JsonElement data })
+        {
+            _registry.Write(target, kind, data);
+            return;
+        }
+
+        _registry.DeleteValue(target);
+        if (!state.KeyExisted)
+            _registry.DeleteKeyIfEmpty(target);
+    }
+
+    public bool IsApplied(Operation operation) => operation switch
+    {
+        RegistrySetValue set => _registry.Read(set.Target).SameValueAs(set.Kind, set.Value),
+        RegistryDeleteValue delete => !_registry.Read(delete.Target).Exists,
+        _ => false,
+    };
+
+    private static RegistryLocation Target(Operation operation) => operation switch
+    {
+        RegistrySetValue set => set.Target,
+        RegistryDeleteValue delete => delete.Target,
+        _ => throw new NotSupportedException(operation.GetType().Name),
+    };
+}
+
+/// <summary>
 /// Accès au registre : HKLM en vue 64 bits, sinon la ruche de l'utilisateur de session.
 /// </summary>
 public sealed class WindowsRegistry : IRegistry
@@ -83,7 +158,7 @@ public sealed class WindowsRegistry : IRegistry
     /// HKLM is always opened in the 64-bit view, whatever the process bitness. Every other hive
     /// goes to the session user's hive.
     /// </summary>
-    private static RegistryKey Base(RegistryHive hive, bool writable = false) => hive == RegistryHive.LocalMachine
+    private static RegistryKey Base(RegistryHive hive, bool writable = false) => hive == RegistryHive.HKLM
         ? RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, RegistryView.Registry64)
         : SessionUser.Current.OpenRegistry(writable);
 

@@ -18,6 +18,13 @@ public sealed partial class ServiceOperationHandler : IOperationHandler
     public bool CanHandle(Operation operation) => operation is ServiceStartupOperation;
 
     /// <summary>
+    /// The name must be valid and the service present with a start type Capture can read.
+    /// </summary>
+    public bool IsSupported(Operation operation)
+        => operation is ServiceStartupOperation op && ValidName().IsMatch(op.Service)
+           && _services.GetStartType(op.Service) != null;
+
+    /// <summary>
     /// Throws when no start type can be read (missing service, driver or unknown Start value), so
     /// nothing is captured for it.
     /// </summary>

@@ -12,7 +12,11 @@ public enum EntryStatus
     Pending,
     Applied,
     Failed,
-    Undone
+    Undone,
+    /// <summary>Already in place before the run: nothing was changed, so nothing is undone.</summary>
+    AlreadyDone,
+    /// <summary>The undo failed: the change is still in place.</summary>
+    UndoRefused
 }
 
 /// <summary>Une opération appliquée dans une session, avec l'état capturé avant application.</summary>

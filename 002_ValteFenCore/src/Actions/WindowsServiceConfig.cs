@@ -11,7 +11,7 @@ public sealed class WindowsServiceConfig : IServiceConfig
     public ServiceStartType? GetStartType(string service)
     {
         // Explicit 64-bit view, so the result does not depend on the process bitness.
-        using var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+        using var hklm = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, RegistryView.Registry64);
         using var key = hklm.OpenSubKey($"SYSTEM\\CurrentControlSet\\Services\\{service}");
         // A missing key, or a Start value that is not a DWORD, gives null.
         if (key?.GetValue("Start") is not int start) return null;
