@@ -20,5 +20,5 @@ public sealed record BrowserExtension(
     /// unless it is known to be disabled.
     /// </summary>
     public bool IsSuspicious =>
-        Origin != ExtensionOrigin.User && Enabled != false;
+        Origin != ExtensionOrigin.OfficialStore && Enabled != false;
 }

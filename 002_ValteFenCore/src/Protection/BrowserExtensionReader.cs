@@ -79,9 +79,9 @@ public static partial class BrowserExtensionReader
 
             // Posée par stratégie : Managed ; location 4 : dépaquetée ; sinon l'adresse de mise à
             // jour départage le magasin officiel et les autres sources.
-            ExtensionOrigin origin = state.Location is { } flag && PolicyLocations.Contains(flag) ? ExtensionOrigin.Managed
+            ExtensionOrigin origin = state.Location is { } flag && PolicyLocations.Contains(flag) ? ExtensionOrigin.Policy
                 : state.Location is 4 ? ExtensionOrigin.Unpacked
-                : IsOfficialChromiumUpdateUrl(manifest.UpdateUrl) ? ExtensionOrigin.Store : ExtensionOrigin.Other;
+                : IsOfficialChromiumUpdateUrl(manifest.UpdateUrl) ? ExtensionOrigin.OfficialStore : ExtensionOrigin.OutsideStore;
             yield return new BrowserExtension(browser, profile, id, manifest.Name, manifest.Version, origin, state.Enabled);
         }
 
@@ -272,8 +272,8 @@ public static partial class BrowserExtensionReader
                 // winreg-* viennent de stratégie machine (HKLM\Software\Policies\Mozilla\Firefox\
                 // Extensions\Install), par opposition à HKCU\...\Extensions\Install.
                 ExtensionOrigin origin = loc.StartsWith("winreg", StringComparison.Ordinal)
-                    ? ExtensionOrigin.Managed
-                    : IsMozillaSource(Str(a, "sourceURI")) ? ExtensionOrigin.Store : ExtensionOrigin.Other;
+                    ? ExtensionOrigin.Policy
+                    : IsMozillaSource(Str(a, "sourceURI")) ? ExtensionOrigin.OfficialStore : ExtensionOrigin.OutsideStore;
                 // Only JSON true or false is used. Any other value leaves the state unknown.
                 bool? active = a.TryGetProperty("active", out JsonElement ac) && ac.ValueKind is JsonValueKind.True or JsonValueKind.False
                     ? ac.GetBoolean() : null;

@@ -28,7 +28,7 @@ public static class BrowserProtectionScanner
         // Only force-extension policies whose value matches an installed extension id gain its
         // name. Every other policy passes through unchanged.
         var policies = BrowserPolicyScanner.Scan(registry)
-            .Select(p => p.Kind == BrowserPolicyKind.ForceExtension && names.TryGetValue(p.Value, out var name)
+            .Select(p => p.Kind == PolicyKind.ForcedExtension && names.TryGetValue(p.Value, out var name)
                 ? p with { ExtensionName = name }
                 : p)
             .ToList();

@@ -18,7 +18,7 @@ public sealed class WindowsRegistryReader : IRegistryReader
     {
         try
         {
-            using RegistryKey baseKey = hive == Actions.RegistryHive.LocalMachine
+            using RegistryKey baseKey = hive == Actions.RegistryHive.HKLM
                 ? RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,
                     RegistryView.Registry64)
                 : Safety.SessionUser.Current.OpenRegistry();
