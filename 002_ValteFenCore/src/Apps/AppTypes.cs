@@ -9,7 +9,7 @@ public enum AppVerdict
 public interface IPowerShellRunner
 {
     /// <summary>
-    /// The int is the exit code. The two strings are unnamed, so callers read them by position.
+    /// The exit code, then what the script wrote to its output and error streams.
     /// </summary>
-    Task<(int, string, string)> RunAsync(string script, CancellationToken ct = default);
+    Task<(int ExitCode, string Output, string Error)> RunAsync(string script, CancellationToken ct = default);
 }

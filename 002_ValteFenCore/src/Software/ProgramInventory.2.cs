@@ -201,7 +201,7 @@ public static partial class ProgramInventory
             Name: name,
             Publisher: (value("Publisher") as string)?.Trim(),
             Version: (value("DisplayVersion") as string)?.Trim(),
-            InstalledOn: installedOn,
+            InstallDate: installedOn,
             SizeBytes: size * 1024L,
             UninstallCommand: uninstall,
             IsMsi: value("WindowsInstaller") is 1 && ProductCode().IsMatch(keyName),

@@ -79,6 +79,28 @@ public sealed class UnwantedSoftwareRules
     }
 }
 
+/// <summary>Pourquoi un programme installé est signalé, d'après la règle qui l'a reconnu.</summary>
+public sealed record UnwantedMatch(UnwantedKind Kind, string Reason)
+{
+    /// <summary>L'étiquette courte affichée à côté du programme.</summary>
+    public string Label => Kind switch
+    {
+        UnwantedKind.Adware => "Logiciel publicitaire",
+        UnwantedKind.Scareware => "Faux logiciel de réparation",
+        UnwantedKind.Bundled => "Installé en bonus",
+        _ => "Fait doublon",
+    };
+
+    /// <summary>
+    /// Adware and scareware are to be removed; bundled and redundant programs are only a
+    /// suggestion.
+    /// </summary>
+    public bool IsSerious => Kind is UnwantedKind.Adware or UnwantedKind.Scareware;
+}
+
+/// <summary>Un programme installé signalé par les règles des logiciels indésirables.</summary>
+public sealed record FlaggedProgram(string Name, UnwantedMatch Match);
+
 public sealed record SoftwareUpdate(
     string Name, string Id, string InstalledVersion,
     string AvailableVersion, string Source);

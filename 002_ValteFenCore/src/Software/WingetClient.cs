@@ -67,7 +67,7 @@ public sealed class WingetClient
         // the outcome, and the output is not read.
         var result = await _commands.RunAsync(Executable,
             $"{verb} --id {id} --exact --silent --accept-package-agreements {Common} {extra}".TrimEnd(),
-            cwd: null, ct).ConfigureAwait(false);
+            onLine: null, ct).ConfigureAwait(false);
         var (outcome, message) = WingetParser.Describe(result.ExitCode);
         return new(id, outcome, message);
     }

@@ -187,7 +187,7 @@ public sealed class ExpertStartup
         var items = new List<ExpertStartupItem>();
 
         // The 64-bit view reads the native Services key even from a 32-bit process.
-        using var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+        using var hklm = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, RegistryView.Registry64);
         using var services = hklm.OpenSubKey(@"SYSTEM\CurrentControlSet\Services");
         // If the Services key cannot be opened, the list is simply empty.
         foreach (var name in services?.GetSubKeyNames() ?? [])
