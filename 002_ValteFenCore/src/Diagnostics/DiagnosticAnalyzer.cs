@@ -5,7 +5,6 @@ using ValteFen.Core.Network;
 using ValteFen.Core.Protection;
 using ValteFen.Core.Safety;
 using ValteFen.Core.Software;
-using ValteFen.Core.Updates;
 using ValteFen.Core.SystemInfo;
 
 namespace ValteFen.Core.Diagnostics;
@@ -61,7 +60,7 @@ public static class DiagnosticAnalyzer
 
             f.Add(new Finding(
                 "heat." + t.Component.ToLowerInvariant(),
-                t.Source == TemperatureSource.Gpu ? FindingCategory.Graphics : FindingCategory.System,
+                t.Source == TemperatureSource.Graphics ? FindingCategory.Graphics : FindingCategory.System,
                 idle ? Severity.Warning : Severity.Info,
                 idle ? $"{t.Component} chaude au repos ({t.Celsius:0} °C)"
                      : $"{t.Component} très chaude ({t.Celsius:0} °C)",
@@ -91,12 +90,12 @@ public static class DiagnosticAnalyzer
             var info = worst.Info;
             int count = report.BlueScreens.Count;
 
-            // Three or more blue screens of any code make an Error. The "le plus fréquent" wording
+            // Three or more blue screens of any code make it Critical. The "le plus fréquent" wording
             // depends on the total count, not on the size of the chosen group.
             f.Add(new Finding(
                 "stability.blue-screens",
                 FindingCategory.Stability,
-                count >= 3 ? Severity.Error : Severity.Warning,
+                count >= 3 ? Severity.Critical : Severity.Warning,
                 count == 1 ? $"1 écran bleu ces {report.Days} derniers jours"
                            : $"{count} écrans bleus ces {report.Days} derniers jours",
                 $"{(count > 1 ? "Le plus fréquent" : "Le")} {worst.Date.ToString("d MMMM", Fr)} : "
@@ -104,8 +103,8 @@ public static class DiagnosticAnalyzer
                 info.Advice,
                 info.Cause switch
                 {
-                    CrashCause.Driver or CrashCause.GraphicsDriver => FindingTarget.Drivers,
-                    CrashCause.SystemFiles or CrashCause.Disk or CrashCause.Update => FindingTarget.Repair,
+                    CrashCause.Driver or CrashCause.Graphics => FindingTarget.Drivers,
+                    CrashCause.SystemFiles or CrashCause.Disk => FindingTarget.Repair,
                     _ => FindingTarget.Technician,
                 }));
         }
@@ -535,7 +534,7 @@ public static class DiagnosticAnalyzer
         }
 
         // Uses the same disk assessment as Storage. Any disk marked Watch or Replace raises a
-        // missing backup to Error.
+        // missing backup to Critical.
         bool ageing = s.Disks.Any(d =>
         {
             var a = DiskHealthAnalyzer.Assess(d.Health, d.Media, d.Reliability).Verdict;
@@ -545,7 +544,7 @@ public static class DiagnosticAnalyzer
         f.Add(new Finding(
             "backup.none",
             FindingCategory.Storage,
-            ageing ? Severity.Error : Severity.Warning,
+            ageing ? Severity.Critical : Severity.Warning,
             "Aucune sauvegarde détectée",
             "Ni OneDrive pour les documents, ni Historique des fichiers, ni logiciel de sauvegarde : une panne de disque,"
                 + " un vol ou un rançongiciel, et photos et documents sont perdus." + (ageing ? " Un disque de ce PC montre déjà des signes d'usure." : ""),
@@ -557,7 +556,7 @@ public static class DiagnosticAnalyzer
     {
         // Serious matches go to Security, the rest to System. A single program shows its own match
         // reason, while several show a sample of names.
-        var serious = s.UnwantedPrograms.Where(p => p.Match.IsSerious).ToList();
+        var serious = s.UnwantedPrograms.Where(p => p.Unwanted!.IsSerious).ToList();
         if (serious.Count > 0)
             f.Add(new Finding(
                 "software.unwanted",
@@ -565,13 +564,13 @@ public static class DiagnosticAnalyzer
                 Severity.Warning,
                 serious.Count == 1 ? "Logiciel indésirable : " + serious[0].Name : $"{serious.Count} logiciels indésirables",
                 serious.Count == 1
-                    ? serious[0].Match.Reason
+                    ? serious[0].Unwanted!.Reason
                     : Sample(serious.Select(p => p.Name).ToList()) + " : logiciels publicitaires ou faux logiciels de réparation,"
                       + " souvent installés sans le vouloir avec un logiciel gratuit.",
                 "Les désinstaller, puis vérifier les navigateurs (réglages imposés, extensions).",
                 FindingTarget.UnwantedPrograms));
 
-        var extras = s.UnwantedPrograms.Where(p => !p.Match.IsSerious).ToList();
+        var extras = s.UnwantedPrograms.Where(p => !p.Unwanted!.IsSerious).ToList();
         if (extras.Count > 0)
             f.Add(new Finding(
                 "software.extra",
@@ -579,7 +578,7 @@ public static class DiagnosticAnalyzer
                 Severity.Info,
                 extras.Count == 1 ? "Logiciel superflu : " + extras[0].Name : $"{extras.Count} logiciels superflus",
                 extras.Count == 1
-                    ? extras[0].Match.Reason
+                    ? extras[0].Unwanted!.Reason
                     : Sample(extras.Select(p => p.Name).ToList()) + " : optimiseurs qui font doublon ou logiciels installés en bonus avec un autre.",
                 "Les désinstaller s'ils ne servent pas.",
                 FindingTarget.UnwantedPrograms));
@@ -637,7 +636,7 @@ public static class DiagnosticAnalyzer
             f.Add(new Finding(
                 "os.win10",
                 FindingCategory.System,
-                expired ? Severity.Error : Severity.Warning,
+                expired ? Severity.Critical : Severity.Warning,
                 expired ? "Windows 10 ne reçoit plus de mises à jour de sécurité"
                         : "Windows 10 : plus de mises à jour de sécurité après le 13 octobre 2026",
                 (expired ? "Les mises à jour de sécurité étendues se sont arrêtées le 13 octobre 2026 : chaque nouvelle faille reste ouverte. "

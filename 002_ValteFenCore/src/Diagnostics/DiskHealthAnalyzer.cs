@@ -11,8 +11,11 @@ public static class DiskHealthAnalyzer
     /// <summary>Même message pour les SSD, à partir d'une température plus élevée</summary>
     public const uint SsdHotC = 70;
 
+    /// <summary>Usure (en % de la durée de vie prévue) à partir de laquelle le disque est à surveiller</summary>
+    public const uint WearWatchPercent = 80;
+
     /// <summary>
-    /// Precedence: Defective first, then Watch, then Unknown when reliability is null, then Good.
+    /// Precedence: Replace first, then Watch, then Unknown when reliability is null, then Good.
     /// </summary>
     public static DiskAssessment Assess(DiskHealth health, DiskMedia media,
         DiskReliability? reliability)
@@ -40,7 +43,7 @@ public static class DiskHealthAnalyzer
                     $"usure de {wear} % : durée de vie prévue par le fabricant dépassée (santé restante 0 %)");
             else if (wear >= 90)
                 defective.Add($"usure de {wear} % : fin de vie presque atteinte");
-            else if (wear >= SsdHotC)
+            else if (wear >= WearWatchPercent)
                 warnings.Add($"usure de {wear} %");
         }
 
@@ -74,7 +77,7 @@ public static class DiskHealthAnalyzer
 
         // Warnings follow defects in the reasons, so the most serious come first.
         if (defective.Count > 0)
-            return new(DiskVerdict.Defective, "À remplacer",
+            return new(DiskVerdict.Replace, "À remplacer",
                 "Sauvegardez vos données importantes dès maintenant, puis faites remplacer le disque.",
                 [.. defective, .. warnings]);
 

@@ -1,6 +1,4 @@
-using ValteFen.Core.Cleaning;
 using ValteFen.Core.Drivers;
-using ValteFen.Core.Inventory;
 using ValteFen.Core.Network;
 using ValteFen.Core.Protection;
 using ValteFen.Core.Safety;
@@ -21,7 +19,7 @@ public sealed record MachineSnapshot
     /// </summary>
     public required OsInfo Os { get; init; }
     public ChassisKind Chassis { get; init; } = ChassisKind.Unknown;
-    public CpuInfo Cpu { get; init; }
+    public CpuInfo? Cpu { get; init; }
     public IReadOnlyList<MemoryModule> MemoryModules { get; init; } = [];
     /// <summary>
     /// Null means the slot count was not read, which is distinct from zero slots.
@@ -30,10 +28,10 @@ public sealed record MachineSnapshot
     public ulong TotalMemoryBytes { get; init; }
     public uint MemoryLoadPercent { get; init; }
     public IReadOnlyList<PhysicalDiskInfo> Disks { get; init; } = [];
-    public DriveSpace SystemDrive { get; init; }
+    public DriveSpace? SystemDrive { get; init; }
     public IReadOnlyList<GpuInfo> Gpus { get; init; } = [];
     public DateTime? BiosDate { get; init; }
-    public BatteryInfo Battery { get; init; }
+    public BatteryInfo? Battery { get; init; }
     public double? CpuPerformanceLimitPercent { get; init; }
     /// <summary>
     /// Defaults to true, so a snapshot that could not read the power state reads as running on
@@ -47,19 +45,19 @@ public sealed record MachineSnapshot
     public TimeSpan Uptime { get; init; }
     public ProtectionStatus? SystemProtection { get; init; }
     public IReadOnlyList<ProblemDevice> ProblemDevices { get; init; } = [];
-    public SecurityStatus Security { get; init; }
-    public StabilityReport Stability { get; init; }
+    public SecurityStatus? Security { get; init; }
+    public StabilityReport? Stability { get; init; }
     public IReadOnlyList<TemperatureReading> Temperatures { get; init; } = [];
     public IReadOnlyList<NetworkConnection> Connections { get; init; } = [];
-    public BrowserProtectionReport Browsers { get; init; }
-    public IReadOnlyList<FlaggedProgram> UnwantedPrograms { get; init; } = [];
-    public PreviousWindowsInfo PreviousWindows { get; init; }
-    public BackupStatus Backup { get; init; }
+    public BrowserProtectionReport? Browsers { get; init; }
+    public IReadOnlyList<InstalledProgram> UnwantedPrograms { get; init; } = [];
+    public PreviousWindowsInfo? PreviousWindows { get; init; }
+    public BackupStatus? Backup { get; init; }
     public FirmwareMode Firmware { get; init; } = FirmwareMode.Unknown;
     public string? TpmVersion { get; init; }
     public int? ProcessCount { get; init; }
-    public ActivationStatus Activation { get; init; }
-    public DiskMaintenanceStatus DiskMaintenance { get; init; }
+    public ActivationStatus? Activation { get; init; }
+    public DiskMaintenanceStatus? DiskMaintenance { get; init; }
 
     /// <summary>
     /// Sections the scan could not read. The report leaves those rows blank;

@@ -148,8 +148,8 @@ public static partial class Windows11
         // fixable one.
         return new Win11Compatibility(
             fails.Count > 0 ? Win11Verdict.Incompatible
-            : unverified.Count > 0 ? Win11Verdict.Unverified
-            : fixes.Count > 0 ? Win11Verdict.Fixable : Win11Verdict.Compatible,
+            : unverified.Count > 0 ? Win11Verdict.Unknown
+            : fixes.Count > 0 ? Win11Verdict.AfterBiosSettings : Win11Verdict.Compatible,
             fails, fixes, unverified);
     }
 

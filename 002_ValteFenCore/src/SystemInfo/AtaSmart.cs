@@ -31,6 +31,34 @@ public static class AtaSmart
         [0xC6] = "secteurs illisibles", [0xE7] = "durée de vie restante", [0xE9] = "usure des cellules"
     };
 
+    /// <summary>
+    /// Lit le secteur SMART READ DATA : 2 octets de version, puis 30 entrées de 12 octets
+    /// (identifiant, 2 octets d'état, valeur courante, pire valeur, 6 octets de brut, réservé).
+    /// Le secteur des seuils suit le même pas (identifiant, seuil, 10 octets réservés) ; un
+    /// attribut sans seuil lu garde un seuil à 0, qui ne déclenche jamais d'alerte.
+    /// </summary>
+    public static IReadOnlyList<SmartAttribute> Parse(byte[] data, byte[] thresholds)
+    {
+        var limits = new Dictionary<byte, byte>();
+        for (int i = 0; i < MaxEntries && 2 + (i + 1) * EntrySize <= thresholds.Length; i++)
+        {
+            var entry = thresholds.AsSpan(2 + i * EntrySize, EntrySize);
+            if (entry[0] != 0) limits.TryAdd(entry[0], entry[1]);
+        }
+
+        var attributes = new List<SmartAttribute>();
+        for (int i = 0; i < MaxEntries && 2 + (i + 1) * EntrySize <= data.Length; i++)
+        {
+            var entry = data.AsSpan(2 + i * EntrySize, EntrySize);
+            // Identifiant 0 : emplacement vide.
+            if (entry[0] == 0) continue;
+            ulong raw = 0;
+            for (int b = 5; b >= 0; b--) raw = raw << 8 | entry[5 + b];
+            attributes.Add(new SmartAttribute(entry[0], entry[3], entry[4], limits.GetValueOrDefault(entry[0]), raw));
+        }
+        return attributes;
+    }
+
     public static ValteFen.Core.Diagnostics.DiskReliability ToReliability(
         IReadOnlyList<SmartAttribute> attributes, ValteFen.Core.Diagnostics.DiskMedia media, string model)
     {

@@ -17,7 +17,7 @@ public static class BatteryReport
         }
 
         Directory.CreateDirectory(Path.GetDirectoryName(outputPath)!);
-        var result = await commands.RunAsync("powercfg.exe", "/batteryreport /output \"" + outputPath + "\"", token: ct).ConfigureAwait(false);
+        var result = await commands.RunAsync("powercfg.exe", "/batteryreport /output \"" + outputPath + "\"", ct: ct).ConfigureAwait(false);
         return result.ExitCode == 0 && File.Exists(outputPath) ? outputPath : null;
     }
 }

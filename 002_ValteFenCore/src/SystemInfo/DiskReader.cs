@@ -64,7 +64,7 @@ static class DiskReader
                 Number: number,
                 Model: friendlyName,
                 Firmware: disk["FirmwareVersion"]?.ToString()?.Trim() ?? "",
-                CapacityBytes: Convert.ToUInt64(disk["Size"] ?? 0UL),
+                SizeBytes: Convert.ToUInt64(disk["Size"] ?? 0UL),
                 Media: media,
                 Bus: bus,
                 Health: Convert.ToUInt32(disk["HealthStatus"] ?? 5u) switch
@@ -137,13 +137,13 @@ static class DiskReader
 
                 using var counter = (ManagementObject)raw;
                 return new DiskReliability(
-                    Temperature: Positive("Temperature"),
-                    TemperatureMax: Positive("TemperatureMax"),
-                    Wear: Positive("Wear"),
+                    TemperatureC: Positive("Temperature"),
+                    TemperatureMaxC: Positive("TemperatureMax"),
+                    WearPercent: Positive("Wear"),
                     PowerOnHours: Positive("PowerOnHours"),
                     ReadErrorsUncorrected: Count("ReadErrorsUncorrected"),
                     WriteErrorsUncorrected: Count("WriteErrorsUncorrected"),
-                    PowerCycles: Positive("StartStopCycleCount"));
+                    StartStopCycles: Positive("StartStopCycleCount"));
             }
         }
         catch (Exception e) when (e is ManagementException or System.Runtime.InteropServices.COMException

@@ -55,10 +55,10 @@ public static class InventoryReport
                 var primaryDiskBytes = primaryDisk?.SizeBytes ?? 0;
 
                 var assessment = ValteFen.Core.Diagnostics.Windows11.Evaluate(
-                    cpu: inventory.Processor?.Name,
-                    installedMemoryBytes: inventory.Memory?.TotalBytes ?? 0,
-                    primaryDiskBytes: primaryDiskBytes,
-                    firmwareMode: w.Firmware,
+                    processor: inventory.Processor?.Name,
+                    memoryBytes: inventory.Memory?.TotalBytes ?? 0,
+                    systemDiskBytes: primaryDiskBytes,
+                    firmware: w.Firmware,
                     tpmVersion: w.TpmVersion);
 
                 items.Add(new InfoItem("Windows 11", assessment.Label));

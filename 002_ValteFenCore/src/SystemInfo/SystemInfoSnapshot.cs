@@ -1,25 +1,6 @@
 namespace ValteFen.Core.SystemInfo;
 
 /// <summary>
-/// The kind of each report section. InfoSection pairs it with a title and its formatted items.
-/// </summary>
-public enum InfoSectionKind
-{
-    Identity,
-    Os,
-    Cpu,
-    Memory,
-    Usage,
-    Motherboard,
-    Gpu,
-    Display,
-    Storage,
-    DiskReliability,
-    Network,
-    Battery,
-}
-
-/// <summary>
 /// Une ligne d'une fiche : libellé français + valeur déjà formatée, ex : "Freq. actuelle" → "2 100 MHz".
 /// </summary>
 public sealed record InfoItem(string Label, string Value);
