@@ -34,11 +34,13 @@ public sealed record TweakDefinition(
 public static class TweakCatalog
 {
     /// <summary>
-    /// Enums are read by name rather than by number.
+    /// Enums are read by name rather than by number. An operation's "type" may stand anywhere in
+    /// its object.
     /// </summary>
     public static readonly JsonSerializerOptions JsonOptions = new()
     {
-        Converters = { new JsonStringEnumConverter() }
+        Converters = { new JsonStringEnumConverter() },
+        AllowOutOfOrderMetadataProperties = true
     };
 
     public static IReadOnlyList<TweakDefinition> Parse(Stream json)
