@@ -210,14 +210,13 @@ public partial class App : Application
 
         // A licence that ended in the background must not keep the tool alive silently.
         if (!window.IsVisible &&
-            (license.State == ValteFen.Licensing.LicenseState.Revoked ||
-             license.State == ValteFen.Licensing.LicenseState.Unknown))
+            license.State == ValteFen.Licensing.LicenseState.Denied)
         {
             ExitApplication();
         }
     }
 
-    void ExitApplication()
+    internal void ExitApplication()
     {
         // Set before Shutdown, because Shutdown closes the main window. Without it,
         // OnMainWindowClosing would cancel the close and hide the window when the tray keeps

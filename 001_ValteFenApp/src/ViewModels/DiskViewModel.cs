@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Media;
 using ValteFen.Core.Files;
-using ValteFen.Core.Platform;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Wpf.Ui.Controls;

@@ -6,7 +6,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Wpf.Ui.Controls;
 namespace ValteFen.App.ViewModels;
-public sealed record InfoSectionRow(string Title, SymbolRegular Icon, IReadOnlyList<InfoItem> Items);
 public sealed record VolumeRow(string Text, double UsedPercent);
 public sealed class DiskRow
 {

@@ -40,7 +40,7 @@ public sealed record LicenseStatus(
     /// <summary>
     /// Maps the manager's licence and state to the badge, text, severity and colour shown.
     /// </summary>
-    public static LicenseStatus From(LicenseManager manager)
+    public static LicenseStatus From(ValteFen.Licensing.LicenseManager manager)
     {
         // IsLicensed takes precedence over State, so a licensed manager always shows as active
         // whatever its State says.
@@ -62,7 +62,7 @@ public sealed record LicenseStatus(
                 InfoBarSeverity.Informational, Grey),
             LicenseState.Denied => new LicenseStatus(
                 "Licence refusée", "Licence refusée",
-                LicenseManager.DescribeDenial(manager.LastServerStatus),
+                ValteFen.Licensing.LicenseManager.DescribeDenial(manager.LastServerStatus),
                 InfoBarSeverity.Error, Red),
             LicenseState.CheckFailed => new LicenseStatus(
                 "Hors ligne", "Serveur de licences injoignable",
@@ -78,10 +78,10 @@ public sealed record LicenseStatus(
 
 public sealed partial class LicenseViewModel : ObservableObject
 {
-    private readonly LicenseManager _license;
+    private readonly ValteFen.Licensing.LicenseManager _license;
     private readonly SettingsStore _settings;
 
-    public LicenseViewModel(LicenseManager license, SettingsStore settings)
+    public LicenseViewModel(ValteFen.Licensing.LicenseManager license, SettingsStore settings)
     {
         _license = license;
         _settings = settings;

@@ -22,7 +22,7 @@ public sealed partial class MaintenanceViewModel : ObservableObject
 
     private readonly SettingsStore _settings;
     private readonly MaintenanceService _maintenance;
-    private readonly LicenseManager _license;
+    private readonly ValteFen.Licensing.LicenseManager _license;
     private readonly LogonTask _logonTask;
     private readonly TrayService _tray;
     private bool _loading;
@@ -72,7 +72,7 @@ public sealed partial class MaintenanceViewModel : ObservableObject
 
     public MaintenanceViewModel(
         SettingsStore settings, MaintenanceService maintenance,
-        LicenseManager license, LogonTask logonTask, TrayService tray)
+        ValteFen.Licensing.LicenseManager license, LogonTask logonTask, TrayService tray)
     {
         _settings = settings;
         _maintenance = maintenance;
@@ -270,5 +270,3 @@ public sealed partial class MaintenanceViewModel : ObservableObject
     partial void OnSoftwareCheckChanged(bool value) => Save(s => s with { MaintenanceSoftwareCheck = value });
     partial void OnSoftwareInstallChanged(bool value) => Save(s => s with { MaintenanceSoftwareInstall = value });
 }
-
-public sealed record IntervalOption(string Label, int Days);

@@ -1,4 +1,3 @@
-using ValteFen.Core.Job;
 using ValteFen.Core.Protection;
 using ValteFen.Core.Support;
 using ValteFen.Licensing;

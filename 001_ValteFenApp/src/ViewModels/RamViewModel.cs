@@ -1,10 +1,8 @@
 using System.Collections.ObjectModel;
 using ValteFen.App.Services;
 using ValteFen.Core.Memory;
-using ValteFen.Core.Notifications;
 using ValteFen.Core.Reports;
 using ValteFen.Core.Settings;
-using ValteFen.Core.Tracking;
 using ValteFen.Licensing;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -19,7 +17,7 @@ public sealed partial class RamViewModel : ObservableObject
     private readonly MemoryMonitor _monitor;
     private readonly MemoryOptimizer _optimizer;
     private readonly SettingsStore _settings;
-    private readonly LicenseManager _license;
+    private readonly ValteFen.Licensing.LicenseManager _license;
     private readonly LogonTask _logonTask;
     private readonly TrayService _tray;
     private readonly ActivityLog _activity;
@@ -29,7 +27,7 @@ public sealed partial class RamViewModel : ObservableObject
         MemoryMonitor monitor,
         MemoryOptimizer optimizer,
         SettingsStore settings,
-        LicenseManager license,
+        ValteFen.Licensing.LicenseManager license,
         LogonTask logonTask,
         TrayService tray,
         ActivityLog activity)
