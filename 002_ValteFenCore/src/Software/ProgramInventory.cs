@@ -6,7 +6,7 @@ namespace ValteFen.Core.Software;
 
 /// <summary>Programme installé lu dans le registre Windows, avec sa config de désinstallation.</summary>
 public sealed record InstalledProgram(
-    string Name, string Publisher, string Version, DateTime? InstallDate, long SizeBytes,
+    string Name, string? Publisher, string? Version, DateTime? InstallDate, long SizeBytes,
     string UninstallCommand, bool IsMsi, string KeyName, ProgramScope Scope,
     bool Wow64 = false, string? InstallLocation = null)
 {
