@@ -98,9 +98,6 @@ public sealed record UnwantedMatch(UnwantedKind Kind, string Reason)
     public bool IsSerious => Kind is UnwantedKind.Adware or UnwantedKind.Scareware;
 }
 
-/// <summary>Un programme installé signalé par les règles des logiciels indésirables.</summary>
-public sealed record FlaggedProgram(string Name, UnwantedMatch Match);
-
 public sealed record SoftwareUpdate(
     string Name, string Id, string InstalledVersion,
     string AvailableVersion, string Source);
