@@ -86,7 +86,10 @@ public sealed partial class DriverBackup
                 // Counts every output line that mentions .inf, so the number can exceed the number
                 // of drivers.
                 if (line.Contains(".inf", StringComparison.OrdinalIgnoreCase))
-                    progress?.Report($"Réinstallation des pilotes… {++added} traités");
+                {
+                    added++;
+                    progress?.Report($"Réinstallation des pilotes… {added} traités");
+                }
             },
             ct).ConfigureAwait(false);
 
