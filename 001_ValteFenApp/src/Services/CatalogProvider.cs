@@ -76,7 +76,7 @@ public sealed class CatalogProvider : ITweakSource
             {
                 Tweaks = [];
                 Level = null;
-                Error = result.Error == LicenseCallError.Transport
+                Error = result.Error == LicenseCallError.Network
                     ? "Impossible de joindre le serveur : la liste des optimisations nécessite une connexion Internet."
                     : "Le serveur a renvoyé une réponse invalide. Réessayez plus tard.";
             }

@@ -36,7 +36,7 @@ public static class FeatureSearch
         // The screen name is passed in with the keywords. An entry can then be matched by the name
         // of the screen it lives on, not only by its problem words, while the title is given as a
         // separate field.
-        return TextSearch.Find(candidates, query, e => e.Title, e => $"{e.Screen} {e.Keywords}", 8);
+        return ValteFen.Core.Support.TextSearch.Find(candidates, query, e => e.Title, e => $"{e.Screen} {e.Keywords}", 8);
     }
 
     /// <summary>The screens offered in simple mode.</summary>

@@ -211,7 +211,7 @@ public sealed class MaintenanceService : IDisposable
                     // announced again.
                     newProblems = MaintenancePlanner.NewProblems(report.Problems, settings.ReportedProblemIds);
                     // Announced or not, a problem becomes known once it has been looked at.
-                    reported = report.Problems.Where(p => p.Severity >= Severity.Élevée).Select(p => p.Id).ToList();
+                    reported = report.Problems.Where(p => p.Severity >= Severity.Warning).Select(p => p.Id).ToList();
                 }
             }
 
@@ -304,7 +304,7 @@ public sealed class MaintenanceService : IDisposable
         }
 
         var applied = await Task.Run(() => _engine.ApplyAsync(
-            "Maintenance : optimisations remises en place", candidates, RestorePointPolicy.IfNeeded));
+            "Maintenance : optimisations remises en place", candidates, RestorePointPolicy.BestEffort));
         var reapplied = applied.Outcomes.Where(o => o.Success).Select(o => o.Title).ToList();
         if (reapplied.Count > 0)
         {
@@ -326,8 +326,8 @@ public sealed class MaintenanceService : IDisposable
         {
             Report("Mise à jour de " + update.Name + "…");
             var result = await Task.Run(() => _winget.UpgradeAsync(update.Id));
-            // A refused uninstall of the old version still counts as updated.
-            if (result.Outcome is WingetOutcome.Succeeded or WingetOutcome.CompletedButUninstallRefused)
+            // An update that only waits for a restart still counts as updated.
+            if (result.Outcome is WingetOutcome.Success or WingetOutcome.RebootRequired)
             {
                 updated.Add(update.Name);
             }

@@ -22,7 +22,7 @@ public sealed partial class AppRow : ObservableObject
         App = app;
         _selectionChanged = selectionChanged;
         // Apps rated Removable start ticked; the others wait for the user.
-        IsSelected = app.Rule.Verdict == AppVerdict.Removable;
+        IsSelected = app.Rule.Verdict == AppVerdict.Remove;
     }
 
     public PreinstalledApp App { get; }
@@ -30,11 +30,11 @@ public sealed partial class AppRow : ObservableObject
     public string Reason => App.Rule.Reason;
     public string PackageName => App.Package.Name;
 
-    public string VerdictLabel => App.Rule.Verdict == AppVerdict.Removable
+    public string VerdictLabel => App.Rule.Verdict == AppVerdict.Remove
         ? "Désinstallable sans risque"
         : "Selon votre usage";
 
-    public Brush VerdictBrush => App.Rule.Verdict == AppVerdict.Removable ? Palette.Green : Palette.Blue;
+    public Brush VerdictBrush => App.Rule.Verdict == AppVerdict.Remove ? Palette.Green : Palette.Blue;
 
     [ObservableProperty]
     private bool _isSelected;
@@ -97,7 +97,7 @@ public sealed partial class AppsViewModel : ObservableObject
                 return IsBusy ? "Recherche des applications préinstallées…" : "Aucune application inutile détectée.";
             }
 
-            var removable = Rows.Count(r => r.App.Rule.Verdict == AppVerdict.Removable);
+            var removable = Rows.Count(r => r.App.Rule.Verdict == AppVerdict.Remove);
             // Example: 3 rows, 1 removable gives "3 applications préinstallées détectées, dont 1
             // désinstallable sans risque."
             return $"{total} application{(total > 1 ? "s" : "")} préinstallée{(total > 1 ? "s" : "")} " +
@@ -178,7 +178,7 @@ public sealed partial class AppsViewModel : ObservableObject
 
             if (removedCount > 0)
             {
-                _activity.Append(ActivityCategory.App,
+                _activity.Append(ActivityCategory.Apps,
                     removedCount > 1 ? "Applications désinstallées" : "Application désinstallée",
                     string.Join(", ", results.Where(r => r.Success)
                         .Select(r => Label(selected, r.PackageFullName))));

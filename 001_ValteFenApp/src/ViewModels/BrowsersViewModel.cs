@@ -147,7 +147,7 @@ public sealed partial class BrowsersViewModel : ObservableObject
         }
         // Blocked entries are counted over every hosts line, not just the suspicious ones. They
         // are only reported and never count as an issue.
-        int blocked = report.Hosts.Count(h => h.Kind == HostsEntryKind.Blocked);
+        int blocked = report.Hosts.Count(h => h.Kind == HostsEntryKind.Block);
         HostsText = (report.SuspiciousHosts.Count == 0
             ? "Aucune redirection suspecte."
             : "Ces lignes seront mises en commentaire (conservées dans le fichier, annulables).")
@@ -158,7 +158,7 @@ public sealed partial class BrowsersViewModel : ObservableObject
         Extensions.Clear();
         // Ordering by a bool puts false first, so extensions from outside the stores are listed
         // before store extensions.
-        foreach (var extension in report.Extensions.OrderBy(e => e.Origin == ExtensionOrigin.Store).ThenBy(e => e.Browser).ThenBy(e => e.Name, StringComparer.CurrentCultureIgnoreCase))
+        foreach (var extension in report.Extensions.OrderBy(e => e.Origin == ExtensionOrigin.OfficialStore).ThenBy(e => e.Browser).ThenBy(e => e.Name, StringComparer.CurrentCultureIgnoreCase))
         {
             Extensions.Add(new ExtensionRow(extension));
         }
@@ -239,7 +239,7 @@ public sealed partial class BrowsersViewModel : ObservableObject
         var change = Change("browser-policies", PoliciesTitle, BrowserPolicyScanner.RemovalOperations(policies));
         await ApplyAsync(change, () =>
         {
-            _activity.Append(ActivityCategory.SecurityProtection, "Réglages imposés aux navigateurs retirés",
+            _activity.Append(ActivityCategory.Browsers, "Réglages imposés aux navigateurs retirés",
                 string.Join(", ", policies.Select(p => p.Browser + " : " + p.KindLabel.ToLowerInvariant()).Distinct()));
             return "Réglages retirés. Rouvrez les navigateurs : la mention « Géré par votre organisation » disparaît s'il ne reste aucune autre stratégie. Si un réglage revient, un logiciel le repose : désinstallez-le (Logiciels > Programmes installés).";
         });
@@ -270,7 +270,7 @@ public sealed partial class BrowsersViewModel : ObservableObject
         var change = Change("hosts-entries", HostsTitle, entries.Select(e => (Operation)new HostsEntryOperation(e.Line, false)).ToList());
         await ApplyAsync(change, () =>
         {
-            _activity.Append(ActivityCategory.SecurityProtection, HostsTitle,
+            _activity.Append(ActivityCategory.Browsers, HostsTitle,
                 string.Join(", ", entries.SelectMany(e => e.Hosts).Distinct(StringComparer.OrdinalIgnoreCase).Take(10)));
             return "Lignes désactivées : les sites concernés utilisent de nouveau leur vraie adresse.";
         });
@@ -309,7 +309,7 @@ public sealed partial class BrowsersViewModel : ObservableObject
         var result = _engine.Undo(row.Id);
         if (result.Restored > 0)
         {
-            _activity.Append(ActivityCategory.SecurityProtection, "Modifications annulées", row.Title);
+            _activity.Append(ActivityCategory.Browsers, "Modifications annulées", row.Title);
         }
         MessageSeverity = result.Errors.Count == 0 ? InfoBarSeverity.Success : InfoBarSeverity.Warning;
         Message = result.Errors.Count > 0
@@ -326,8 +326,8 @@ public sealed partial class BrowsersViewModel : ObservableObject
     // ------------------------------------------------------------------ correctifs ------------------------------------------------------------------
 
     private static TweakDefinition Change(string id, string title, IReadOnlyList<Operation> operations) =>
-        new(id, title, title, TweakProfile.Recommended, TweakRisk.Low, RestartRequirement.None, 0, null,
-            operations, Reversible: true, SourceFile: null, MicrosoftDocumentation: null, RollbackGuidance: null);
+        new(id, title, title, TweakProfile.Safe, TweakRisk.Low, RestartRequirement.None, 0, null,
+            operations);
 
     /// <summary>
     /// The first attempt uses the engine's default restore point handling. If it does not start,
@@ -359,7 +359,7 @@ public sealed partial class BrowsersViewModel : ObservableObject
                 {
                     return;
                 }
-                result = await _engine.ApplyAsync(change.Title, new[] { change }, RestorePointPolicy.Skip);
+                result = await _engine.ApplyAsync(change.Title, new[] { change }, RestorePointPolicy.None);
             }
 
             if (result.RestorePointCreated)

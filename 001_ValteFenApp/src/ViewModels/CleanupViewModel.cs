@@ -40,14 +40,14 @@ public sealed partial class CleanupRow : ObservableObject
             // An unknown size takes precedence over a zero file count. Zero files shows a dash for
             // a category that needs elevation, and "Rien à nettoyer" otherwise.
             return r is { SizeUnknown: true } ? "Taille inconnue"
-                : r is { Files: 0 } ? (Scan.Availability == CategoryAvailability.NeedsElevation ? "—" : "Rien à nettoyer")
+                : r is { Files: 0 } ? (Scan.Availability == CategoryAvailability.NeedsAdmin ? "—" : "Rien à nettoyer")
                 : Bytes.Format(r!.Bytes);
         }
     }
     public string? StatusText => Scan.Availability switch
     {
-        CategoryAvailability.NeedsElevation => "Droits administrateur requis",
-        CategoryAvailability.AppRunning => $"Fermez {Bytes.ProcessLabel(Scan.BlockingProcess)} pour nettoyer",
+        CategoryAvailability.NeedsAdmin => "Droits administrateur requis",
+        CategoryAvailability.BlockedByProcess => $"Fermez {Bytes.ProcessLabel(Scan.BlockingProcess)} pour nettoyer",
         _ => null
     };
 
@@ -109,7 +109,7 @@ public sealed partial class CleanupViewModel : ObservableObject
     /// </summary>
     public string TotalText =>
         Rows.Count == 0 ? ""
-        : $"{Bytes.Format(Rows.Where(r => r.Scan.Availability == CategoryAvailability.Ok).Sum(r => r.Scan.Result!.Bytes))} récupérables";
+        : $"{Bytes.Format(Rows.Where(r => r.Scan.Availability == CategoryAvailability.Ready).Sum(r => r.Scan.Result!.Bytes))} récupérables";
     public string SelectedText => $"{Bytes.Format(SelectedBytes)} sélectionnés" +
         (Rows.Any(r => r.IsSelected && r.Scan.Result!.SizeUnknown) ? " (+ composants de Windows)" : "");
     public string CleanButtonText => $"Nettoyer ({Bytes.Format(SelectedBytes)})";
@@ -131,7 +131,7 @@ public sealed partial class CleanupViewModel : ObservableObject
             // list. Every rescan resets ticks to their defaults.
             Rows.Clear();
             foreach (var s in scans) Rows.Add(new CleanupRow(s, OnSelectionChanged));
-            HasAdminOnlyCategories = scans.Any(s => s.Availability == CategoryAvailability.NeedsElevation);
+            HasAdminOnlyCategories = scans.Any(s => s.Availability == CategoryAvailability.NeedsAdmin);
             // This is called explicitly because an empty result creates no rows and therefore
             // raises no selection callback.
             OnSelectionChanged();
@@ -156,7 +156,7 @@ public sealed partial class CleanupViewModel : ObservableObject
         // This snapshot feeds both the dialog and the cleanup, so what is confirmed is what gets
         // cleaned.
         var toClean = Rows.Where(r => r.IsSelected).ToList();
-        var confirm = new MessageBox
+        var confirm = new Wpf.Ui.Controls.MessageBox
         {
             Title = $"Nettoyer {Bytes.Format(SelectedBytes)} ?",
             Content = "Les éléments suivants seront supprimés définitivement :\n\n• "
@@ -165,7 +165,7 @@ public sealed partial class CleanupViewModel : ObservableObject
             PrimaryButtonText = "Nettoyer", CloseButtonText = "Annuler"
         };
         // Any result other than the primary button, including closing the dialog, cancels.
-        if (await confirm.ShowDialogAsync() != MessageBoxResult.Primary) return;
+        if (await confirm.ShowDialogAsync() != Wpf.Ui.Controls.MessageBoxResult.Primary) return;
 
         // The previous result is cleared so it does not stay visible during a new run.
         IsCleaning = true; Message = null;

@@ -123,7 +123,7 @@ public sealed partial class DashboardViewModel : ObservableObject
     private void OpenMaintenance() => _navigation.Navigate(typeof(MaintenancePage));
 
     /// <summary>Vrai quand le PC n'a pas encore de licence.</summary>
-    public bool ShowOffer => _license.State == LicenseState.NeedsActivation;
+    public bool ShowOffer => _license.State == LicenseState.Free;
 
     public string OfferPrice => "30 €";
     public string OfferContact => "Ou par téléphone : 07 00 00 00 00";
@@ -136,14 +136,14 @@ public sealed partial class DashboardViewModel : ObservableObject
     {
         get
         {
-            // The range test leaves out every target whose value lies between SecurityCenter and
-            // WindowsActivation, so the count depends on the enum's declaration order. Those four
-            // open Windows tools rather than a page of the app; None and Support are left out as
+            // The range test leaves out every target whose value lies between WindowsSecurity and
+            // Activation, so the count depends on the enum's declaration order. Those four
+            // open Windows tools rather than a page of the app; None and Technician are left out as
             // well. A target added inside that range would silently stop counting.
             int problems = Report?.Problems.Count(p =>
                 p.Target is not FindingTarget.None
-                    and not FindingTarget.Support
-                    and (< FindingTarget.SecurityCenter or > FindingTarget.WindowsActivation)) ?? 0;
+                    and not FindingTarget.Technician
+                    and (< FindingTarget.WindowsSecurity or > FindingTarget.Activation)) ?? 0;
             // Any count of 0 or less falls to the generic message.
             return problems switch
             {
@@ -308,45 +308,45 @@ public sealed partial class DashboardViewModel : ObservableObject
         {
             Severity.Critical => (SymbolRegular.ErrorCircle24, Palette.Red),
             Severity.Warning => (SymbolRegular.Warning24, Palette.Orange),
-            Severity.Suggestion => (SymbolRegular.Info24, Palette.Blue),
+            Severity.Info => (SymbolRegular.Info24, Palette.Blue),
             _ => (SymbolRegular.CheckmarkCircle24, Palette.Green),
         };
         // Windows targets get a hint but no page, which sends OpenFinding to the windowsTarget
-        // launch branch. StartupEntries reuses the Software page and selects the Programs tab
+        // launch branch. UnwantedPrograms reuses the Software page and selects the Programs tab
         // below.
         var (actionHint, pageType) = f.Target switch
         {
             FindingTarget.Ram => ("Ouvrir Mémoire", typeof(RamPage)),
-            FindingTarget.StartupApps => ("Ouvrir Démarrage", typeof(StartupAppsPage)),
+            FindingTarget.Startup => ("Ouvrir Démarrage", typeof(StartupAppsPage)),
             FindingTarget.Cleanup => ("Ouvrir Nettoyage", typeof(CleanupPage)),
             FindingTarget.Tweaks => ("Ouvrir Optimisations", typeof(TweaksPage)),
-            FindingTarget.RestorePoint => ("Ouvrir Points de restauration", typeof(RestorePointsPage)),
+            FindingTarget.RestorePoints => ("Ouvrir Points de restauration", typeof(RestorePointsPage)),
             FindingTarget.Drivers => ("Ouvrir Pilotes", typeof(DriversPage)),
             FindingTarget.Repair => ("Ouvrir Réparation", typeof(RepairPage)),
             FindingTarget.Software => ("Ouvrir Logiciels", typeof(SoftwarePage)),
             FindingTarget.Network => ("Ouvrir Réseau", typeof(NetworkPage)),
             FindingTarget.Browsers => ("Ouvrir Navigateurs", typeof(BrowsersPage)),
-            FindingTarget.StartupEntries => ("Voir les programmes", typeof(SoftwarePage)),
-            FindingTarget.SecurityCenter => ("Ouvrir Sécurité Windows", null),
+            FindingTarget.UnwantedPrograms => ("Voir les programmes", typeof(SoftwarePage)),
+            FindingTarget.WindowsSecurity => ("Ouvrir Sécurité Windows", null),
             FindingTarget.WindowsUpdate => ("Ouvrir Windows Update", null),
             FindingTarget.UacSettings => ("Régler le contrôle de compte", null),
-            FindingTarget.WindowsActivation => ("Ouvrir Activation", null),
-            FindingTarget.Support => ("Contacter le technicien", typeof(SupportPage)),
+            FindingTarget.Activation => ("Ouvrir Activation", null),
+            FindingTarget.Technician => ("Contacter le technicien", typeof(SupportPage)),
             _ => ((string?)null, (Type?)null),
         };
         string? windowsTarget = f.Target switch
         {
-            FindingTarget.SecurityCenter => "windowsdefender:",
+            FindingTarget.WindowsSecurity => "windowsdefender:",
             FindingTarget.WindowsUpdate => "ms-settings:windowsupdate",
             FindingTarget.UacSettings => Path.Combine(Environment.SystemDirectory, "UserAccountControlSettings.exe"),
-            FindingTarget.WindowsActivation => "ms-settings:activation",
+            FindingTarget.Activation => "ms-settings:activation",
             _ => null,
         };
         // The Support flag and the Software tab are derived from the target, like the hint and
         // page above.
         return new FindingItem(
             f.Title, f.Detail, f.Recommendation, icon, brush, actionHint, pageType,
-            f.Target == FindingTarget.Support, windowsTarget,
-            f.Target == FindingTarget.StartupEntries ? SoftwareTab.Programs : null);
+            f.Target == FindingTarget.Technician, windowsTarget,
+            f.Target == FindingTarget.UnwantedPrograms ? SoftwareTab.Programs : null);
     }
 }

@@ -209,11 +209,11 @@ public sealed partial class DiskUsageViewModel : ObservableObject
     {
         Type? page = row?.Advice?.Target switch
         {
-            DiskAdviceTarget.WindowsTemp => typeof(CleanupPage),
-            DiskAdviceTarget.Hibernation => typeof(TweaksPage),
+            DiskAdviceTarget.Cleanup => typeof(CleanupPage),
+            DiskAdviceTarget.Tweaks => typeof(TweaksPage),
             DiskAdviceTarget.RestorePoints => typeof(RestorePointsPage),
-            DiskAdviceTarget.SoftwareCaches => typeof(SoftwarePage),
-            DiskAdviceTarget.DataFolder => typeof(FilesPage),
+            DiskAdviceTarget.Software => typeof(SoftwarePage),
+            DiskAdviceTarget.Files => typeof(FilesPage),
             _ => null,
         };
         // Advice without a matching page leaves navigation unchanged.
@@ -238,7 +238,7 @@ public sealed partial class DiskUsageViewModel : ObservableObject
         var items = new List<UsageRow>(folder.Children.Select(c => new UsageRow(
             c.Name, c.Bytes, Pct(c.Bytes), SymbolRegular.Folder24, Folder: c,
             Advice: advisor.For(c.Path, isFile: false),
-            Hint: c.Unreadable ? "Accès refusé par Windows : taille inconnue." : null)));
+            Note: c.Unreadable ? "Accès refusé par Windows : taille inconnue." : null)));
         items.AddRange(folder.LargeFiles.Select(f =>
         {
             var path = System.IO.Path.Combine(folder.Path, f.Name);
@@ -266,12 +266,12 @@ public sealed partial class DiskUsageViewModel : ObservableObject
             // below only holds the ones worth opening.
             visible.Add(new UsageRow($"{folder.SmallFolderCount:N0} petit{(folder.SmallFolderCount > 1 ? "s" : "")} dossier{(folder.SmallFolderCount > 1 ? "s" : "")}",
                 folder.SmallFolderBytes, Pct(folder.SmallFolderBytes), SymbolRegular.MoreHorizontal24, null,
-                Hint: "Dossiers de moins de " + Bytes.Format(1024L * 1024) + " chacun, regroupés ici."));
+                Note: "Dossiers de moins de " + Bytes.Format(1024L * 1024) + " chacun, regroupés ici."));
         }
         if (looseFiles > 0)
         {
             visible.Add(new UsageRow("Autres fichiers de ce dossier", looseFiles, Pct(looseFiles), SymbolRegular.Document16, null,
-                Hint: "Fichiers de moins de " + Bytes.Format(100L * 1024 * 1024) + " placés directement ici."));
+                Note: "Fichiers de moins de " + Bytes.Format(100L * 1024 * 1024) + " placés directement ici."));
         }
         if (hidden > 0)
         {

@@ -13,7 +13,7 @@ public sealed record DriveOption(string Label, string Root);
 /// <summary>One row of the disk view.</summary>
 public sealed record UsageRow(
     string Name, long Size, double Percent, SymbolRegular Icon,
-    FolderUsage? Folder, string? FilePath, DiskAdvice? Advice,
+    FolderUsage? Folder, string? FilePath = null, DiskAdvice? Advice = null,
     string? Note = null)
 {
     public string SizeText => Bytes.Format(Size);
@@ -47,10 +47,10 @@ public sealed record UsageRow(
     public string? ActionLabel => Advice?.Target switch
     {
         DiskAdviceTarget.Cleanup => "Ouvrir Nettoyage",
-        DiskAdviceTarget.Optimize => "Ouvrir Optimisations",
-        DiskAdviceTarget.Backups => "Ouvrir Restauration",
+        DiskAdviceTarget.Tweaks => "Ouvrir Optimisations",
+        DiskAdviceTarget.RestorePoints => "Ouvrir Restauration",
         DiskAdviceTarget.Software => "Ouvrir Logiciels",
-        DiskAdviceTarget.BigFiles => "Gros fichiers et doublons",
+        DiskAdviceTarget.Files => "Gros fichiers et doublons",
         _ => null,
     };
 

@@ -164,8 +164,8 @@ public sealed partial class DriversViewModel : ObservableObject
             var (label, brush) = status switch
             {
                 DriverStatus.Unsigned => ("Non signé", Palette.Red),
-                DriverStatus.Old => ("Ancien", Palette.Orange),
-                DriverStatus.OutOfDate => ("À mettre à jour", Palette.Orange),
+                DriverStatus.VeryOld => ("Ancien", Palette.Orange),
+                DriverStatus.Outdated => ("À mettre à jour", Palette.Orange),
                 _ => ("Récent", Palette.Green),
             };
 
@@ -175,11 +175,11 @@ public sealed partial class DriversViewModel : ObservableObject
                 $"{driver.Provider} · version {driver.Version}{detail}",
                 label,
                 brush,
-                status == DriverStatus.Ok ? null : DriverAnalysis.Describe(status, driver)));
+                status == DriverStatus.UpToDate ? null : DriverAnalysis.Describe(status, driver)));
 
             // On propose le site du fabricant de la carte quand Windows Update a une mise à jour,
             // ou quand le pilote est dépassé.
-            if (status is DriverStatus.OutOfDate or DriverStatus.Old
+            if (status is DriverStatus.Outdated or DriverStatus.VeryOld
                 && DriverAnalysis.IsRealGraphicsCard(driver)
                 && DriverAnalysis.GraphicsVendorSite(driver.Provider) is var site && site is not null
                 && _graphicsVendorUrl is null)
@@ -187,7 +187,7 @@ public sealed partial class DriversViewModel : ObservableObject
                 // The null check on _graphicsVendorUrl means only the first qualifying graphics
                 // driver sets the link. Later ones are ignored.
                 GraphicsVendorLabel = "Ouvrir le site : " + site.Value.Name;
-                _graphicsVendorUrl = site.Value.Address;
+                _graphicsVendorUrl = site.Value.Url;
             }
         }
     }
@@ -219,7 +219,7 @@ public sealed partial class DriversViewModel : ObservableObject
         // gets installed.
         var selected = Updates.Where(u => u.IsSelected).Select(u => u.Candidate).ToList();
 
-        var confirm = new MessageBox
+        var confirm = new Wpf.Ui.Controls.MessageBox
         {
             Title = $"Installer {selected.Count} pilote{(selected.Count > 1 ? "s" : "")} ?",
             Content = "• " + string.Join("\n• ", selected.Select(c => c.Update.Title))
@@ -229,7 +229,7 @@ public sealed partial class DriversViewModel : ObservableObject
             CloseButtonText = "Annuler",
         };
         // Cancelling returns before IsBusy is set, so nothing changes.
-        if (await confirm.ShowDialogAsync() != MessageBoxResult.Primary) return;
+        if (await confirm.ShowDialogAsync() != Wpf.Ui.Controls.MessageBoxResult.Primary) return;
 
         IsBusy = true;
         Message = null;

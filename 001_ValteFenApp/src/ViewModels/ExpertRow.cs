@@ -26,7 +26,7 @@ public sealed class ExpertRow
     public string Name => Item.DisplayName;
 
     /// <summary>Déclencheur lisible ; les services s'annoncent comme tels.</summary>
-    public string Details => Item.Kind == ExpertItemKind.WindowsService
+    public string Details => Item.Kind == ExpertItemKind.Service
         ? $"Service Windows · {Item.When}"
         : Item.When;
 
@@ -45,10 +45,10 @@ public sealed class ExpertRow
     /// <summary>Étiquette d'impact en français.</summary>
     public string VerdictLabel => Item.Verdict switch
     {
-        StartupVerdict.Safe => "Désactivable sans risque",
-        StartupVerdict.Usage => "Selon votre usage",
+        StartupVerdict.Disable => "Désactivable sans risque",
+        StartupVerdict.Optional => "Selon votre usage",
         StartupVerdict.Keep => "À garder",
-        StartupVerdict.Review => "À vérifier",
+        StartupVerdict.Unknown => "À vérifier",
         _ => "À vérifier",
     };
 
@@ -58,8 +58,8 @@ public sealed class ExpertRow
     /// </summary>
     public Brush VerdictBrush => Item.Verdict switch
     {
-        StartupVerdict.Safe => Palette.Green,
-        StartupVerdict.Usage => Palette.Blue,
+        StartupVerdict.Disable => Palette.Green,
+        StartupVerdict.Optional => Palette.Blue,
         StartupVerdict.Keep => Palette.Grey,
         _ => Palette.Orange,
     };

@@ -46,7 +46,7 @@ public sealed partial class DriverUpdateRow : ObservableObject
     /// <summary>The provider and the dates of both drivers, with the size when it is known.</summary>
     public string Details =>
         $"{Candidate.Update.Provider} · version du {Candidate.Update.Date:dd/MM/yyyy} (installée : {Candidate.Installed.Date:dd/MM/yyyy})" +
-        (Candidate.Update.SizeBytes > 0 ? " · " + ValteFen.Core.Disk.Bytes.Format(Candidate.Update.SizeBytes) : "");
+        (Candidate.Update.SizeBytes > 0 ? " · " + Bytes.Format(Candidate.Update.SizeBytes) : "");
 
     /// <summary>Whether the update is included when the user asks to install the selection.</summary>
     [ObservableProperty]

@@ -31,9 +31,9 @@ public sealed class DiskRow
             : $"{char.ToUpperInvariant(assessment.Reasons[0][0])}{string.Join(", ", assessment.Reasons)[1..]}. {assessment.Advice}";
         (VerdictBrush, VerdictIcon) = assessment.Verdict switch
         {
-            DiskVerdict.Healthy => (Green, SymbolRegular.CheckmarkCircle24),
+            DiskVerdict.Good => (Green, SymbolRegular.CheckmarkCircle24),
             DiskVerdict.Watch => (Orange, SymbolRegular.Warning24),
-            DiskVerdict.DangerZone => (Red, SymbolRegular.Warning24),
+            DiskVerdict.Replace => (Red, SymbolRegular.Warning24),
             _ => (Grey, SymbolRegular.Question24),
         };
         Metrics = InventoryReport.DiskMetrics(disk);

@@ -53,7 +53,7 @@ public sealed record LicenseStatus(
                 InfoBarSeverity.Success, Green);
         }
 
-        // The default arm covers Unlicensed and any other state not listed.
+        // The default arm covers Free and any other state not listed.
         return manager.State switch
         {
             LicenseState.Checking => new LicenseStatus(
@@ -64,7 +64,7 @@ public sealed record LicenseStatus(
                 "Licence refusée", "Licence refusée",
                 ValteFen.Licensing.LicenseManager.DescribeDenial(manager.LastServerStatus),
                 InfoBarSeverity.Error, Red),
-            LicenseState.CheckFailed => new LicenseStatus(
+            LicenseState.Unreachable => new LicenseStatus(
                 "Hors ligne", "Serveur de licences injoignable",
                 "Vérifiez la connexion Internet. Les optimisations restent verrouillées jusqu'à la prochaine vérification.",
                 InfoBarSeverity.Warning, Orange),
@@ -178,7 +178,7 @@ public sealed partial class LicenseViewModel : ObservableObject
     public bool CanEnterKey => !_license.IsLicensed;
 
     /// <summary>Les coordonnées de vente ne s'affichent qu'en version gratuite.</summary>
-    public bool ShowOffer => _license.State == LicenseState.Unlicensed;
+    public bool ShowOffer => _license.State == LicenseState.Free;
 
     /// <summary>Texte de la proposition commerciale.</summary>
     public string OfferText =>

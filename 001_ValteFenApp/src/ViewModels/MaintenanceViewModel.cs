@@ -203,7 +203,7 @@ public sealed partial class MaintenanceViewModel : ObservableObject
     private async Task RunNowAsync()
     {
         Message = null;
-        var result = await _maintenance.RunAsync();
+        var result = await _maintenance.RunAsync(automatic: false);
         // With a null result, the message stays cleared and the last-run text is not reloaded.
         if (result is null)
         {

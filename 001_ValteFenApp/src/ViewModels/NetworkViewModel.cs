@@ -173,9 +173,9 @@ public sealed partial class NetworkViewModel : ObservableObject
         {
             // La lecture lance des processus : hors du thread de l'interface.
             var adapters = await System.Threading.Tasks.Task.Run(
-                () => NetworkReader.ReadAsync(_commands, virtualsToo: false));
+                () => NetworkReader.ReadAsync(_commands, physicalAdapters: false));
             _adapters = await System.Threading.Tasks.Task.Run(
-                () => NetworkReader.ReadAsync(_commands, virtualsToo: true));
+                () => NetworkReader.ReadAsync(_commands, physicalAdapters: true));
 
             Connections.Clear();
             foreach (var connection in adapters)
@@ -241,7 +241,7 @@ public sealed partial class NetworkViewModel : ObservableObject
             ProgressText = "Test de vitesse des DNS…";
 
             var results = await System.Threading.Tasks.Task.Run(
-                () => _benchmark.RunAsync(servers, attempts: 3, progress));
+                () => _benchmark.RunAsync(servers, rounds: 3, progress));
             // The fastest result is the first reachable entry in the order RunAsync returns.
             var fastest = results.FirstOrDefault(r => r.Reachable);
             foreach (var choice in Choices)

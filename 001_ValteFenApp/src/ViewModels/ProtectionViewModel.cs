@@ -19,7 +19,7 @@ public sealed record PolicyRow(BrowserPolicy Policy)
     /// Only the current-user hive counts as this account; every other hive is labelled as all
     /// accounts.
     /// </summary>
-    public string Scope => Policy.Location.Hive == ValteFen.Core.Actions.RegistryHive.CurrentUser ? "Ce compte uniquement" : "Tous les comptes du PC";
+    public string Scope => Policy.Location.Hive == ValteFen.Core.Actions.RegistryHive.HKCU ? "Ce compte uniquement" : "Tous les comptes du PC";
 }
 
 /// <summary>Ligne d'affichage d'une entrée du fichier hosts.</summary>
@@ -28,8 +28,8 @@ public sealed record HostsRow(HostsEntry Entry)
     /// <summary>
     /// Any kind other than Redirected is shown as blocked.
     /// </summary>
-    public string Title => Entry.Kind == HostsEntryKind.Redirected ? string.Join(", ", Entry.Hosts) + " → " + Entry.Address : string.Join(", ", Entry.Hosts) + " bloqué";
-    public string Detail => Entry.Kind == HostsEntryKind.Redirected ? "Envoyé vers une autre adresse que le vrai site." : "Empêche Windows Update, Microsoft Defender ou l'antivirus de joindre leurs serveurs.";
+    public string Title => Entry.Kind == HostsEntryKind.Redirect ? string.Join(", ", Entry.Hosts) + " → " + Entry.Address : string.Join(", ", Entry.Hosts) + " bloqué";
+    public string Detail => Entry.Kind == HostsEntryKind.Redirect ? "Envoyé vers une autre adresse que le vrai site." : "Empêche Windows Update, Microsoft Defender ou l'antivirus de joindre leurs serveurs.";
 }
 
 /// <summary>Ligne d'affichage d'une extension de navigateur.</summary>
@@ -42,9 +42,9 @@ public sealed record ExtensionRow(BrowserExtension Extension)
     /// </summary>
     public string? Badge => Extension.Origin switch
     {
-        ExtensionOrigin.SideLoaded => "Hors boutique",
-        ExtensionOrigin.Developer => "Mode développeur",
-        ExtensionOrigin.Forced => "Imposée",
+        ExtensionOrigin.OutsideStore => "Hors boutique",
+        ExtensionOrigin.Unpacked => "Mode développeur",
+        ExtensionOrigin.Policy => "Imposée",
         _ => null,
     };
     /// <summary>

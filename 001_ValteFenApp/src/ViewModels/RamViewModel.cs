@@ -98,7 +98,7 @@ public sealed partial class RamViewModel : ObservableObject
             // A null result leaves the message cleared and logs nothing.
             if (result is not null)
             {
-                _activity.Append(ActivityCategory.Optimization, "Mémoire optimisée", Describe(result));
+                _activity.Append(ActivityCategory.Memory, "Mémoire optimisée", Describe(result));
                 MessageSeverity = result.Warning is null ? InfoBarSeverity.Success : InfoBarSeverity.Warning;
                 Message = Describe(result) + (result.Warning is null ? "" : "\n" + result.Warning);
             }

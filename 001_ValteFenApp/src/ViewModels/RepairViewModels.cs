@@ -47,18 +47,18 @@ public sealed partial class RepairToolRow : ObservableObject
 
     public SymbolRegular Icon => Tool.Id switch
     {
-        RepairToolId.SystemFileCheck => SymbolRegular.Wrench24,
-        RepairToolId.DiskHealthCheck => SymbolRegular.HardDriveCheckmark24,
-        RepairToolId.RestoreWindowsImage => SymbolRegular.ScanCheckmark24,
-        RepairToolId.CheckDisk => SymbolRegular.FullScreenMaximize24,
-        RepairToolId.AggressiveOptimize => SymbolRegular.Flash24,
-        RepairToolId.FullOptimize => SymbolRegular.DataTrending24,
-        RepairToolId.OptimizeAllDisks => SymbolRegular.CellularDataRoaming24,
-        RepairToolId.TrimSolidStateDisk => SymbolRegular.SelectObjectSkew24,
-        RepairToolId.ResetWindowsUpdate => SymbolRegular.ArrowSync24,
-        RepairToolId.ScheduleCheckDisk => SymbolRegular.CalendarClock24,
-        RepairToolId.TrimSsdAllDisks => SymbolRegular.CubeShine24,
-        RepairToolId.RetraceAllDisks => SymbolRegular.ScanObject24,
+        RepairToolId.SystemFiles => SymbolRegular.Wrench24,
+        RepairToolId.DiskScan => SymbolRegular.HardDriveCheckmark24,
+        RepairToolId.TimeSync => SymbolRegular.ScanCheckmark24,
+        RepairToolId.Explorer => SymbolRegular.FullScreenMaximize24,
+        RepairToolId.DnsCache => SymbolRegular.Flash24,
+        RepairToolId.DiskOptimize => SymbolRegular.DataTrending24,
+        RepairToolId.NetworkReset => SymbolRegular.CellularDataRoaming24,
+        RepairToolId.PrintQueue => SymbolRegular.SelectObjectSkew24,
+        RepairToolId.WindowsUpdate => SymbolRegular.ArrowSync24,
+        RepairToolId.DiskRepairAtBoot => SymbolRegular.CalendarClock24,
+        RepairToolId.Store => SymbolRegular.CubeShine24,
+        RepairToolId.MemoryTest => SymbolRegular.ScanObject24,
         _ => SymbolRegular.Play24,
     };
 
@@ -233,7 +233,7 @@ public sealed partial class RepairViewModel : ObservableObject
 
         RepairTool tool = row.Tool;
         // The system file check always asks for confirmation, even though it has no Caution text.
-        if (tool.Caution != null || tool.Id == RepairToolId.SystemFileCheck)
+        if (tool.Caution != null || tool.Id == RepairToolId.SystemFiles)
         {
             var confirm = new Wpf.Ui.Controls.MessageBox
             {

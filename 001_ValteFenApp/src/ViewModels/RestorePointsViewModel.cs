@@ -87,7 +87,7 @@ public sealed partial class RestorePointsViewModel : ObservableObject
         null => "Lecture en cours…",
         ProtectionStatus.Enabled => $"Protection du système activée sur {DriveLabel}",
         ProtectionStatus.Disabled => $"Protection du système désactivée sur {DriveLabel}",
-        ProtectionStatus.Unsupported => "Protection du système bloquée par une stratégie",
+        ProtectionStatus.DisabledByPolicy => "Protection du système bloquée par une stratégie",
         _ => "État de la protection inconnu",
     };
 
@@ -101,7 +101,7 @@ public sealed partial class RestorePointsViewModel : ObservableObject
             var n => $"{n} points de restauration disponibles.",
         },
         ProtectionStatus.Disabled => "Windows ne crée aucun point de restauration : impossible de revenir en arrière après une mise à jour ou une installation qui tourne mal. Activer la protection réserve quelques Go sur le disque (Windows supprime les points les plus anciens quand la place manque).",
-        ProtectionStatus.Unsupported => "Une stratégie de groupe (souvent sur les PC d'entreprise) empêche les points de restauration. Voir avec l'administrateur du PC.",
+        ProtectionStatus.DisabledByPolicy => "Une stratégie de groupe (souvent sur les PC d'entreprise) empêche les points de restauration. Voir avec l'administrateur du PC.",
         _ => State?.Error ?? "Windows n'a pas répondu. Réessayez avec « Actualiser ».",
     };
 

@@ -196,7 +196,7 @@ public sealed partial class SoftwareViewModel : ObservableObject
                 if (result.Succeeded) { done.Add(row.Name); row.IsSelected = false; }
                 // A restart is asked for whenever the state changed, whether or not the step is
                 // counted as a success.
-                if (result.Outcome == WingetOutcome.StateChanged) reboot = true;
+                if (result.Outcome == WingetOutcome.RebootRequired) reboot = true;
             }
         });
 
@@ -251,7 +251,7 @@ public sealed partial class SoftwareViewModel : ObservableObject
                 row.Status = result.Message;
                 row.StatusBrush = result.Succeeded ? Palette.Green : Palette.Orange;
                 if (result.Succeeded) { done.Add(row.Name); row.IsSelected = false; row.IsInstalled = true; }
-                if (result.Outcome == WingetOutcome.StateChanged) reboot = true;
+                if (result.Outcome == WingetOutcome.RebootRequired) reboot = true;
             }
         });
 

@@ -38,7 +38,7 @@ public sealed class StartupRow
     /// <summary>S'applique-t-elle à tout le monde ou seulement à ce compte ?</summary>
     public string Scope => Entry.Item.Source switch
     {
-        StartupSource.CurrentUserStartupFolder or StartupSource.RunCurrentUser => "Cet utilisateur",
+        StartupSource.UserStartupFolder or StartupSource.UserRun => "Cet utilisateur",
         _ => "Tous les utilisateurs",
     };
 
@@ -48,19 +48,19 @@ public sealed class StartupRow
     /// <summary>Étiquette d'impact en français.</summary>
     public string VerdictLabel => Entry.Verdict switch
     {
-        StartupVerdict.Safe => "Désactivable sans risque",
-        StartupVerdict.Usage => "Selon votre usage",
+        StartupVerdict.Disable => "Désactivable sans risque",
+        StartupVerdict.Optional => "Selon votre usage",
         StartupVerdict.Keep => "À garder",
-        StartupVerdict.Review => "À vérifier",
-        StartupVerdict.Orphan => "Entrée orpheline",
+        StartupVerdict.Unknown => "À vérifier",
+        StartupVerdict.Broken => "Entrée orpheline",
         _ => "À vérifier",
     };
 
     /// <summary>Couleur de l'étiquette (lecture statique → figée en gel).</summary>
     public Brush VerdictBrush => Entry.Verdict switch
     {
-        StartupVerdict.Safe or StartupVerdict.Orphan => Palette.Green,
-        StartupVerdict.Usage => Palette.Blue,
+        StartupVerdict.Disable or StartupVerdict.Broken => Palette.Green,
+        StartupVerdict.Optional => Palette.Blue,
         StartupVerdict.Keep => Palette.Grey,
         _ => Palette.Orange,
     };
@@ -72,5 +72,5 @@ public sealed class StartupRow
     /// sûre). Pilote la repliure en tête de liste par défaut.
     /// </summary>
     public bool IsRecommendedToDisable =>
-        IsEnabled && Entry.Verdict is StartupVerdict.Safe or StartupVerdict.Orphan;
+        IsEnabled && Entry.Verdict is StartupVerdict.Disable or StartupVerdict.Broken;
 }

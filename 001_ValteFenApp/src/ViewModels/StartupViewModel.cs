@@ -294,7 +294,7 @@ public sealed partial class StartupViewModel : ObservableObject
             if (error is null)
             {
                 var kind = item.Kind == ExpertItemKind.Task ? "Tâche planifiée" : "Service";
-                _activity.Append(ActivityCategory.Tweak,
+                _activity.Append(ActivityCategory.Startup,
                     enable ? $"{kind} réactivé(e)" : $"{kind} désactivé(e) au démarrage", item.DisplayName);
                 MessageSeverity = InfoBarSeverity.Success;
                 Message = enable ? $"« {item.DisplayName} » est réactivé." : $"« {item.DisplayName} » ne se lancera plus tout seul.";
@@ -332,7 +332,7 @@ public sealed partial class StartupViewModel : ObservableObject
                 .ToList();
             if (changed.Count > 0)
             {
-                _activity.Append(ActivityCategory.Tweak,
+                _activity.Append(ActivityCategory.Startup,
                     enable ? "Programmes réactivés au démarrage" : "Programmes retirés du démarrage",
                     string.Join(", ", changed));
             }

@@ -150,14 +150,12 @@ public sealed partial class SystemInfoViewModel : ObservableObject
     /// </summary>
     private static SymbolRegular Icon(InfoSectionKind kind) => kind switch
     {
-        InfoSectionKind.System => SymbolRegular.Desktop24,
-        InfoSectionKind.Hardware => SymbolRegular.Chip24,
+        InfoSectionKind.Windows => SymbolRegular.Desktop24,
+        InfoSectionKind.Processor => SymbolRegular.Chip24,
         InfoSectionKind.Memory => SymbolRegular.MemoryArrowCircle24,
-        InfoSectionKind.Storage => SymbolRegular.HardDrive24,
         InfoSectionKind.Battery => SymbolRegular.Battery024,
-        InfoSectionKind.Security => SymbolRegular.Shield24,
         InfoSectionKind.Network => SymbolRegular.ArrowSwap24,
-        InfoSectionKind.Sensors => SymbolRegular.Temperature24,
+        InfoSectionKind.Temperatures => SymbolRegular.Temperature24,
         _ => SymbolRegular.Info24
     };
 }

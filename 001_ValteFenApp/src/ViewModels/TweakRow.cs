@@ -81,7 +81,7 @@ public sealed partial class TweakRow : ObservableObject
     {
         RestartRequirement.Explorer => "Visible après redémarrage de l'Explorateur",
         RestartRequirement.SignOut => "Visible après déconnexion",
-        RestartRequirement.Computer => "Visible après redémarrage",
+        RestartRequirement.Reboot => "Visible après redémarrage",
         _ => null
     };
 

@@ -141,7 +141,7 @@ public sealed partial class TweaksViewModel : ObservableObject
         Refresh();
         // Cached rows are shown first. The flag makes SummaryText read "loading" until the Changed
         // event clears it.
-        if (!_catalog.IsLoaded)
+        if (_catalog.Level is null)
         {
             IsCatalogLoading = true;
             await _catalog.RefreshAsync();
@@ -264,7 +264,7 @@ public sealed partial class TweaksViewModel : ObservableObject
         // listed for confirmation.
         var selected = Rows.Where(r => r.IsSelected && r.CanSelect).Select(r => r.Tweak).ToList();
         var confirm = IsExpertProfile
-            ? new MessageBox
+            ? new Wpf.Ui.Controls.MessageBox
             {
                 Title = "Appliquer des réglages expérimentaux ?",
                 Content = string.Join("\n\n", selected.Select(t =>
@@ -275,7 +275,7 @@ public sealed partial class TweaksViewModel : ObservableObject
                 PrimaryButtonText = "J'ai compris, appliquer",
                 CloseButtonText = "Annuler",
             }
-            : new MessageBox
+            : new Wpf.Ui.Controls.MessageBox
             {
                 Title = $"Appliquer {selected.Count} optimisation{(selected.Count > 1 ? "s" : "")} ?",
                 Content = "• " + string.Join("\n• ", selected.Select(t => t.Title))
@@ -284,7 +284,7 @@ public sealed partial class TweaksViewModel : ObservableObject
                 PrimaryButtonText = "Appliquer",
                 CloseButtonText = "Annuler",
             };
-        if (await confirm.ShowDialogAsync() != MessageBoxResult.Primary)
+        if (await confirm.ShowDialogAsync() != Wpf.Ui.Controls.MessageBoxResult.Primary)
         {
             return;
         }
@@ -306,7 +306,7 @@ public sealed partial class TweaksViewModel : ObservableObject
             {
                 // Refus d'un point de restauration : proposer de continuer sans.
                 IsBusy = false;
-                var fallback = new MessageBox
+                var fallback = new Wpf.Ui.Controls.MessageBox
                 {
                     Title = "Point de restauration impossible",
                     Content = result.BlockingError
@@ -314,7 +314,7 @@ public sealed partial class TweaksViewModel : ObservableObject
                     PrimaryButtonText = "Continuer sans",
                     CloseButtonText = "Annuler",
                 };
-                if (await fallback.ShowDialogAsync() != MessageBoxResult.Primary)
+                if (await fallback.ShowDialogAsync() != Wpf.Ui.Controls.MessageBoxResult.Primary)
                 {
                     return;
                 }
@@ -323,7 +323,7 @@ public sealed partial class TweaksViewModel : ObservableObject
                 result = await _engine.ApplyAsync(
                     ProfileTitle,
                     selected,
-                    RestorePointPolicy.Off);
+                    RestorePointPolicy.None);
             }
 
             Report(result, selected);
@@ -374,14 +374,14 @@ public sealed partial class TweaksViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(CanUndoAll))]
     private async Task UndoAllAsync()
     {
-        var confirm = new MessageBox
+        var confirm = new Wpf.Ui.Controls.MessageBox
         {
             Title = "Tout annuler ?",
             Content = "Toutes les modifications faites par ValteFen (optimisations et programmes au démarrage) seront annulées, de la plus récente à la plus ancienne.",
             PrimaryButtonText = "Tout annuler",
             CloseButtonText = "Garder",
         };
-        if (await confirm.ShowDialogAsync() != MessageBoxResult.Primary)
+        if (await confirm.ShowDialogAsync() != Wpf.Ui.Controls.MessageBoxResult.Primary)
         {
             return;
         }
@@ -402,8 +402,8 @@ public sealed partial class TweaksViewModel : ObservableObject
             .Max(t => (RestartRequirement?)t.Restart);
         var restartText = required switch
         {
-            RestartRequirement.Computer => " Redémarrez le PC pour tout appliquer.",
-            RestartRequirement.FullSignOut => " Déconnectez-vous puis reconnectez-vous pour tout appliquer.",
+            RestartRequirement.Reboot => " Redémarrez le PC pour tout appliquer.",
+            RestartRequirement.SignOut => " Déconnectez-vous puis reconnectez-vous pour tout appliquer.",
             RestartRequirement.Explorer => " Certains changements seront visibles après redémarrage de l'Explorateur.",
             _ => "",
         };
@@ -417,7 +417,7 @@ public sealed partial class TweaksViewModel : ObservableObject
         // The restore point is logged before the optimisations it protects.
         if (result.RestorePointCreated)
         {
-            _activity.Append(ActivityCategory.Safety, "Point de restauration créé", "Avant : "
+            _activity.Append(ActivityCategory.RestorePoint, "Point de restauration créé", "Avant : "
                 + ProfileTitle);
         }
         // Nothing is logged when every optimisation failed.
