@@ -111,7 +111,7 @@ public sealed class MemoryOptimizer
                 {
                     // A process that exits while being read counts as empty.
                     try { return (Name: p.ProcessName, WorkingSetBytes: p.WorkingSet64); }
-                    catch (InvalidOperationException) { return (Name: p.ProcessName, WorkingSetBytes: 0L); }
+                    catch (InvalidOperationException) { return (Name: "", WorkingSetBytes: 0L); }
                 })
                 .Where(p => p.WorkingSetBytes > 0)
                 .GroupBy(p => p.Name, StringComparer.OrdinalIgnoreCase)
