@@ -85,6 +85,24 @@ public sealed class CleanupTests : IDisposable
         Assert.Equal(1, unknown.Cleaned);
     }
 
+    [Theory]
+    [InlineData("~/lea/AppData/Local/Temp", true)]
+    [InlineData("~/le", true)]
+    [InlineData("~/lea", false)]
+    [InlineData("~/LEA/", false)]
+    [InlineData("~/lea/Documents/../../lea", false)]
+    [InlineData("~", false)]
+    [InlineData("Temp", false)]
+    [InlineData("", false)]
+    public void Only_an_absolute_folder_that_is_no_drive_root_nor_a_protected_base_or_its_parent_is_swept(string path, bool safe)
+    {
+        var root = Path.GetFullPath(Path.Combine(_folder, "Users"));
+        IReadOnlyList<string> bases = [Path.Combine(root, "lea"), Path.Combine(root, "lea", "Documents")];
+
+        Assert.Equal(safe, PathGuard.IsSafeRoot(path.Replace("~", root), bases));
+        Assert.False(PathGuard.IsSafeRoot(Path.GetPathRoot(root)!, bases));
+    }
+
     [Fact]
     public void Obsolete_drivers_keep_the_newest_version_and_never_touch_used_boot_critical_or_inbox_packages()
     {
