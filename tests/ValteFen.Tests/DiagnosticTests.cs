@@ -76,6 +76,35 @@ public class DiagnosticTests
         Assert.Equal(CrashCause.Unknown, new BlueScreen(DateTime.Today, 0x1).Info.Cause);
     }
 
+    [Fact]
+    public void Stability_report_is_built_from_events()
+    {
+        var day = new DateTime(2026, 5, 10, 20, 0, 0);
+        const string xml = """
+            <Event xmlns="http://schemas.microsoft.com/win/2004/08/events/event"><EventData>
+            <Data Name="BugcheckCode">159</Data><Data Name="SleepInProgress">0</Data></EventData></Event>
+            """;
+        var data = StabilityReader.EventData(xml);
+
+        var report = StabilityReader.Build(30,
+            [(day, 0x116u)],
+            // Logged 10 minutes after the 1001 report: the same crash. Code 0 is a dirty shutdown.
+            [(day.AddMinutes(10), 0x116u), (day.AddDays(-2), 0u),
+             (day.AddDays(-1), uint.Parse(StabilityReader.Value(data, "BugcheckCode", 0)!))],
+            [(day, "Outlook.exe", false), (day.AddDays(-3), "OUTLOOK.EXE", true), (day, "paint.exe", false)],
+            [TimeSpan.FromSeconds(40), TimeSpan.Zero, TimeSpan.FromSeconds(20), TimeSpan.FromMinutes(45), TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(70)]);
+
+        Assert.Equal([0x116u, 0x9Fu], report.BlueScreens.Select(b => b.Code));
+        Assert.Equal("DRIVER_POWER_STATE_FAILURE", report.BlueScreens[1].Info.Name);
+        Assert.Equal([day.AddDays(-2)], report.UnexpectedShutdowns);
+        var outlook = report.AppCrashes[0];
+        Assert.Equal(("Outlook.exe", 1, 1, day), (outlook.App, outlook.Crashes, outlook.Hangs, outlook.Last));
+        // Zero and 30 min or more are dropped; the median of 4 takes the upper middle; the first is the latest.
+        Assert.Equal(TimeSpan.FromSeconds(40), report.TypicalBootDuration);
+        Assert.Equal(TimeSpan.FromSeconds(40), report.LastBootDuration);
+        Assert.False(report.IsStable);
+    }
+
     [Theory]
     [InlineData(0x7AU, FindingTarget.Repair)]
     [InlineData(0x124U, FindingTarget.Technician)]
