@@ -51,9 +51,10 @@ public sealed class TrayService : IDisposable
         _settings.Update(s => s with { TrayHintShown = true });
     }
 
-    /// <summary>A balloon needs the icon on screen; nothing is shown while it is hidden.</summary>
+    /// <summary>A balloon needs the icon on screen; nothing is shown while the tray is off and the window open.</summary>
     public void ShowBalloon(string title, string text, bool important)
     {
+        Refresh();
         if (_icon is not { Visible: true } icon)
         {
             return;
