@@ -1,4 +1,5 @@
 using ValteFen.Core.Diagnostics;
+using ValteFen.Core.Software;
 using ValteFen.Core.SystemInfo;
 using Xunit;
 
@@ -149,6 +150,18 @@ public class DiagnosticTests
         Assert.Equal(Severity.Critical, Assert.Single(ageing, f => f.Id == "backup.none").Severity);
         Assert.Contains(ageing, f => f.Id == "disk.warning.SSD");
         Assert.Equal("backup.found", Assert.Single(Analyze(Bare() with { Backup = new BackupStatus(["Documents"], false, []) })).Id);
+    }
+
+    [Fact]
+    public void Unwanted_programs_are_split_by_seriousness()
+    {
+        InstalledProgram P(string name) => new(name, "", "1.0", null, 0, "", false, name, ProgramScope.Machine);
+
+        var found = Analyze(Bare() with { UnwantedPrograms = [P("Super Registry Cleaner"), P("Ask Toolbar"), P("Game Booster")] });
+
+        Assert.Equal(("software.unwanted", FindingCategory.Security, "2 logiciels indésirables"), (found[0].Id, found[0].Category, found[0].Title));
+        Assert.Equal(("software.extra", "Logiciel superflu : Game Booster"), (found[1].Id, found[1].Title));
+        Assert.Equal(P("Game Booster").Unwanted!.Reason, found[1].Detail);
     }
 
     [Fact]
