@@ -232,8 +232,8 @@ public class DiagnosticTests
     }
 
     [Theory]
-    [InlineData(DiskMedia.Ssd, 75u, 40u, DiskVerdict.Good)]
-    [InlineData(DiskMedia.Ssd, 85u, 40u, DiskVerdict.Watch)]
+    [InlineData(DiskMedia.Ssd, 65u, 40u, DiskVerdict.Good)]
+    [InlineData(DiskMedia.Ssd, 75u, 40u, DiskVerdict.Watch)]
     [InlineData(DiskMedia.Ssd, 95u, 40u, DiskVerdict.Replace)]
     [InlineData(DiskMedia.Ssd, 5u, 72u, DiskVerdict.Watch)]
     [InlineData(DiskMedia.Ssd, null, 60u, DiskVerdict.Good)]

@@ -12,7 +12,7 @@ public static class DiskHealthAnalyzer
     public const uint SsdHotC = 70;
 
     /// <summary>Usure (en % de la durée de vie prévue) à partir de laquelle le disque est à surveiller</summary>
-    public const uint WearWatchPercent = 80;
+    public const uint WearWatchPercent = 70;
 
     /// <summary>
     /// Precedence: Replace first, then Watch, then Unknown when reliability is null, then Good.
