@@ -210,8 +210,11 @@ public sealed partial class ReportViewModel : ObservableObject
 
     private static byte[]? ReadLogo()
     {
-        var resource = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/Assets/logo.png"));
-        // With no logo resource, null is returned and the report is built without a logo.
+        System.Windows.Resources.StreamResourceInfo? resource;
+        // With no logo resource, WPF returns null or throws IOException; either way the report is
+        // built without a logo.
+        try { resource = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/Assets/logo.png")); }
+        catch (IOException) { return null; }
         if (resource is null) return null;
         using var source = resource.Stream;
         using var memory = new MemoryStream();
