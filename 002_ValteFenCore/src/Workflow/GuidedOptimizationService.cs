@@ -228,7 +228,7 @@ public sealed class GuidedOptimizationService
         await Guarded(GuidedStep.Maintenance, options.Maintenance && scheduleMaintenance != null,
             "Programmation de la maintenance automatique…", () =>
         {
-            var (done, message) = scheduleMaintenance();
+            var (done, message) = scheduleMaintenance!();
             return Task.FromResult((done ? StepState.Done : StepState.Warning, message));
         });
 
