@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Media;
 using ValteFen.Core.Files;
-using ValteFen.Core.Platform;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Wpf.Ui.Controls;
@@ -14,7 +13,7 @@ public sealed record DriveOption(string Label, string Root);
 /// <summary>One row of the disk view.</summary>
 public sealed record UsageRow(
     string Name, long Size, double Percent, SymbolRegular Icon,
-    FolderUsage? Folder, string? FilePath, DiskAdvice? Advice,
+    FolderUsage? Folder, string? FilePath = null, DiskAdvice? Advice = null,
     string? Note = null)
 {
     public string SizeText => Bytes.Format(Size);
@@ -48,10 +47,10 @@ public sealed record UsageRow(
     public string? ActionLabel => Advice?.Target switch
     {
         DiskAdviceTarget.Cleanup => "Ouvrir Nettoyage",
-        DiskAdviceTarget.Optimize => "Ouvrir Optimisations",
-        DiskAdviceTarget.Backups => "Ouvrir Restauration",
+        DiskAdviceTarget.Tweaks => "Ouvrir Optimisations",
+        DiskAdviceTarget.RestorePoints => "Ouvrir Restauration",
         DiskAdviceTarget.Software => "Ouvrir Logiciels",
-        DiskAdviceTarget.BigFiles => "Gros fichiers et doublons",
+        DiskAdviceTarget.Files => "Gros fichiers et doublons",
         _ => null,
     };
 

@@ -6,7 +6,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Wpf.Ui.Controls;
 namespace ValteFen.App.ViewModels;
-public sealed record InfoSectionRow(string Title, SymbolRegular Icon, IReadOnlyList<InfoItem> Items);
 public sealed record VolumeRow(string Text, double UsedPercent);
 public sealed class DiskRow
 {
@@ -32,9 +31,9 @@ public sealed class DiskRow
             : $"{char.ToUpperInvariant(assessment.Reasons[0][0])}{string.Join(", ", assessment.Reasons)[1..]}. {assessment.Advice}";
         (VerdictBrush, VerdictIcon) = assessment.Verdict switch
         {
-            DiskVerdict.Healthy => (Green, SymbolRegular.CheckmarkCircle24),
+            DiskVerdict.Good => (Green, SymbolRegular.CheckmarkCircle24),
             DiskVerdict.Watch => (Orange, SymbolRegular.Warning24),
-            DiskVerdict.DangerZone => (Red, SymbolRegular.Warning24),
+            DiskVerdict.Replace => (Red, SymbolRegular.Warning24),
             _ => (Grey, SymbolRegular.Question24),
         };
         Metrics = InventoryReport.DiskMetrics(disk);

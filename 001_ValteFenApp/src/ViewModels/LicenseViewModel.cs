@@ -40,7 +40,7 @@ public sealed record LicenseStatus(
     /// <summary>
     /// Maps the manager's licence and state to the badge, text, severity and colour shown.
     /// </summary>
-    public static LicenseStatus From(LicenseManager manager)
+    public static LicenseStatus From(ValteFen.Licensing.LicenseManager manager)
     {
         // IsLicensed takes precedence over State, so a licensed manager always shows as active
         // whatever its State says.
@@ -53,7 +53,7 @@ public sealed record LicenseStatus(
                 InfoBarSeverity.Success, Green);
         }
 
-        // The default arm covers Unlicensed and any other state not listed.
+        // The default arm covers Free and any other state not listed.
         return manager.State switch
         {
             LicenseState.Checking => new LicenseStatus(
@@ -62,9 +62,9 @@ public sealed record LicenseStatus(
                 InfoBarSeverity.Informational, Grey),
             LicenseState.Denied => new LicenseStatus(
                 "Licence refusée", "Licence refusée",
-                LicenseManager.DescribeDenial(manager.LastServerStatus),
+                ValteFen.Licensing.LicenseManager.DescribeDenial(manager.LastServerStatus),
                 InfoBarSeverity.Error, Red),
-            LicenseState.CheckFailed => new LicenseStatus(
+            LicenseState.Unreachable => new LicenseStatus(
                 "Hors ligne", "Serveur de licences injoignable",
                 "Vérifiez la connexion Internet. Les optimisations restent verrouillées jusqu'à la prochaine vérification.",
                 InfoBarSeverity.Warning, Orange),
@@ -78,10 +78,10 @@ public sealed record LicenseStatus(
 
 public sealed partial class LicenseViewModel : ObservableObject
 {
-    private readonly LicenseManager _license;
+    private readonly ValteFen.Licensing.LicenseManager _license;
     private readonly SettingsStore _settings;
 
-    public LicenseViewModel(LicenseManager license, SettingsStore settings)
+    public LicenseViewModel(ValteFen.Licensing.LicenseManager license, SettingsStore settings)
     {
         _license = license;
         _settings = settings;
@@ -178,7 +178,7 @@ public sealed partial class LicenseViewModel : ObservableObject
     public bool CanEnterKey => !_license.IsLicensed;
 
     /// <summary>Les coordonnées de vente ne s'affichent qu'en version gratuite.</summary>
-    public bool ShowOffer => _license.State == LicenseState.Unlicensed;
+    public bool ShowOffer => _license.State == LicenseState.Free;
 
     /// <summary>Texte de la proposition commerciale.</summary>
     public string OfferText =>

@@ -28,9 +28,9 @@ public sealed partial class ReportViewModel : ObservableObject
     private readonly ActivityLog _activity;
     private readonly DiagnosticService _diagnostic;
     private readonly IInventoryCollector _inventory;
-    private readonly LicenseManager _license;
+    private readonly ValteFen.Licensing.LicenseManager _license;
 
-    public ReportViewModel(InterventionStore store, ActivityLog activity, DiagnosticService diagnostic, IInventoryCollector inventory, LicenseManager license, SettingsStore settings)
+    public ReportViewModel(InterventionStore store, ActivityLog activity, DiagnosticService diagnostic, IInventoryCollector inventory, ValteFen.Licensing.LicenseManager license, SettingsStore settings)
     {
         _settings = settings;
         _store = store;
@@ -210,8 +210,11 @@ public sealed partial class ReportViewModel : ObservableObject
 
     private static byte[]? ReadLogo()
     {
-        var resource = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/Assets/logo.png"));
-        // With no logo resource, null is returned and the report is built without a logo.
+        System.Windows.Resources.StreamResourceInfo? resource;
+        // With no logo resource, WPF returns null or throws IOException; either way the report is
+        // built without a logo.
+        try { resource = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/Assets/logo.png")); }
+        catch (IOException) { return null; }
         if (resource is null) return null;
         using var source = resource.Stream;
         using var memory = new MemoryStream();

@@ -18,7 +18,7 @@ namespace ValteFen.App.ViewModels;
 public sealed partial class StartupViewModel : ObservableObject
 {
     private readonly StartupManager _startup;
-    private readonly LicenseManager _license;
+    private readonly ValteFen.Licensing.LicenseManager _license;
     private readonly ActivityLog _activity;
     private readonly ExpertStartup _expert;
 
@@ -28,7 +28,7 @@ public sealed partial class StartupViewModel : ObservableObject
     public ObservableCollection<ExpertRow> ExpertTasks { get; } = [];
     public ObservableCollection<ExpertRow> ExpertServices { get; } = [];
 
-    public StartupViewModel(StartupManager startup, LicenseManager license, ActivityLog activity, ExpertStartup expert)
+    public StartupViewModel(StartupManager startup, ValteFen.Licensing.LicenseManager license, ActivityLog activity, ExpertStartup expert)
     {
         _startup = startup;
         _license = license;
@@ -294,7 +294,7 @@ public sealed partial class StartupViewModel : ObservableObject
             if (error is null)
             {
                 var kind = item.Kind == ExpertItemKind.Task ? "Tâche planifiée" : "Service";
-                _activity.Append(ActivityCategory.Tweak,
+                _activity.Append(ActivityCategory.Startup,
                     enable ? $"{kind} réactivé(e)" : $"{kind} désactivé(e) au démarrage", item.DisplayName);
                 MessageSeverity = InfoBarSeverity.Success;
                 Message = enable ? $"« {item.DisplayName} » est réactivé." : $"« {item.DisplayName} » ne se lancera plus tout seul.";
@@ -332,7 +332,7 @@ public sealed partial class StartupViewModel : ObservableObject
                 .ToList();
             if (changed.Count > 0)
             {
-                _activity.Append(ActivityCategory.Tweak,
+                _activity.Append(ActivityCategory.Startup,
                     enable ? "Programmes réactivés au démarrage" : "Programmes retirés du démarrage",
                     string.Join(", ", changed));
             }
