@@ -34,13 +34,11 @@ public sealed record TweakDefinition(
 public static class TweakCatalog
 {
     /// <summary>
-    /// Enums are read by name rather than by number. An operation's "type" may stand anywhere in
-    /// its object.
+    /// Enums are read by name rather than by number.
     /// </summary>
     public static readonly JsonSerializerOptions JsonOptions = new()
     {
-        Converters = { new JsonStringEnumConverter() },
-        AllowOutOfOrderMetadataProperties = true
+        Converters = { new JsonStringEnumConverter() }
     };
 
     public static IReadOnlyList<TweakDefinition> Parse(Stream json)
