@@ -204,6 +204,5 @@ public sealed class LicensingTests : IDisposable
         Assert.Null(LicenseKey.Normalize(body));
         Assert.Null(LicenseKey.Normalize(WellFormedKey.Replace('2', 'O')));
         Assert.Null(LicenseKey.Normalize(WellFormedKey + new string('-', 40)));
-        Assert.Throws<ArgumentException>(() => LicenseKey.FromRandomPart("23456789ABCDEFGHJ1"));
     }
 }

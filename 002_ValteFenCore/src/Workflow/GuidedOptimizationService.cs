@@ -28,12 +28,12 @@ public sealed class GuidedOptimizationService
     private readonly ActivityLog activity;
     private readonly InterventionStore intervention;
     private readonly Func<bool> isLicensed;
-    private readonly Func<(bool Done, string Message)>? scheduleMaintenance;
+    private readonly Func<(bool Done, string Message)> scheduleMaintenance;
 
     public GuidedOptimizationService(DiagnosticService diagnostic, IRestorePointService restorePoints,
         CleanupService cleanup, AppxManager apps, StartupManager startup, ActionEngine engine,
         ITweakSource catalog, ActivityLog activity, InterventionStore intervention,
-        Func<bool> isLicensed, Func<(bool Done, string Message)>? scheduleMaintenance = null)
+        Func<bool> isLicensed, Func<(bool Done, string Message)> scheduleMaintenance = null)
     {
         this.diagnostic = diagnostic;
         this.restorePoints = restorePoints;
@@ -69,7 +69,7 @@ public sealed class GuidedOptimizationService
     /// </summary>
     /// <exception cref="InvalidOperationException">If the function has not been activated.</exception>
     public async Task<GuidedResult> RunAsync(GuidedOptions options,
-        IProgress<GuidedProgress>? progress = null, CancellationToken ct = default)
+        IProgress<GuidedProgress> progress = null, CancellationToken ct = default)
     {
         // Checked before any step runs. Without a licence, nothing is reported and the call
         // throws.
@@ -77,7 +77,7 @@ public sealed class GuidedOptimizationService
             throw new InvalidOperationException("L'optimisation guidée est réservée à la version avec licence.");
 
         var steps = new List<GuidedStepResult>();
-        DiagnosticReport? before = null, after = null;
+        DiagnosticReport before = null, after = null;
         long freed = 0;
 
         void Report(GuidedStep step, StepState state, string text)
@@ -228,7 +228,7 @@ public sealed class GuidedOptimizationService
         await Guarded(GuidedStep.Maintenance, options.Maintenance && scheduleMaintenance != null,
             "Programmation de la maintenance automatique…", () =>
         {
-            var (done, message) = scheduleMaintenance!();
+            var (done, message) = scheduleMaintenance();
             return Task.FromResult((done ? StepState.Done : StepState.Warning, message));
         });
 
