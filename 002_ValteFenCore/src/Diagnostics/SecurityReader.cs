@@ -8,7 +8,7 @@ namespace ValteFen.Core.Diagnostics;
 /// <summary>État de sécurité de la machine : antivirus, pare-feu, UAC, mises à jour.</summary>
 public sealed record SecurityStatus
 {
-    public IReadOnlyList<AntivirusProduct>? Antiviruses { get; init; }
+    public IReadOnlyList<AntivirusProduct> Antiviruses { get; init; }
 
     /// <summary>null quand l'état ne peut pas être déterminé (registre et WMI refusent l'accès).</summary>
     public bool? FirewallEnabled { get; init; }
