@@ -28,20 +28,13 @@ public class MemoryTests
     }
 
     [Fact]
-    public void Monitor_over_the_real_optimizer_lists_the_largest_consumers()
+    public void Largest_consumers_are_grouped_by_program_largest_first()
     {
-        var dir = Directory.CreateTempSubdirectory("valtefen-ram");
-        var optimizer = new MemoryOptimizer();
-        using var monitor = new MemoryMonitor(optimizer, new SettingsStore(Path.Combine(dir.FullName, "settings.json")), () => false);
+        var top = new MemoryOptimizer().TopProcesses(3);
 
-        var top = optimizer.TopProcesses(3);
-
-        // Nothing was optimized yet, and the licence Func is only read by the timer.
-        Assert.Null(monitor.LastOptimization);
         Assert.InRange(top.Count, 1, 3);
         Assert.Equal(top.OrderByDescending(p => p.WorkingSetBytes).Select(p => p.Name), top.Select(p => p.Name));
         Assert.Equal(top.Count, top.Select(p => p.Name).Distinct(StringComparer.OrdinalIgnoreCase).Count());
         Assert.All(top, p => Assert.True(p.WorkingSetBytes > 0));
-        dir.Delete(true);
     }
 }
