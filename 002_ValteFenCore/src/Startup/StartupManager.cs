@@ -46,7 +46,7 @@ public sealed class StartupManager
     }
 
     /// <summary>The journal identifier of a startup entry.</summary>
-    public static string TweakIdFor(StartupItem item) => $"startup.{item.Source}.{item.Name}";
+    private static string TweakIdFor(StartupItem item) => $"startup.{item.Source}.{item.Name}";
 
     public IReadOnlyList<StartupEntry> List()
     {
