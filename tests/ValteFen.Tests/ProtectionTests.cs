@@ -85,7 +85,7 @@ public sealed class ProtectionTests : IDisposable
     }
 
     [Theory]
-    [InlineData("127.0.0.1 avast.com", HostsEntryKind.BlocksProtection)]
+    [InlineData("127.0.0.1 windowsupdate.com", HostsEntryKind.BlocksProtection)]
     [InlineData("0.0.0.0 pub.exemple", HostsEntryKind.Block)]
     [InlineData("192.168.1.10 nas.maison", HostsEntryKind.Local)]
     [InlineData("8.8.8.8 imprimante", HostsEntryKind.Local)]

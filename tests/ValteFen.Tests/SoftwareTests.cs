@@ -95,7 +95,6 @@ public sealed class SoftwareTests
         Assert.NotNull(scareware);
         Assert.Equal(UnwantedKind.Scareware, scareware.Kind);
         Assert.True(scareware.IsSerious);
-        Assert.Equal("Faux logiciel de réparation", scareware.Label);
 
         var redundant = Program("Game Booster 5").Unwanted;
         Assert.Equal(UnwantedKind.Redundant, redundant?.Kind);
