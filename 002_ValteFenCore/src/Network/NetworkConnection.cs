@@ -19,5 +19,5 @@ public sealed record NetworkConnection(
     int? WifiSignalPercent = null)
 {
     /// <summary>DNS effectivement identifiables parmi les serveurs du poste.</summary>
-    public DnsProvider? DnsProvider => Core.Network.DnsProviders.Identify(DnsServers);
+    public DnsProvider DnsProvider => Core.Network.DnsProviders.Identify(DnsServers);
 }
