@@ -7,13 +7,10 @@ namespace ValteFen.App.Services;
 /// <summary>Où en est la mise à jour de l'application.</summary>
 public enum UpdateState
 {
-    /// <summary>Pas de vérification faite, ou pas de version plus récente.</summary>
+    /// <summary>Pas de version plus récente prête (un échec est noté dans le journal d'erreurs).</summary>
     Idle,
-    Checking,
     /// <summary>Une version plus récente est téléchargée : elle s'installe à la fermeture ou au redémarrage.</summary>
     ReadyToRestart,
-    /// <summary>Flux refusé ou injoignable ; le détail est dans le journal d'erreurs.</summary>
-    Failed,
 }
 
 /// <summary>
@@ -24,10 +21,10 @@ public enum UpdateState
 public sealed class UpdateService
 {
     /// <summary>Adresse du flux des versions (JSON), sa signature base64 à la même adresse suivie de ".sig". Vide : aucune vérification.</summary>
-    public const string FeedUrl = "";
+    private const string FeedUrl = "";
 
     /// <summary>Clé publique Ed25519 (base64) qui signe le flux. Vide : UpdateFeedVerifier refuse tout flux.</summary>
-    public const string FeedPublicKey = "";
+    private const string FeedPublicKey = "";
 
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
 
@@ -58,7 +55,6 @@ public sealed class UpdateService
             return;
         }
 
-        SetState(UpdateState.Checking);
         try
         {
             var feed = await _http.GetByteArrayAsync(FeedUrl);
@@ -67,7 +63,6 @@ public sealed class UpdateService
             if (UpdateFeedVerifier.Check(feed, signature, FeedPublicKey) is { } refusal)
             {
                 _journal.Record("Mise à jour", refusal);
-                SetState(UpdateState.Failed);
                 return;
             }
 
@@ -75,7 +70,6 @@ public sealed class UpdateService
             if (entry is null || !System.Version.TryParse(entry.Version, out var offered)
                 || offered <= System.Version.Parse(AppInfo.Version))
             {
-                SetState(UpdateState.Idle);
                 return;
             }
 
@@ -84,7 +78,6 @@ public sealed class UpdateService
             if (!Convert.ToHexString(SHA256.HashData(installer)).Equals(entry.Sha256, StringComparison.OrdinalIgnoreCase))
             {
                 _journal.Record("Mise à jour", $"Mise à jour refusée : l'installeur de la version {entry.Version} ne correspond pas au flux signé.");
-                SetState(UpdateState.Failed);
                 return;
             }
 
@@ -95,13 +88,13 @@ public sealed class UpdateService
 
             _installer = path;
             PendingVersion = entry.Version;
-            SetState(UpdateState.ReadyToRestart);
+            State = UpdateState.ReadyToRestart;
+            Changed?.Invoke(this, EventArgs.Empty);
         }
         catch (Exception ex)
         {
             // A failed check only waits for the next start.
             _journal.Record("Recherche de mise à jour", ex);
-            SetState(UpdateState.Failed);
         }
     }
 
@@ -133,12 +126,6 @@ public sealed class UpdateService
         {
             app.ExitApplication();
         }
-    }
-
-    private void SetState(UpdateState state)
-    {
-        State = state;
-        Changed?.Invoke(this, EventArgs.Empty);
     }
 
     private sealed record FeedEntry(string Version, string Url, string Sha256);

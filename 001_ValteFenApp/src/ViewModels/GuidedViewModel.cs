@@ -44,7 +44,6 @@ public sealed partial class GuidedStepRow : ObservableObject
         StepState.Done => SymbolRegular.CheckmarkCircle24,
         StepState.Skipped => SymbolRegular.SkipForward24,
         StepState.Failed => SymbolRegular.DismissCircle24,
-        StepState.Warning => SymbolRegular.PresenceBlocked24,
         _ => SymbolRegular.Circle24,
     };
 

@@ -49,16 +49,9 @@ public sealed partial class RepairToolRow : ObservableObject
     {
         RepairToolId.SystemFiles => SymbolRegular.Wrench24,
         RepairToolId.DiskScan => SymbolRegular.HardDriveCheckmark24,
-        RepairToolId.TimeSync => SymbolRegular.ScanCheckmark24,
-        RepairToolId.Explorer => SymbolRegular.FullScreenMaximize24,
-        RepairToolId.DnsCache => SymbolRegular.Flash24,
         RepairToolId.DiskOptimize => SymbolRegular.DataTrending24,
-        RepairToolId.NetworkReset => SymbolRegular.CellularDataRoaming24,
-        RepairToolId.PrintQueue => SymbolRegular.SelectObjectSkew24,
         RepairToolId.WindowsUpdate => SymbolRegular.ArrowSync24,
         RepairToolId.DiskRepairAtBoot => SymbolRegular.CalendarClock24,
-        RepairToolId.Store => SymbolRegular.CubeShine24,
-        RepairToolId.MemoryTest => SymbolRegular.ScanObject24,
         _ => SymbolRegular.Play24,
     };
 
