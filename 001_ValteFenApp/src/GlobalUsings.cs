@@ -21,3 +21,5 @@ global using System.Windows.Input;
 global using System.Windows.Media;
 global using System.Windows.Media.Imaging;
 global using System.Windows.Threading;
+// Names the licensing manager rather than System.ComponentModel's.
+global using LicenseManager = ValteFen.Licensing.LicenseManager;

@@ -30,7 +30,7 @@ public sealed class CatalogProvider : ITweakSource
     /// <summary>True once the full signed catalogue — not the free set — was loaded.</summary>
     public bool IsFullCatalog => Level == CatalogLevel.Full;
 
-    public CatalogProvider(LicenseApiClient api, ValteFen.Licensing.LicenseManager license)
+    public CatalogProvider(LicenseApiClient api, LicenseManager license)
     {
         _api = api;
         _license = license;
@@ -41,7 +41,7 @@ public sealed class CatalogProvider : ITweakSource
 
     private CatalogLevel DesiredLevel => _license.IsLicensed ? CatalogLevel.Full : CatalogLevel.Public;
     private readonly LicenseApiClient _api;
-    private readonly ValteFen.Licensing.LicenseManager _license;
+    private readonly LicenseManager _license;
 
     /// <summary>
     /// Fetches the catalogue matching the current state — public when there is

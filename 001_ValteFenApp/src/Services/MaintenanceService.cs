@@ -80,7 +80,7 @@ public sealed class MaintenanceService : IDisposable
     private static readonly long LargeCleanupBytes = 100L * 1024 * 1024;
 
     private readonly SettingsStore _settings;
-    private readonly ValteFen.Licensing.LicenseManager _license;
+    private readonly LicenseManager _license;
     private readonly CleanupService _cleanup;
     private readonly ActionEngine _engine;
     private readonly CatalogProvider _catalog;
@@ -97,7 +97,7 @@ public sealed class MaintenanceService : IDisposable
 
     private System.Threading.Timer? _timer;
 
-    public MaintenanceService(SettingsStore settings, ValteFen.Licensing.LicenseManager license, CleanupService cleanup,
+    public MaintenanceService(SettingsStore settings, LicenseManager license, CleanupService cleanup,
         ActionEngine engine, CatalogProvider catalog, DiagnosticService diagnostic, ActivityLog activity,
         TrayService tray, WingetClient winget, ErrorJournal journal)
     {

@@ -51,12 +51,12 @@ public sealed partial class AppRow : ObservableObject
 public sealed partial class AppsViewModel : ObservableObject
 {
     private readonly AppxManager _apps;
-    private readonly ValteFen.Licensing.LicenseManager _license;
+    private readonly LicenseManager _license;
     private readonly ActivityLog _activity;
 
     public ObservableCollection<AppRow> Rows { get; } = new();
 
-    public AppsViewModel(AppxManager apps, ValteFen.Licensing.LicenseManager license, ActivityLog activity)
+    public AppsViewModel(AppxManager apps, LicenseManager license, ActivityLog activity)
     {
         _apps = apps;
         _license = license;

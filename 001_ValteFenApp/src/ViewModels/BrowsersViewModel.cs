@@ -29,10 +29,10 @@ public sealed partial class BrowsersViewModel : ObservableObject
     private readonly ActionEngine _engine;
     private readonly ICommandRunner _commands;
     private readonly ActivityLog _activity;
-    private readonly ValteFen.Licensing.LicenseManager _license;
+    private readonly LicenseManager _license;
     private bool _loaded;
 
-    public BrowsersViewModel(ActionEngine engine, ICommandRunner commands, ActivityLog activity, ValteFen.Licensing.LicenseManager license)
+    public BrowsersViewModel(ActionEngine engine, ICommandRunner commands, ActivityLog activity, LicenseManager license)
     {
         _engine = engine;
         _commands = commands;

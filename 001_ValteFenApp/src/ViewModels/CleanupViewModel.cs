@@ -61,12 +61,12 @@ public sealed partial class CleanupRow : ObservableObject
 public sealed partial class CleanupViewModel : ObservableObject
 {
     private readonly CleanupService _cleanup;
-    private readonly ValteFen.Licensing.LicenseManager _license;
+    private readonly LicenseManager _license;
     private readonly ActivityLog _activity;
     private readonly INavigationService _navigation;
 
     public ObservableCollection<CleanupRow> Rows { get; } = [];
-    public CleanupViewModel(CleanupService cleanup, ValteFen.Licensing.LicenseManager license, ActivityLog activity,
+    public CleanupViewModel(CleanupService cleanup, LicenseManager license, ActivityLog activity,
         INavigationService navigation)
     {
         _navigation = navigation;

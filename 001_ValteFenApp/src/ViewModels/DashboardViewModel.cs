@@ -20,7 +20,7 @@ namespace ValteFen.App.ViewModels;
 /// </summary>
 public sealed partial class DashboardViewModel : ObservableObject
 {
-    private readonly ValteFen.Licensing.LicenseManager _license;
+    private readonly LicenseManager _license;
     private readonly INavigationService _navigation;
     private readonly DiagnosticService _diagnostic;
     private readonly UpdateService _updates;
@@ -42,7 +42,7 @@ public sealed partial class DashboardViewModel : ObservableObject
     ];
 
     public DashboardViewModel(
-        ValteFen.Licensing.LicenseManager license, INavigationService navigation,
+        LicenseManager license, INavigationService navigation,
         DiagnosticService diagnostic, UpdateService updates,
         InterventionStore intervention, DisplayModeService display,
         SoftwareViewModel software, SettingsStore settings, ActivityLog activity,

@@ -20,12 +20,12 @@ public sealed partial class DriversViewModel : ObservableObject
     private readonly DriverInventory _drivers;
     private readonly IRestorePointService _restorePoints;
     private readonly ActivityLog _activity;
-    private readonly ValteFen.Licensing.LicenseManager _license;
+    private readonly LicenseManager _license;
     private readonly DriverBackup _backup;
     private bool _loaded;
 
     public DriversViewModel(DriverInventory drivers, IRestorePointService restorePoints, ActivityLog activity,
-        ValteFen.Licensing.LicenseManager license, DriverBackup backup)
+        LicenseManager license, DriverBackup backup)
     {
         _backup = backup;
         _drivers = drivers;

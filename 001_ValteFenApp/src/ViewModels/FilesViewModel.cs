@@ -72,7 +72,7 @@ public sealed partial class FilesViewModel : ObservableObject
     private const int MaxDisplayedGroups = 300;
 
     private readonly FileScanner _scanner = new();
-    private readonly ValteFen.Licensing.LicenseManager _license;
+    private readonly LicenseManager _license;
     private readonly ActivityLog _activity;
 
     private CancellationTokenSource? _cts;
@@ -87,7 +87,7 @@ public sealed partial class FilesViewModel : ObservableObject
     /// ça, chaque aperçu ré-afficherait ceux que le résultat final affiche à nouveau.</summary>
     private readonly HashSet<DuplicateGroup> _known = new(ReferenceEqualityComparer.Instance);
 
-    public FilesViewModel(ValteFen.Licensing.LicenseManager license, ActivityLog activity)
+    public FilesViewModel(LicenseManager license, ActivityLog activity)
     {
         _license = license;
         _activity = activity;

@@ -62,13 +62,13 @@ public sealed partial class GuidedViewModel : ObservableObject
 {
     private readonly GuidedOptimizationService _guided;
     private readonly INavigationService _navigation;
-    private readonly ValteFen.Licensing.LicenseManager _license;
+    private readonly LicenseManager _license;
     private CancellationTokenSource? _cancellation;
 
     public GuidedViewModel(
         GuidedOptimizationService guided,
         INavigationService navigation,
-        ValteFen.Licensing.LicenseManager license)
+        LicenseManager license)
     {
         _guided = guided;
         _navigation = navigation;

@@ -40,7 +40,7 @@ public sealed record LicenseStatus(
     /// <summary>
     /// Maps the manager's licence and state to the badge, text, severity and colour shown.
     /// </summary>
-    public static LicenseStatus From(ValteFen.Licensing.LicenseManager manager)
+    public static LicenseStatus From(LicenseManager manager)
     {
         // IsLicensed takes precedence over State, so a licensed manager always shows as active
         // whatever its State says.
@@ -62,7 +62,7 @@ public sealed record LicenseStatus(
                 InfoBarSeverity.Informational, Grey),
             LicenseState.Denied => new LicenseStatus(
                 "Licence refusée", "Licence refusée",
-                ValteFen.Licensing.LicenseManager.DescribeDenial(manager.LastServerStatus),
+                LicenseManager.DescribeDenial(manager.LastServerStatus),
                 InfoBarSeverity.Error, Red),
             LicenseState.Unreachable => new LicenseStatus(
                 "Hors ligne", "Serveur de licences injoignable",
@@ -78,10 +78,10 @@ public sealed record LicenseStatus(
 
 public sealed partial class LicenseViewModel : ObservableObject
 {
-    private readonly ValteFen.Licensing.LicenseManager _license;
+    private readonly LicenseManager _license;
     private readonly SettingsStore _settings;
 
-    public LicenseViewModel(ValteFen.Licensing.LicenseManager license, SettingsStore settings)
+    public LicenseViewModel(LicenseManager license, SettingsStore settings)
     {
         _license = license;
         _settings = settings;

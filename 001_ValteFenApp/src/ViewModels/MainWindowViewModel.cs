@@ -10,13 +10,13 @@ namespace ValteFen.App.ViewModels;
 
 public sealed partial class MainWindowViewModel : ObservableObject
 {
-    private readonly ValteFen.Licensing.LicenseManager _license;
+    private readonly LicenseManager _license;
     private readonly DisplayModeService _display;
 
     [ObservableProperty]
     private LicenseStatus status;
 
-    public MainWindowViewModel(ValteFen.Licensing.LicenseManager license, DisplayModeService display)
+    public MainWindowViewModel(LicenseManager license, DisplayModeService display)
     {
         _license = license;
         _display = display;

@@ -22,7 +22,7 @@ public sealed partial class MaintenanceViewModel : ObservableObject
 
     private readonly SettingsStore _settings;
     private readonly MaintenanceService _maintenance;
-    private readonly ValteFen.Licensing.LicenseManager _license;
+    private readonly LicenseManager _license;
     private readonly LogonTask _logonTask;
     private readonly TrayService _tray;
     private bool _loading;
@@ -72,7 +72,7 @@ public sealed partial class MaintenanceViewModel : ObservableObject
 
     public MaintenanceViewModel(
         SettingsStore settings, MaintenanceService maintenance,
-        ValteFen.Licensing.LicenseManager license, LogonTask logonTask, TrayService tray)
+        LicenseManager license, LogonTask logonTask, TrayService tray)
     {
         _settings = settings;
         _maintenance = maintenance;

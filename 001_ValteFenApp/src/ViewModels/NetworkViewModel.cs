@@ -78,7 +78,7 @@ public sealed partial class NetworkViewModel : ObservableObject
     private readonly DnsBenchmark _benchmark;
     private readonly DnsConfigurator _dns;
     private readonly ActivityLog _activity;
-    private readonly ValteFen.Licensing.LicenseManager _license;
+    private readonly LicenseManager _license;
     private bool _loaded;
     private IReadOnlyList<NetworkConnection> _adapters = Array.Empty<NetworkConnection>();
 
@@ -101,7 +101,7 @@ public sealed partial class NetworkViewModel : ObservableObject
     public ObservableCollection<DnsChoiceRow> Choices { get; } = [];
 
     public NetworkViewModel(ICommandRunner commands, DnsBenchmark benchmark,
-        DnsConfigurator dns, ActivityLog activity, ValteFen.Licensing.LicenseManager license)
+        DnsConfigurator dns, ActivityLog activity, LicenseManager license)
     {
         _commands = commands;
         _benchmark = benchmark;

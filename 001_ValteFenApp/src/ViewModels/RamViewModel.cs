@@ -17,7 +17,7 @@ public sealed partial class RamViewModel : ObservableObject
     private readonly MemoryMonitor _monitor;
     private readonly MemoryOptimizer _optimizer;
     private readonly SettingsStore _settings;
-    private readonly ValteFen.Licensing.LicenseManager _license;
+    private readonly LicenseManager _license;
     private readonly LogonTask _logonTask;
     private readonly TrayService _tray;
     private readonly ActivityLog _activity;
@@ -27,7 +27,7 @@ public sealed partial class RamViewModel : ObservableObject
         MemoryMonitor monitor,
         MemoryOptimizer optimizer,
         SettingsStore settings,
-        ValteFen.Licensing.LicenseManager license,
+        LicenseManager license,
         LogonTask logonTask,
         TrayService tray,
         ActivityLog activity)

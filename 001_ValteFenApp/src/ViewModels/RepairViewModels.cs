@@ -88,7 +88,7 @@ public sealed partial class RepairViewModel : ObservableObject
     private readonly RepairService _repair;
     private readonly IRestorePointService _restorePoints;
     private readonly ActivityLog _activity;
-    private readonly ValteFen.Licensing.LicenseManager _license;
+    private readonly LicenseManager _license;
 
     public ObservableCollection<StabilityRow> StabilityEvents { get; } = new();
 
@@ -97,7 +97,7 @@ public sealed partial class RepairViewModel : ObservableObject
     [ObservableProperty] private string? _bootText;
     private bool _stabilityLoaded;
 
-    public RepairViewModel(RepairService repair, IRestorePointService restorePoints, ActivityLog activity, ValteFen.Licensing.LicenseManager license)
+    public RepairViewModel(RepairService repair, IRestorePointService restorePoints, ActivityLog activity, LicenseManager license)
     {
         _repair = repair;
         _restorePoints = restorePoints;

@@ -28,9 +28,9 @@ public sealed partial class ReportViewModel : ObservableObject
     private readonly ActivityLog _activity;
     private readonly DiagnosticService _diagnostic;
     private readonly IInventoryCollector _inventory;
-    private readonly ValteFen.Licensing.LicenseManager _license;
+    private readonly LicenseManager _license;
 
-    public ReportViewModel(InterventionStore store, ActivityLog activity, DiagnosticService diagnostic, IInventoryCollector inventory, ValteFen.Licensing.LicenseManager license, SettingsStore settings)
+    public ReportViewModel(InterventionStore store, ActivityLog activity, DiagnosticService diagnostic, IInventoryCollector inventory, LicenseManager license, SettingsStore settings)
     {
         _settings = settings;
         _store = store;

@@ -19,10 +19,10 @@ public sealed partial class RestorePointsViewModel : ObservableObject
 {
     private readonly SystemProtection _protection;
     private readonly IRestorePointService _restorePoints;
-    private readonly ValteFen.Licensing.LicenseManager _license;
+    private readonly LicenseManager _license;
     private readonly ActivityLog _activity;
 
-    public RestorePointsViewModel(SystemProtection protection, IRestorePointService restorePoints, ValteFen.Licensing.LicenseManager license, ActivityLog activity)
+    public RestorePointsViewModel(SystemProtection protection, IRestorePointService restorePoints, LicenseManager license, ActivityLog activity)
     {
         _protection = protection;
         _restorePoints = restorePoints;

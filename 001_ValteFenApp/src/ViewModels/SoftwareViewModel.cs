@@ -19,7 +19,7 @@ public sealed partial class SoftwareViewModel : ObservableObject
 {
     private readonly WingetClient _winget;
     private readonly ActivityLog _activity;
-    private readonly ValteFen.Licensing.LicenseManager _license;
+    private readonly LicenseManager _license;
     /// <summary>
     /// One flag per tab: each tab's list is read only on its first visit, not in the constructor.
     /// </summary>
@@ -30,7 +30,7 @@ public sealed partial class SoftwareViewModel : ObservableObject
     public ObservableCollection<ProgramRow> Programs { get; } = [];
     public ObservableCollection<LeftoverRow> Leftovers { get; } = [];
 
-    public SoftwareViewModel(WingetClient winget, ActivityLog activity, ValteFen.Licensing.LicenseManager license, AppsViewModel apps)
+    public SoftwareViewModel(WingetClient winget, ActivityLog activity, LicenseManager license, AppsViewModel apps)
     {
         Apps = apps;
         _winget = winget;

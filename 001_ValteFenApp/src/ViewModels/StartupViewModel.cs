@@ -18,7 +18,7 @@ namespace ValteFen.App.ViewModels;
 public sealed partial class StartupViewModel : ObservableObject
 {
     private readonly StartupManager _startup;
-    private readonly ValteFen.Licensing.LicenseManager _license;
+    private readonly LicenseManager _license;
     private readonly ActivityLog _activity;
     private readonly ExpertStartup _expert;
 
@@ -28,7 +28,7 @@ public sealed partial class StartupViewModel : ObservableObject
     public ObservableCollection<ExpertRow> ExpertTasks { get; } = [];
     public ObservableCollection<ExpertRow> ExpertServices { get; } = [];
 
-    public StartupViewModel(StartupManager startup, ValteFen.Licensing.LicenseManager license, ActivityLog activity, ExpertStartup expert)
+    public StartupViewModel(StartupManager startup, LicenseManager license, ActivityLog activity, ExpertStartup expert)
     {
         _startup = startup;
         _license = license;

@@ -16,7 +16,7 @@ namespace ValteFen.App.ViewModels;
 public sealed partial class TweaksViewModel : ObservableObject
 {
     private readonly ActionEngine _engine;
-    private readonly ValteFen.Licensing.LicenseManager _license;
+    private readonly LicenseManager _license;
     private readonly CatalogProvider _catalog;
     private readonly ActivityLog _activity;
     private readonly IRepairSystem _system;
@@ -26,7 +26,7 @@ public sealed partial class TweaksViewModel : ObservableObject
     private readonly int _windowsBuild = WindowsVersion.CurrentBuild();
 
     public TweaksViewModel(
-        ActionEngine engine, ValteFen.Licensing.LicenseManager license, CatalogProvider catalog, ActivityLog activity,
+        ActionEngine engine, LicenseManager license, CatalogProvider catalog, ActivityLog activity,
         IRepairSystem system)
     {
         _system = system;
