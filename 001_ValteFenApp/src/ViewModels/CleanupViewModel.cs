@@ -8,6 +8,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Wpf.Ui;
 using Wpf.Ui.Controls;
+using MessageBox = Wpf.Ui.Controls.MessageBox;
+using MessageBoxResult = Wpf.Ui.Controls.MessageBoxResult;
 
 namespace ValteFen.App.ViewModels;
 
@@ -156,7 +158,7 @@ public sealed partial class CleanupViewModel : ObservableObject
         // This snapshot feeds both the dialog and the cleanup, so what is confirmed is what gets
         // cleaned.
         var toClean = Rows.Where(r => r.IsSelected).ToList();
-        var confirm = new Wpf.Ui.Controls.MessageBox
+        var confirm = new MessageBox
         {
             Title = $"Nettoyer {Bytes.Format(SelectedBytes)} ?",
             Content = "Les éléments suivants seront supprimés définitivement :\n\n• "
@@ -165,7 +167,7 @@ public sealed partial class CleanupViewModel : ObservableObject
             PrimaryButtonText = "Nettoyer", CloseButtonText = "Annuler"
         };
         // Any result other than the primary button, including closing the dialog, cancels.
-        if (await confirm.ShowDialogAsync() != Wpf.Ui.Controls.MessageBoxResult.Primary) return;
+        if (await confirm.ShowDialogAsync() != MessageBoxResult.Primary) return;
 
         // The previous result is cleared so it does not stay visible during a new run.
         IsCleaning = true; Message = null;

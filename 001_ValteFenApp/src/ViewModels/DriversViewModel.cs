@@ -9,6 +9,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using Wpf.Ui.Controls;
+using MessageBox = Wpf.Ui.Controls.MessageBox;
+using MessageBoxResult = Wpf.Ui.Controls.MessageBoxResult;
 
 namespace ValteFen.App.ViewModels;
 
@@ -219,7 +221,7 @@ public sealed partial class DriversViewModel : ObservableObject
         // gets installed.
         var selected = Updates.Where(u => u.IsSelected).Select(u => u.Candidate).ToList();
 
-        var confirm = new Wpf.Ui.Controls.MessageBox
+        var confirm = new MessageBox
         {
             Title = $"Installer {selected.Count} pilote{(selected.Count > 1 ? "s" : "")} ?",
             Content = "• " + string.Join("\n• ", selected.Select(c => c.Update.Title))
@@ -229,7 +231,7 @@ public sealed partial class DriversViewModel : ObservableObject
             CloseButtonText = "Annuler",
         };
         // Cancelling returns before IsBusy is set, so nothing changes.
-        if (await confirm.ShowDialogAsync() != Wpf.Ui.Controls.MessageBoxResult.Primary) return;
+        if (await confirm.ShowDialogAsync() != MessageBoxResult.Primary) return;
 
         IsBusy = true;
         Message = null;

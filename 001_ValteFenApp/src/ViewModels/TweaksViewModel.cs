@@ -10,6 +10,8 @@ using ValteFen.Licensing;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Wpf.Ui.Controls;
+using MessageBox = Wpf.Ui.Controls.MessageBox;
+using MessageBoxResult = Wpf.Ui.Controls.MessageBoxResult;
 
 namespace ValteFen.App.ViewModels;
 
@@ -264,7 +266,7 @@ public sealed partial class TweaksViewModel : ObservableObject
         // listed for confirmation.
         var selected = Rows.Where(r => r.IsSelected && r.CanSelect).Select(r => r.Tweak).ToList();
         var confirm = IsExpertProfile
-            ? new Wpf.Ui.Controls.MessageBox
+            ? new MessageBox
             {
                 Title = "Appliquer des réglages expérimentaux ?",
                 Content = string.Join("\n\n", selected.Select(t =>
@@ -275,7 +277,7 @@ public sealed partial class TweaksViewModel : ObservableObject
                 PrimaryButtonText = "J'ai compris, appliquer",
                 CloseButtonText = "Annuler",
             }
-            : new Wpf.Ui.Controls.MessageBox
+            : new MessageBox
             {
                 Title = $"Appliquer {selected.Count} optimisation{(selected.Count > 1 ? "s" : "")} ?",
                 Content = "• " + string.Join("\n• ", selected.Select(t => t.Title))
@@ -284,7 +286,7 @@ public sealed partial class TweaksViewModel : ObservableObject
                 PrimaryButtonText = "Appliquer",
                 CloseButtonText = "Annuler",
             };
-        if (await confirm.ShowDialogAsync() != Wpf.Ui.Controls.MessageBoxResult.Primary)
+        if (await confirm.ShowDialogAsync() != MessageBoxResult.Primary)
         {
             return;
         }
@@ -306,7 +308,7 @@ public sealed partial class TweaksViewModel : ObservableObject
             {
                 // Refus d'un point de restauration : proposer de continuer sans.
                 IsBusy = false;
-                var fallback = new Wpf.Ui.Controls.MessageBox
+                var fallback = new MessageBox
                 {
                     Title = "Point de restauration impossible",
                     Content = result.BlockingError
@@ -314,7 +316,7 @@ public sealed partial class TweaksViewModel : ObservableObject
                     PrimaryButtonText = "Continuer sans",
                     CloseButtonText = "Annuler",
                 };
-                if (await fallback.ShowDialogAsync() != Wpf.Ui.Controls.MessageBoxResult.Primary)
+                if (await fallback.ShowDialogAsync() != MessageBoxResult.Primary)
                 {
                     return;
                 }
@@ -374,14 +376,14 @@ public sealed partial class TweaksViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(CanUndoAll))]
     private async Task UndoAllAsync()
     {
-        var confirm = new Wpf.Ui.Controls.MessageBox
+        var confirm = new MessageBox
         {
             Title = "Tout annuler ?",
             Content = "Toutes les modifications faites par ValteFen (optimisations et programmes au démarrage) seront annulées, de la plus récente à la plus ancienne.",
             PrimaryButtonText = "Tout annuler",
             CloseButtonText = "Garder",
         };
-        if (await confirm.ShowDialogAsync() != Wpf.Ui.Controls.MessageBoxResult.Primary)
+        if (await confirm.ShowDialogAsync() != MessageBoxResult.Primary)
         {
             return;
         }
