@@ -35,4 +35,11 @@ public sealed class SettingsTests : IDisposable
         Assert.Equal(7, loaded.MaintenanceIntervalDays);
         Assert.Equal(["disque", "pilote"], loaded.ReportedProblemIds);
     }
+
+    [Fact]
+    public void Logon_task_quotes_an_exe_path_with_spaces_and_starts_in_the_tray()
+    {
+        Assert.Equal("""/Create /TN "ValteFen" /TR "\"C:\Program Files\ValteFen\ValteFen.exe\" --tray" /SC ONLOGON /RL HIGHEST /F""",
+            LogonTask.CreateArguments(@"C:\Program Files\ValteFen\ValteFen.exe"));
+    }
 }
