@@ -22,14 +22,14 @@ public sealed class NetworkTests : IDisposable
         }
     }
 
-    private sealed class FakePowerShell(int exitCode = 0, string error = "") : IPowerShellRunner
+    private sealed class FakePowerShell(int exitCode = 0, string error = "", string output = "") : IPowerShellRunner
     {
         public List<string> Scripts { get; } = [];
 
         public Task<(int ExitCode, string Output, string Error)> RunAsync(string script, CancellationToken ct = default)
         {
             Scripts.Add(script);
-            return Task.FromResult((exitCode, "", error));
+            return Task.FromResult((exitCode, output, error));
         }
     }
 
@@ -122,6 +122,36 @@ public sealed class NetworkTests : IDisposable
     {
         byte[] response = [(byte)idHigh, (byte)idLow, (byte)flags1, (byte)flags2, 0, 1, 0, (byte)answers, 0, 0, 0, 0];
         Assert.Equal(valid, DnsPacket.IsValidAnswer(response, 0x1234));
+    }
+
+    [Fact]
+    public async Task Encryption_status_is_read_from_the_doh_servers_and_a_failed_read_means_none()
+    {
+        const string json = """[{"ServerAddress":"1.1.1.1","DohTemplate":"https://cloudflare-dns.com/dns-query","AutoUpgrade":true,"AllowFallbackToUdp":false}]""";
+        var store = new DnsBackupStore(Path.Combine(_folder, "dns-origine.json"));
+        var wifi = Connection(false, "1.1.1.1", "1.0.0.1");
+
+        var servers = await new DnsConfigurator(new FakePowerShell(output: json + "\r\n"), store).ReadEncryptionAsync();
+
+        Assert.Equal("cloudflare", wifi.DnsProvider.Id);
+        Assert.Equal(new DohServer("1.1.1.1", "https://cloudflare-dns.com/dns-query", true, false), Assert.Single(servers));
+        Assert.Empty(await new DnsConfigurator(new FakePowerShell(1, "Get-DnsClientDohServerAddress introuvable", json), store).ReadEncryptionAsync());
+        Assert.Empty(await new DnsConfigurator(new FakePowerShell(output: "Accès refusé"), store).ReadEncryptionAsync());
+    }
+
+    [Fact]
+    public void Wifi_signal_is_read_per_interface_name_from_netsh()
+    {
+        const string netsh = "\r\nIl existe 2 interfaces sur le système :\r\n\r\n"
+            + "    Nom                    : Wi-Fi\r\n    Description            : Intel(R) Wi-Fi 6 AX201\r\n"
+            + "    SSID                   : Livebox-1234\r\n    Signal                 : 94%\r\n    Profil                 : Livebox-1234\r\n\r\n"
+            + "    Nom                    : Wi-Fi 2\r\n    État                   : déconnecté\r\n";
+
+        var signals = NetworkReader.ParseWifiSignals(netsh);
+
+        Assert.Equal(94, Assert.Single(signals).Value);
+        Assert.Equal(94, signals["wi-fi"]);
+        Assert.Empty(NetworkReader.ParseWifiSignals("    Signal : 80%\r\n"));
     }
 
     private sealed class SyncProgress(Action<int> report) : IProgress<int>

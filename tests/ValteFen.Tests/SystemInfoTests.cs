@@ -109,4 +109,39 @@ public class SystemInfoTests
         Assert.Equal(["le disque signale lui-même une fiabilité dégradée"], r.Failures);
         Assert.Throws<ArgumentException>(() => NvmeHealthLog.Parse(new byte[100]));
     }
+
+    /// <summary>Records each call; on success writes the report where powercfg was told to.</summary>
+    private sealed class FakeCommands(int exitCode) : ValteFen.Core.Repair.ICommandRunner
+    {
+        public List<string> Calls { get; } = [];
+
+        public Task<ValteFen.Core.Repair.CommandResult> RunAsync(string executable, string arguments, Action<string>? onLine = null, CancellationToken ct = default)
+        {
+            Calls.Add(executable + " " + arguments);
+            if (exitCode == 0) File.WriteAllText(arguments.Split('"')[1], "<html></html>");
+            return Task.FromResult(new ValteFen.Core.Repair.CommandResult(exitCode, ""));
+        }
+    }
+
+    [Fact]
+    public async Task Battery_report_is_written_by_powercfg_in_documents_and_a_failure_gives_no_path()
+    {
+        var documents = Directory.CreateTempSubdirectory("valtefen-battery-").FullName;
+        try
+        {
+            string path = BatteryReport.DefaultPath(Path.Combine(documents, "Documents"), new DateTime(2026, 5, 4));
+            var commands = new FakeCommands(0);
+
+            Assert.Equal(path, await BatteryReport.GenerateAsync(commands, path));
+            Assert.Equal(Path.Combine(documents, "Documents", "Rapport de batterie 2026-05-04.html"), path);
+            Assert.Equal($"powercfg.exe /batteryreport /output \"{path}\"", Assert.Single(commands.Calls));
+            File.Delete(path);
+            Assert.Null(await BatteryReport.GenerateAsync(new FakeCommands(1), path));
+            await Assert.ThrowsAsync<ArgumentException>(() => BatteryReport.GenerateAsync(commands, "rapport.html"));
+        }
+        finally
+        {
+            Directory.Delete(documents, recursive: true);
+        }
+    }
 }
