@@ -144,4 +144,12 @@ public class SystemInfoTests
             Directory.Delete(documents, recursive: true);
         }
     }
+
+    [Fact]
+    public void Gpu_temperatures_are_read_from_nvidia_smi_and_out_of_range_lines_dropped()
+    {
+        var readings = TemperatureReader.ParseNvidiaSmi("NVIDIA GeForce RTX 3060, 64, 12, [N/A]\r\nNVIDIA T400, 0, 5, 30\r\nAutre, 140, 1, 1\r\n");
+
+        Assert.Equal([new TemperatureReading("NVIDIA GeForce RTX 3060", 64, TemperatureSource.Graphics, 12, null)], readings);
+    }
 }
