@@ -40,7 +40,7 @@ public static class FeatureSearch
     }
 
     /// <summary>The screens offered in simple mode.</summary>
-    private static readonly HashSet<Type> ClientPages =
+    internal static readonly HashSet<Type> ClientPages =
     [
         typeof(DashboardPage), typeof(CleanupPage), typeof(MaintenancePage),
         typeof(SupportPage), typeof(LicensePage)

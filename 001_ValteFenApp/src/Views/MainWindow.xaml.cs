@@ -13,21 +13,21 @@ namespace ValteFen.App.Views;
 /// <summary>La fenêtre principale : la liste des pages, la recherche et la page affichée.</summary>
 public partial class MainWindow : Window
 {
-    /// <summary>One entry of the page list; ForClient marks the pages kept in simple display.</summary>
-    private sealed record PageItem(string Title, Type Page, bool ForClient = false);
+    /// <summary>One entry of the page list.</summary>
+    private sealed record PageItem(string Title, Type Page);
 
     private static readonly IReadOnlyList<PageItem> AllPages =
     [
-        new("Tableau de bord", typeof(DashboardPage), true),
+        new("Tableau de bord", typeof(DashboardPage)),
         new("Optimisation guidée", typeof(GuidedPage)),
-        new("Nettoyage", typeof(CleanupPage), true),
+        new("Nettoyage", typeof(CleanupPage)),
         new("Gros fichiers", typeof(FilesPage)),
         new("Espace disque", typeof(DiskUsagePage)),
         new("Démarrage", typeof(StartupAppsPage)),
         new("Mémoire", typeof(RamPage)),
         new("Logiciels", typeof(SoftwarePage)),
         new("Optimisations", typeof(TweaksPage)),
-        new("Maintenance", typeof(MaintenancePage), true),
+        new("Maintenance", typeof(MaintenancePage)),
         new("Réparation", typeof(RepairPage)),
         new("Pilotes", typeof(DriversPage)),
         new("Réseau", typeof(NetworkPage)),
@@ -35,8 +35,8 @@ public partial class MainWindow : Window
         new("Restauration", typeof(RestorePointsPage)),
         new("Infos système", typeof(SystemInfoPage)),
         new("Rapport", typeof(ReportPage)),
-        new("Assistance", typeof(SupportPage), true),
-        new("Licence", typeof(LicensePage), true),
+        new("Assistance", typeof(SupportPage)),
+        new("Licence", typeof(LicensePage)),
     ];
 
     private readonly INavigationService _navigation;
@@ -59,11 +59,12 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Simple display lists only the client pages; the page on screen stays selected if listed.
+    /// Simple display lists only the client pages, the ones the search offers in that mode; the
+    /// page on screen stays selected if listed.
     /// </summary>
     private void ShowPageList()
     {
-        PageList.ItemsSource = _display.IsSimple ? AllPages.Where(p => p.ForClient).ToList() : AllPages;
+        PageList.ItemsSource = _display.IsSimple ? AllPages.Where(p => FeatureSearch.ClientPages.Contains(p.Page)).ToList() : AllPages;
         SelectCurrentPage();
     }
 
