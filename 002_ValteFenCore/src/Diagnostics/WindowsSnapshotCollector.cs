@@ -100,7 +100,8 @@ public sealed class WindowsSnapshotCollector : ISnapshotCollector
             SystemDrive = Part("Espace disque", () => ReadDriveSpace(systemDrive)),
             Gpus = Part("Carte graphique", ReadGpus) ?? [],
             BiosDate = Part("BIOS", () => Wmi.Date(Wmi.Query(@"root\cimv2", "SELECT ReleaseDate FROM Win32_BIOS").FirstOrDefault(), "ReleaseDate")),
-            Battery = Part("Batterie", ReadBattery),
+            Battery = Part("Batterie", () => WindowsInventoryCollector.ReadBattery() is { } b
+                ? new BatteryInfo(b.DesignCapacity, b.FullChargeCapacity) : null),
             CpuPerformanceLimitPercent = Part("Processeur", ReadPerformanceLimit),
             OnAcPower = ReadOnAcPower(),
             EnabledStartupItems = Part("Démarrage", () => (int?)_startup.List().Count(e => e.Item.Enabled)),
@@ -194,14 +195,6 @@ public sealed class WindowsSnapshotCollector : ISnapshotCollector
             .Where(r => !(Wmi.Str(r, "PNPDeviceID") ?? "").StartsWith(@"ROOT\", StringComparison.OrdinalIgnoreCase))
             .Select(r => new GpuInfo(Wmi.Str(r, "Name")?.Trim() ?? "Carte graphique", Wmi.Str(r, "DriverVersion") ?? "", Wmi.Date(r, "DriverDate")))
             .ToList();
-
-    private static BatteryInfo? ReadBattery()
-    {
-        if (Wmi.Query(@"root\cimv2", "SELECT Name FROM Win32_Battery").Count == 0) return null;
-        var design = Wmi.UInt(Wmi.Query(@"root\wmi", "SELECT DesignedCapacity FROM BatteryStaticData").FirstOrDefault(), "DesignedCapacity");
-        var full = Wmi.UInt(Wmi.Query(@"root\wmi", "SELECT FullChargedCapacity FROM BatteryFullChargedCapacity").FirstOrDefault(), "FullChargedCapacity");
-        return new BatteryInfo(design, full);
-    }
 
     /// <summary>Part des performances que le processeur s'autorise (100 = aucun bridage).</summary>
     private static double? ReadPerformanceLimit()

@@ -219,7 +219,7 @@ public sealed class WindowsInventoryCollector : IInventoryCollector
         => VirtualAdapterHints.Any(h => name.Contains(h, StringComparison.OrdinalIgnoreCase))
            || Regex.IsMatch(name, @"-\d{4}$");
 
-    private static BatteryDetails? ReadBattery()
+    internal static BatteryDetails? ReadBattery()
     {
         var present = Wmi.Query(@"root\cimv2", "SELECT Name FROM Win32_Battery");
         if (present.Count == 0) return null;
