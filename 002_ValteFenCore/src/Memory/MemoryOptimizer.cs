@@ -33,6 +33,12 @@ public sealed class MemoryOptimizer
     private const uint SePrivilegeEnabled = 0x2;
     private const int ErrorNotAllAssigned = 1300;
 
+    /// <summary>
+    /// Enabled once: a privilege stays enabled for the process, and one it does not hold never
+    /// comes later (that takes a new, elevated process).
+    /// </summary>
+    private static readonly Lazy<bool> ProfilePrivilege = new(EnableProfilePrivilege);
+
     [StructLayout(LayoutKind.Sequential)]
     private struct MemoryStatusEx
     {
@@ -192,7 +198,7 @@ public sealed class MemoryOptimizer
     /// <summary>Pages en attente (standby) et libres, en octets ; null si Windows refuse la lecture.</summary>
     private static unsafe (ulong Standby, ulong Free)? ReadLists()
     {
-        if (!EnableProfilePrivilege()) return null;
+        if (!ProfilePrivilege.Value) return null;
         // SYSTEM_MEMORY_LIST_INFORMATION, in pages: zero, free, modified, modified-no-write, bad,
         // then the standby list by its eight priorities, the repurposed counts by priority, and
         // the modified pages bound for the page file.
@@ -209,7 +215,7 @@ public sealed class MemoryOptimizer
 
     private static unsafe bool PurgeStandbyList()
     {
-        if (!EnableProfilePrivilege()) return false;
+        if (!ProfilePrivilege.Value) return false;
         int command = MemoryPurgeStandbyList;
         return NtSetSystemInformation(SystemMemoryListInformation, &command, sizeof(int)) == 0;
     }
