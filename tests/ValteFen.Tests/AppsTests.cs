@@ -56,19 +56,13 @@ public sealed class AppsTests
     [Fact]
     public async Task A_removal_whose_output_cannot_be_read_fails_with_the_error_text()
     {
-        var manager = new AppxManager(new AppsFailingPowerShell(), AppxRules.LoadEmbedded(), () => false);
+        var manager = new AppxManager(new FakePowerShell(1, "Accès refusé\n"), AppxRules.LoadEmbedded(), () => false);
         var news = new PreinstalledApp(new InstalledPackage("Microsoft.BingNews", "Microsoft.BingNews_1_x64__8wekyb3d8bbwe", "CN=Microsoft"),
             AppxRules.LoadEmbedded().Match("Microsoft.BingNews")!);
 
         var result = Assert.Single(await manager.RemoveAsync([news]));
         Assert.Equal((false, "Accès refusé"), (result.Success, result.Error));
         await Assert.ThrowsAsync<InvalidOperationException>(() => manager.ListAsync());
-    }
-
-    private sealed class AppsFailingPowerShell : IPowerShellRunner
-    {
-        public Task<(int ExitCode, string Output, string Error)> RunAsync(string script, CancellationToken ct = default) =>
-            Task.FromResult((1, "", "Accès refusé\n"));
     }
 
     [Theory]

@@ -147,24 +147,19 @@ public sealed class CleanupTests : IDisposable
         Assert.Equal(new ScanResult(0, 0, SizeUnknown: true), new DuplicateDriversTarget(new FakeDriverStore(null)).Scan(default));
     }
 
-    private sealed class FakePowerShell((int, string, string) result) : IPowerShellRunner
-    {
-        public Task<(int ExitCode, string Output, string Error)> RunAsync(string script, CancellationToken ct = default) => Task.FromResult(result);
-    }
-
     [Fact]
     public void Driver_store_reads_the_single_object_form_of_Get_WindowsDriver_and_refuses_a_failed_query()
     {
         const string json = """{"Driver":"oem12.inf","OriginalFileName":"C:\\Windows\\System32\\DriverStore\\FileRepository\\nv.inf_amd64\\nv.inf","ProviderName":"NVIDIA","ClassName":"Display","Version":"32.0.15.6094","Date":"2024-09-30","BootCritical":false}""";
 
-        var package = Assert.Single(new WindowsDriverStore(new FakePowerShell((0, json, ""))).List());
+        var package = Assert.Single(new WindowsDriverStore(new FakePowerShell(output: json)).List());
 
         Assert.Equal("oem12.inf", package.PublishedName);
         Assert.Equal("NVIDIA", package.Provider);
         Assert.Equal(new Version(32, 0, 15, 6094), package.Version);
         Assert.Equal(new DateTime(2024, 9, 30), package.Date);
-        Assert.Empty(new WindowsDriverStore(new FakePowerShell((0, "  ", ""))).List());
-        var error = Assert.Throws<InvalidOperationException>(() => new WindowsDriverStore(new FakePowerShell((1, "", "Accès refusé\r\n"))).List());
+        Assert.Empty(new WindowsDriverStore(new FakePowerShell(output: "  ")).List());
+        var error = Assert.Throws<InvalidOperationException>(() => new WindowsDriverStore(new FakePowerShell(1, "Accès refusé\r\n")).List());
         Assert.Equal("Lecture du magasin de pilotes impossible : Accès refusé", error.Message);
     }
 }

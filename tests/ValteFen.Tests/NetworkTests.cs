@@ -22,17 +22,6 @@ public sealed class NetworkTests : IDisposable
         }
     }
 
-    private sealed class FakePowerShell(int exitCode = 0, string error = "", string output = "") : IPowerShellRunner
-    {
-        public List<string> Scripts { get; } = [];
-
-        public Task<(int ExitCode, string Output, string Error)> RunAsync(string script, CancellationToken ct = default)
-        {
-            Scripts.Add(script);
-            return Task.FromResult((exitCode, output, error));
-        }
-    }
-
     private static NetworkConnection Connection(bool automatic, params string[] dns)
         => new("{4A1B}", 12, "Wi-Fi", "Intel Wi-Fi 6", true, false, 866_000_000, ["192.168.1.20"], ["192.168.1.1"], dns, automatic);
 
