@@ -7,7 +7,7 @@ namespace ValteFen.App.Services;
 /// <summary>Où en est la mise à jour de l'application.</summary>
 public enum UpdateState
 {
-    /// <summary>Pas de version plus récente prête (un échec est noté dans le journal d'erreurs).</summary>
+    /// <summary>Pas de version plus récente prête (un échec, hors réseau absent, est noté dans le journal d'erreurs).</summary>
     Idle,
     /// <summary>Une version plus récente est téléchargée : elle s'installe à la fermeture ou au redémarrage.</summary>
     ReadyToRestart,
@@ -20,22 +20,18 @@ public enum UpdateState
 /// </summary>
 public sealed class UpdateService
 {
-    /// <summary>Adresse du flux des versions (JSON), sa signature base64 à la même adresse suivie de ".sig". Vide : aucune vérification.</summary>
-    private const string FeedUrl = "";
-
-    /// <summary>Clé publique Ed25519 (base64) qui signe le flux. Vide : UpdateFeedVerifier refuse tout flux.</summary>
-    private const string FeedPublicKey = "";
-
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
 
     private readonly HttpClient _http;
     private readonly ErrorJournal _journal;
+    private readonly LicensingOptions _options;
     private string? _installer;
 
-    public UpdateService(HttpClient http, ErrorJournal journal)
+    public UpdateService(HttpClient http, ErrorJournal journal, LicensingOptions options)
     {
         _http = http;
         _journal = journal;
+        _options = options;
     }
 
     public event EventHandler? Changed;
@@ -50,17 +46,15 @@ public sealed class UpdateService
 
     private async Task CheckAsync()
     {
-        if (string.IsNullOrEmpty(FeedUrl))
-        {
-            return;
-        }
-
         try
         {
-            var feed = await _http.GetByteArrayAsync(FeedUrl);
-            var signature = await _http.GetStringAsync(FeedUrl + ".sig");
+            // The version list (JSON) sits on the licence server, its base64 signature at the same
+            // address followed by ".sig", signed with the key that signs the licence responses.
+            var feedUrl = new Uri(_options.ApiBaseUrl, "v1/update");
+            var feed = await _http.GetByteArrayAsync(feedUrl);
+            var signature = await _http.GetStringAsync(feedUrl + ".sig");
             // The signature covers the exact bytes received, so it is checked before parsing.
-            if (UpdateFeedVerifier.Check(feed, signature, FeedPublicKey) is { } refusal)
+            if (UpdateFeedVerifier.Check(feed, signature, _options.PublicKeyBase64) is { } refusal)
             {
                 _journal.Record("Mise à jour", refusal);
                 return;
@@ -90,6 +84,10 @@ public sealed class UpdateService
             PendingVersion = entry.Version;
             State = UpdateState.ReadyToRestart;
             Changed?.Invoke(this, EventArgs.Empty);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            // Offline, as for the licence and the catalogue: nothing is journaled, the next start checks again.
         }
         catch (Exception ex)
         {
