@@ -45,11 +45,13 @@ public sealed class GuidedTests : IDisposable
         public Task RefreshAsync() { Refreshes++; return Task.CompletedTask; }
     }
 
-    /// <summary>Get-AppxPackage finding nothing.</summary>
+    /// <summary>Get-AppxPackage finding apps A, B and C; the removal of B fails.</summary>
     private sealed class GuidedPowerShell : IPowerShellRunner
     {
         public Task<(int ExitCode, string Output, string Error)> RunAsync(string script, CancellationToken ct = default)
-            => Task.FromResult((0, "", ""));
+            => Task.FromResult((0, script.StartsWith("Get-AppxPackage", StringComparison.Ordinal)
+                ? """[{"Name":"A","PackageFullName":"A_1"},{"Name":"B","PackageFullName":"B_1"},{"Name":"C","PackageFullName":"C_1"}]"""
+                : """[{"PackageFullName":"A_1","Success":true},{"PackageFullName":"B_1","Success":false,"Error":"Refus"},{"PackageFullName":"C_1","Success":true}]""", ""));
     }
 
     /// <summary>Reports synchronously, so the test sees each step as it happens.</summary>
@@ -73,7 +75,7 @@ public sealed class GuidedTests : IDisposable
             new DiagnosticService(_collector),
             _restorePoints,
             new CleanupService(() => [], () => false, _ => false),
-            new AppxManager(new GuidedPowerShell(), new AppxRules([], []), () => false),
+            new AppxManager(new GuidedPowerShell(), new AppxRules([], [new("A", "A", AppVerdict.Remove, ""), new("B", "B", AppVerdict.Remove, ""), new("C", "C", AppVerdict.Remove, "")]), () => false),
             new StartupManager(_rig.Engine, StartupRules.LoadEmbedded(), runKeys, startupFolder, Path.Combine(_folder, "aucun")),
             _rig.Engine,
             _catalog,
@@ -88,12 +90,13 @@ public sealed class GuidedTests : IDisposable
     {
         var service = Service(licensed: true, out var activity, out var store);
         var progress = new GuidedProgressLog();
+        _rig.Registry.Denied.Add(@"HKCU\SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\StartupFolder\Spotify.lnk");
 
         var result = await service.RunAsync(new GuidedOptions(), progress);
 
         Assert.Equal(Enum.GetValues<GuidedStep>(), result.Steps.Select(s => s.Step));
         Assert.Equal(
-            [StepState.Done, StepState.Done, StepState.Done, StepState.Done, StepState.Done, StepState.Warning, StepState.Done, StepState.Done],
+            [StepState.Done, StepState.Done, StepState.Done, StepState.Warning, StepState.Warning, StepState.Warning, StepState.Done, StepState.Done],
             result.Steps.Select(s => s.State));
         Assert.Equal(Enum.GetValues<GuidedStep>(), progress.Reports.Where(p => p.State == StepState.Running).Select(p => p.Step));
         Assert.Equal(1, _catalog.Refreshes);
@@ -101,9 +104,11 @@ public sealed class GuidedTests : IDisposable
         Assert.Equal(2, _collector.Calls);
         Assert.Equal(0, result.ScoreGain);
         Assert.Equal(result.Before!.CreatedAt, store.LoadBaseline()!.Date);
-        // The startup step switches off what is not needed or broken, and leaves the optional one.
+        // The journal names the apps removed and the startup entries switched off (not the
+        // optional one), leaving out those that failed.
         Assert.Equal(
-            [("Point de restauration créé", "Avant : optimisation guidée"), ("Optimisation guidée : programmes au démarrage désactivés", "Spotify, Ghost")],
+            [("Point de restauration créé", "Avant : optimisation guidée"), ("Optimisation guidée : applications retirées", "A, C"),
+             ("Optimisation guidée : programmes au démarrage désactivés", "Ghost")],
             activity.ReadSince(DateTimeOffset.MinValue).Select(e => (e.Title, e.Detail)));
     }
 

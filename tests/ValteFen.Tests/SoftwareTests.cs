@@ -154,11 +154,12 @@ public sealed class SoftwareTests
             var candidates = LeftoverFinder.Candidates(foo, roots);
             Assert.Equal(2, candidates.Count);
 
-            var leftovers = LeftoverFinder.Find(candidates, [tools]);
+            // A still-installed programme whose recorded folder is a whole root or a drive hides nothing.
+            var leftovers = LeftoverFinder.Find(candidates, [tools, wrong, wrong with { InstallLocation = Path.GetPathRoot(root) }], roots);
             Assert.Equal(new[] { (install, 1000L, LeftoverKind.InstallFolder, true), (data, 10L, LeftoverKind.AppData, false) },
                 leftovers.Select(l => (l.Path, l.SizeBytes, l.Kind, l.Preselected)));
-            Assert.Empty(LeftoverFinder.Find(LeftoverFinder.Candidates(tools, roots), [tools]));
-            Assert.Empty(LeftoverFinder.Find(candidates, [tools, foo with { Version = "3.0" }]));
+            Assert.Empty(LeftoverFinder.Find(LeftoverFinder.Candidates(tools, roots), [tools], roots));
+            Assert.Empty(LeftoverFinder.Find(candidates, [tools, foo with { Version = "3.0" }], roots));
         }
         finally
         {

@@ -312,7 +312,8 @@ public sealed partial class SoftwareViewModel : ObservableObject
 
         // Dossiers où des restes seraient rangés, repérés AVANT la désinstallation : une fois retiré de la liste,
         // le logiciel n'apparaît plus dans la lecture des emplacements d'installation.
-        var candidates = LeftoverFinder.Candidates(row.Program, LeftoverRoots.ForSession());
+        var roots = LeftoverRoots.ForSession();
+        var candidates = LeftoverFinder.Candidates(row.Program, roots);
 
         await RunBusyAsync($"Désinstallation de {row.Name} : suivez la fenêtre du désinstalleur…", async () =>
         {
@@ -324,7 +325,7 @@ public sealed partial class SoftwareViewModel : ObservableObject
                 ProgressText = "Recherche des restes…";
                 // Relu maintenant : la liste des logiciels encore là est ce qui sépare un reste d'une
                 // installation toujours présente.
-                leftovers = await Task.Run(() => LeftoverFinder.Find(candidates, ProgramInventory.Read()));
+                leftovers = await Task.Run(() => LeftoverFinder.Find(candidates, ProgramInventory.Read(), roots));
             }
         });
 

@@ -134,6 +134,7 @@ public sealed partial class TweaksViewModel : ObservableObject
     public ObservableCollection<HistoryRow> History { get; } = [];
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(SummaryText))]
     private bool isCatalogLoading;
 
     public string? CatalogError => _catalog.Error;

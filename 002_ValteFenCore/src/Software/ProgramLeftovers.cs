@@ -91,16 +91,18 @@ public static partial class LeftoverFinder
     /// <summary>
     /// The candidates still on disk after the uninstall, except those a programme still installed
     /// uses: its install folder is the same, inside it, or around it, or its name gives the same
-    /// folder.
+    /// folder. As in <see cref="Candidates"/>, an install folder counts only inside one of the roots.
     /// </summary>
     public static IReadOnlyList<Leftover> Find(IReadOnlyList<(string Path, LeftoverKind Kind)> candidates,
-        IReadOnlyList<InstalledProgram> stillInstalled)
+        IReadOnlyList<InstalledProgram> stillInstalled, LeftoverRoots roots)
     {
+        string[] allRoots = [roots.ProgramFiles, roots.ProgramFilesX86, roots.ProgramData, roots.RoamingAppData, roots.LocalAppData];
         var names = stillInstalled.SelectMany(p => FolderNames(p.Name)).ToHashSet(StringComparer.OrdinalIgnoreCase);
         return candidates
             .Where(c => Directory.Exists(c.Path))
             .Where(c => !names.Contains(Path.GetFileName(c.Path.TrimEnd('\\', '/'))))
             .Where(c => !stillInstalled.Any(p => p.InstallLocation is { } other
+                && allRoots.Any(root => IsInside(other, root))
                 && (SamePath(other, c.Path) || IsInside(other, c.Path) || IsInside(c.Path, other))))
             .Select(c => new Leftover(c.Path, FolderSize(c.Path), c.Kind))
             .ToList();

@@ -171,7 +171,7 @@ public sealed class GuidedOptimizationService
             var removed = results.Count(r => r.Success);
             if (removed > 0)
                 activity.Append(ActivityCategory.Apps, "Optimisation guidée : applications retirées",
-                    string.Join(", ", removable.Take(removed).Select(a => a.Rule.Label)));
+                    string.Join(", ", removable.Where(a => results.Any(r => r.Success && r.PackageFullName == a.Package.PackageFullName)).Select(a => a.Rule.Label)));
             return (removed == results.Count ? StepState.Done : StepState.Warning,
                 $"{removed} application{(removed > 1 ? "s" : "")} retirée{(removed > 1 ? "s" : "")}" +
                 (removed < results.Count ? $", {results.Count - removed} impossible(s) à retirer." : "."));
@@ -189,7 +189,7 @@ public sealed class GuidedOptimizationService
             var disabled = outcome.Outcomes.Count(o => o.Success);
             if (disabled > 0)
                 activity.Append(ActivityCategory.Startup, "Optimisation guidée : programmes au démarrage désactivés",
-                    string.Join(", ", unneeded.Take(disabled).Select(e => e.DisplayName)));
+                    string.Join(", ", unneeded.Zip(outcome.Outcomes).Where(p => p.Second.Success).Select(p => p.First.DisplayName)));
             return (disabled == unneeded.Count ? StepState.Done : StepState.Warning,
                 $"{disabled} programme{(disabled > 1 ? "s" : "")} désactivé{(disabled > 1 ? "s" : "")} au démarrage.");
         });

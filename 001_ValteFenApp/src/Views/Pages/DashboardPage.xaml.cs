@@ -18,7 +18,12 @@ public partial class DashboardPage : Page
     }
 
     /// <summary>
-    /// The diagnostic starts on the first display only; later visits keep the report.
+    /// The maintenance card is re-read on each display, since the Maintenance page and the guided
+    /// run change it. The diagnostic starts on the first display only; later visits keep the report.
     /// </summary>
-    private void OnLoaded(object sender, RoutedEventArgs e) => _viewModel.EnsureDiagnosticStarted();
+    private void OnLoaded(object sender, RoutedEventArgs e)
+    {
+        _viewModel.RefreshCare();
+        _viewModel.EnsureDiagnosticStarted();
+    }
 }
