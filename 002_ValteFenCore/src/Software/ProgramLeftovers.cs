@@ -68,10 +68,7 @@ public static partial class LeftoverFinder
         string[] programRoots = [roots.ProgramFiles, roots.ProgramFilesX86];
         string[] dataRoots = [roots.ProgramData, roots.RoamingAppData, roots.LocalAppData];
 
-        // The recorded install folder counts only when it lies inside one of the roots, never a
-        // root itself: a wrong entry such as "C:\" or "C:\Program Files" is ignored.
-        if (program.InstallLocation is { } location
-            && programRoots.Concat(dataRoots).Any(root => IsInside(location, root)))
+        if (InstallFolder(program, roots) is { } location)
         {
             found.Add((location, LeftoverKind.InstallFolder));
         }
@@ -91,22 +88,31 @@ public static partial class LeftoverFinder
     /// <summary>
     /// The candidates still on disk after the uninstall, except those a programme still installed
     /// uses: its install folder is the same, inside it, or around it, or its name gives the same
-    /// folder. As in <see cref="Candidates"/>, an install folder counts only inside one of the roots.
+    /// folder.
     /// </summary>
     public static IReadOnlyList<Leftover> Find(IReadOnlyList<(string Path, LeftoverKind Kind)> candidates,
         IReadOnlyList<InstalledProgram> stillInstalled, LeftoverRoots roots)
     {
-        string[] allRoots = [roots.ProgramFiles, roots.ProgramFilesX86, roots.ProgramData, roots.RoamingAppData, roots.LocalAppData];
         var names = stillInstalled.SelectMany(p => FolderNames(p.Name)).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var folders = stillInstalled.Select(p => InstallFolder(p, roots)).OfType<string>().ToList();
         return candidates
             .Where(c => Directory.Exists(c.Path))
             .Where(c => !names.Contains(Path.GetFileName(c.Path.TrimEnd('\\', '/'))))
-            .Where(c => !stillInstalled.Any(p => p.InstallLocation is { } other
-                && allRoots.Any(root => IsInside(other, root))
-                && (SamePath(other, c.Path) || IsInside(other, c.Path) || IsInside(c.Path, other))))
+            .Where(c => !folders.Any(other => SamePath(other, c.Path) || IsInside(other, c.Path) || IsInside(c.Path, other)))
             .Select(c => new Leftover(c.Path, FolderSize(c.Path), c.Kind))
             .ToList();
     }
+
+    /// <summary>
+    /// The recorded install folder, when it lies inside one of the roots, never a root itself: a
+    /// wrong entry such as "C:\" or "C:\Program Files" is ignored.
+    /// </summary>
+    private static string? InstallFolder(InstalledProgram program, LeftoverRoots roots) =>
+        program.InstallLocation is { } location
+        && new[] { roots.ProgramFiles, roots.ProgramFilesX86, roots.ProgramData, roots.RoamingAppData, roots.LocalAppData }
+            .Any(root => IsInside(location, root))
+            ? location
+            : null;
 
     /// <summary>The programme's name, and the same without its version or architecture.</summary>
     private static IEnumerable<string> FolderNames(string programName)
