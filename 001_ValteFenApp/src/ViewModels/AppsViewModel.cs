@@ -192,6 +192,7 @@ public sealed partial class AppsViewModel : ObservableObject
         }
         finally
         {
+            ProgressText = null;
             IsBusy = false;
         }
 

@@ -516,8 +516,9 @@ public sealed partial class FilesViewModel : ObservableObject
             }
         }
 
-        // _found is trimmed the same way, so the tab count and the summary match what is left on
-        // disk.
+        // _found and the listing are trimmed the same way, so the tab count, the summary and a
+        // later change of threshold match what is left on disk.
+        _listing = _listing is null ? null : _listing with { Files = [.. _listing.Files.Where(f => !removed.Contains(f.Path))] };
         _found = [.. _found.Select(g => g.Files.Any(f => removed.Contains(f.Path))
             ? g with { Files = [.. g.Files.Where(f => !removed.Contains(f.Path))] }
             : g)

@@ -356,12 +356,14 @@ public sealed partial class SoftwareViewModel : ObservableObject
         // Path and size are copied now, so the list can be cleared afterwards.
         var selected = Leftovers.Where(l => l.IsSelected).Select(l => (l.Leftover.Path, l.Leftover.SizeBytes)).ToList();
         if (selected.Count == 0) return;
-        // This value stands if SendFolders throws, so the code below reads zero counts.
-        RecycleResult result = new(0, 0, [], false);
+        // Stays null if SendFolders throws: RunBusyAsync has then shown the error, and the list
+        // stays as it was.
+        RecycleResult? result = null;
         await RunBusyAsync("Envoi des restes à la corbeille…", async () =>
         {
             result = await Task.Run(() => RecycleBin.SendFolders(selected));
         });
+        if (result is null) return;
         if (result.Moved > 0)
             _activity.Append(ActivityCategory.Software, "Restes de logiciel mis à la corbeille (" + Bytes.Format(result.MovedBytes) + ")",
                              string.Join(", ", selected.Select(s => s.Path).Take(result.Moved)));
@@ -428,6 +430,7 @@ public sealed partial class SoftwareViewModel : ObservableObject
         InstallSelectedCommand.NotifyCanExecuteChanged();
         RefreshProgramsCommand.NotifyCanExecuteChanged();
         UninstallCommand.NotifyCanExecuteChanged();
+        RecycleLeftoversCommand.NotifyCanExecuteChanged();
     }
 
     /// <summary>

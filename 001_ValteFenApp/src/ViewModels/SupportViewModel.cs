@@ -123,9 +123,10 @@ public sealed partial class SupportViewModel : ObservableObject
     {
         try
         {
-            // Only a Win32Exception leads to the fallback or the warning; other exceptions
+            // The link is opened through its own handler, so a scheme with none throws a
+            // Win32Exception, which leads to the fallback or the warning; other exceptions
             // propagate.
-            Process.Start(new ProcessStartInfo("explorer.exe", target) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
         }
         catch (Win32Exception)
         {

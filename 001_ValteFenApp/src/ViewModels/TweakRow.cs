@@ -64,6 +64,7 @@ public sealed partial class TweakRow : ObservableObject
     public string StateText => (IsSupported || ChangedByApp)
         ? State switch
         {
+            _ when !HasState => "État inconnu",
             TweakState.Applied => ChangedByApp ? "Appliqué" : "Déjà en place",
             TweakState.Partial => "Partiellement appliqué",
             _ => "Non appliqué"
