@@ -47,6 +47,10 @@ public sealed class DriversTests : IDisposable
         Assert.Equal(["NVIDIA GeForce RTX 3060", "Realtek Audio"], key.Select(d => d.DeviceName));
         Assert.Equal([DriverStatus.Outdated, DriverStatus.VeryOld], key.Select(d => DriverAnalysis.StatusOf(d, today)));
         Assert.Equal("Application NVIDIA", DriverAnalysis.GraphicsVendorSite(key[0].Provider)?.Name);
+        // A key driver whose device has no name is still listed and rated.
+        var unnamed = new InstalledDriver(null, "DISPLAY", "AMD", "1.0", today.AddYears(-2), "PCI\\VEN_1002", true);
+        Assert.Same(unnamed, Assert.Single(DriverAnalysis.KeyDrivers([unnamed])));
+        Assert.Equal(DriverStatus.VeryOld, DriverAnalysis.StatusOf(unnamed, today));
     }
 
     [Theory]

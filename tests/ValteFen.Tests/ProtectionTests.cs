@@ -84,6 +84,22 @@ public sealed class ProtectionTests : IDisposable
         Assert.False(report.IsClean);
     }
 
+    [Fact]
+    public void A_localized_extension_name_skips_a_locale_whose_message_is_not_text()
+    {
+        var version = Directory.CreateDirectory(Path.Combine(_temp, "Default", "Extensions", "abcdefghijklmnopabcdefghijklmnop", "1.0_0")).FullName;
+        File.WriteAllText(Path.Combine(version, "manifest.json"), """{"name":"__MSG_appName__","version":"1.0"}""");
+        foreach (var (locale, message) in new[] { ("fr", "42"), ("en", "\"Promo\"") })
+        {
+            Directory.CreateDirectory(Path.Combine(version, "_locales", locale));
+            File.WriteAllText(Path.Combine(version, "_locales", locale, "messages.json"), """{"appName":{"message":""" + message + "}}");
+        }
+
+        var extension = Assert.Single(BrowserExtensionReader.ReadChromiumProfile("Chrome", "Default", Path.Combine(_temp, "Default")));
+
+        Assert.Equal("Promo", extension.Name);
+    }
+
     [Theory]
     [InlineData("127.0.0.1 windowsupdate.com", HostsEntryKind.BlocksProtection)]
     [InlineData("0.0.0.0 pub.exemple", HostsEntryKind.Block)]

@@ -71,6 +71,28 @@ public sealed class RepairTests
         { RepairToolId.MemoryTest, "" },
     };
 
+    [Fact]
+    public async Task A_cancelled_command_is_stopped_rather_than_left_running()
+    {
+        using var cts = new CancellationTokenSource();
+        var started = new TaskCompletionSource<int>();
+        var run = new WindowsCommandRunner().RunAsync("/bin/sh", "-c \"echo $$; exec sleep 30\"", line => started.TrySetResult(int.Parse(line)), cts.Token);
+        var pid = await started.Task;
+
+        cts.Cancel();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
+        try
+        {
+            using var process = System.Diagnostics.Process.GetProcessById(pid);
+            Assert.True(process.WaitForExit(5000));
+        }
+        catch (ArgumentException)
+        {
+            // Already gone.
+        }
+    }
+
     [Theory]
     [MemberData(nameof(EveryTool))]
     public async Task Every_tool_runs_its_commands_and_succeeds_when_they_do(RepairToolId id, string commands)

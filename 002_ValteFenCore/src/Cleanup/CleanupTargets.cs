@@ -79,9 +79,10 @@ public sealed class FolderContentsTarget(
                 failed++;
             }
         }
-        if (_recursive)
+        if (_recursive && PathGuard.IsSafeRoot(_root))
         {
-            // The root itself is always kept. Only subdirectories left empty can be removed.
+            // The root itself is always kept. Only subdirectories left empty under a safe root can
+            // be removed.
             RemoveEmptyDirectories(new DirectoryInfo(_root), isRoot: true);
         }
         return new CleanResult(freed, deleted, failed);

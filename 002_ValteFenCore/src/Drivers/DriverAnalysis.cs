@@ -38,7 +38,7 @@ public static class DriverAnalysis
     public static bool IsRealGraphicsCard(InstalledDriver driver) =>
         driver.ClassName.Equals("DISPLAY", StringComparison.OrdinalIgnoreCase) &&
         !(new[] { "Virtual", "Remote", "Parsec", "Indirect", "Mirror", "Basic Display" })
-            .Any(h => driver.DeviceName.Contains(h, StringComparison.OrdinalIgnoreCase));
+            .Any(h => driver.DeviceName?.Contains(h, StringComparison.OrdinalIgnoreCase) == true);
 
     /// <summary>
     /// Turns a device Problem Code into words a client understands.
@@ -89,7 +89,7 @@ public static class DriverAnalysis
             .Where(d => KeyClasses.Contains(d.ClassName) &&
                         d.Provider.Length > 0 &&
                         !d.Provider.Contains("Microsoft", StringComparison.OrdinalIgnoreCase))
-            .DistinctBy(d => (d.DeviceName.ToLowerInvariant(), d.Version))
+            .DistinctBy(d => (d.DeviceName?.ToLowerInvariant(), d.Version))
             .OrderBy(d => ClassOrder(d.ClassName))
             .ThenBy(d => d.DeviceName, StringComparer.CurrentCultureIgnoreCase)
             .ToList();
@@ -173,7 +173,7 @@ public static class DriverAnalysis
                     (offer.HardwareId.Length > 0 &&
                      d.HardwareId.Equals(offer.HardwareId, StringComparison.OrdinalIgnoreCase)) ||
                     (offer.Model.Length > 0 &&
-                     d.DeviceName.Equals(offer.Model, StringComparison.OrdinalIgnoreCase)));
+                     d.DeviceName?.Equals(offer.Model, StringComparison.OrdinalIgnoreCase) == true));
                 // The date test compares calendar days only, so an offer dated the same day as the
                 // installed driver is dropped. An offer with no date is always dropped, while an
                 // offer for a driver with no known date is kept.

@@ -149,7 +149,7 @@ public static partial class BrowserExtensionReader
                     // considered.
                     if (!msg.Name.Equals(key, StringComparison.OrdinalIgnoreCase) || msg.Value.ValueKind != JsonValueKind.Object) continue;
                     // An empty message does not count, so the search goes on.
-                    if (msg.Value.TryGetProperty("message", out JsonElement text) && text.GetString() is { Length: > 0 } s) return s;
+                    if (msg.Value.TryGetProperty("message", out JsonElement text) && text.ValueKind == JsonValueKind.String && text.GetString() is { Length: > 0 } s) return s;
                 }
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException) { continue; }

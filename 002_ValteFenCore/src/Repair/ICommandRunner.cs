@@ -36,6 +36,14 @@ public sealed class WindowsCommandRunner : ICommandRunner
             WorkingDirectory = Environment.SystemDirectory,
         }) ?? throw new InvalidOperationException(executable + " n'a pas pu démarrer");
 
+        // Cancelling kills the whole process tree, which disposing the process would not do. A
+        // process that has already exited is ignored.
+        using var registration = ct.Register(() =>
+        {
+            try { process.Kill(entireProcessTree: true); }
+            catch (InvalidOperationException) { }
+        });
+
         // Standard error is drained and discarded so the tool cannot block on a full pipe.
         Task error = process.StandardError.BaseStream.CopyToAsync(Stream.Null, ct);
 
