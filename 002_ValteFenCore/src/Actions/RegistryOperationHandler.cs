@@ -20,7 +20,7 @@ public sealed record RegistryValueState(
     /// <summary>Même valeur technique (kind + data), avec normalisation DWORD/QWORD négatifs (cf. <see cref="RegistryData.Canonical"/>).</summary>
     public bool SameValueAs(RegistryValueKind kind, JsonElement data) =>
         Exists && Kind == kind && Data is JsonElement current
-        && RegistryData.Canonical(current) == RegistryData.Canonical(data);
+        && RegistryData.Canonical(current, kind) == RegistryData.Canonical(data, kind);
 }
 
 /// <summary>Conversions entre valeurs JSON et valeurs natives du registre.</summary>
@@ -52,13 +52,13 @@ public static class RegistryData
     /// est ramené à sa forme non signée, sinon deux valeurs identiques seraient vues comme différentes.
     /// Ne sert qu'à la comparaison ; l'écriture/la sauvegarde gardent les valeurs natives du registre.
     /// </summary>
-    public static string Canonical(JsonElement data)
+    public static string Canonical(JsonElement data, RegistryValueKind kind = RegistryValueKind.DWord)
     {
         if (data.ValueKind == JsonValueKind.Number)
         {
-            // Int32 is tried first, so -1 becomes "4294967295". A negative that only fits Int64
-            // becomes its 64-bit unsigned form.
-            if (data.TryGetInt32(out int i) && i < 0)
+            // Outside a QWORD, Int32 is tried first, so -1 becomes "4294967295". A negative that
+            // only fits Int64, or any negative QWORD, becomes its 64-bit unsigned form.
+            if (kind != RegistryValueKind.QWord && data.TryGetInt32(out int i) && i < 0)
             {
                 return unchecked((uint)i).ToString();
             }

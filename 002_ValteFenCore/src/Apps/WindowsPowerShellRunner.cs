@@ -29,6 +29,14 @@ public sealed class WindowsPowerShellRunner : IPowerShellRunner
             StandardErrorEncoding = Encoding.UTF8,
         }) ?? throw new InvalidOperationException("PowerShell n'a pas pu démarrer");
 
+        // Cancelling kills the whole process tree, which disposing the process would not do. A
+        // process that has already exited is ignored.
+        using var registration = ct.Register(() =>
+        {
+            try { process.Kill(entireProcessTree: true); }
+            catch (InvalidOperationException) { }
+        });
+
         // Both streams are drained before waiting: waiting first could block for good once a
         // redirected pipe buffer fills.
         Task<string> output = process.StandardOutput.ReadToEndAsync(ct);

@@ -1080,7 +1080,7 @@ public static class DiagnosticAnalyzer
     /// <summary>
     /// 512 gives "512 Ko" and 12288 gives "12 Mo".
     /// </summary>
-    private static string FormatCache(uint kb) => kb < 1024 ? $"{kb} Ko" : $"{kb / 1024.0:0.#} Mo";
+    private static string FormatCache(uint kb) => kb < 1024 ? $"{kb} Ko" : $"{(kb / 1024.0).ToString("0.#", Fr)} Mo";
 
     private static void Graphics(MachineSnapshot s, DateTime today, List<Finding> f)
     {

@@ -105,11 +105,20 @@ public static class SecurityReader
     /// </summary>
     private static bool ReadFirewall(RegistryKey hklm)
     {
-        bool product = Wmi.Query("root\\SecurityCenter2", "SELECT productState FROM FirewallProduct")
-            .Any(r => DecodeProductState(Wmi.UInt(r, "productState")).Enabled);
+        bool product;
+        try
+        {
+            product = Wmi.Query("root\\SecurityCenter2", "SELECT productState FROM FirewallProduct")
+                .Any(r => DecodeProductState(Wmi.UInt(r, "productState")).Enabled);
+        }
+        catch (System.Management.ManagementException)
+        {
+            // No security center, as on a server edition: the registry profiles decide.
+            product = false;
+        }
 
         // Any enabled FirewallProduct settles it, and the registry profiles are read only when
-        // none is. A failing WMI query makes the whole value null.
+        // none is.
         return product
                || (WindowsFirewallProfile(hklm, "StandardProfile", "PrivateProfile")
                    && WindowsFirewallProfile(hklm, "PublicProfile", "PublicProfile"));

@@ -132,7 +132,7 @@ public static partial class StabilityReader
         try
         {
             using var reader = new EventLogReader(new EventLogQuery(log, PathType.LogName, xpath) { ReverseDirection = true });
-            for (var e = reader.ReadEvent(); e is not null && rows.Count < max; e = reader.ReadEvent())
+            for (var e = reader.ReadEvent(); e is not null; e = rows.Count < max ? reader.ReadEvent() : null)
             using (e)
                 rows.Add((e.TimeCreated ?? DateTime.MinValue, EventData(e.ToXml())));
         }

@@ -21,7 +21,8 @@ internal static class Wmi
         };
         using var searcher = new ManagementObjectSearcher(new ManagementScope(scope), new ObjectQuery(wql), options);
         var rows = new List<Dictionary<string, object?>>();
-        foreach (ManagementBaseObject mo in searcher.Get())
+        using var results = searcher.Get();
+        foreach (ManagementBaseObject mo in results)
         {
             // Each object is disposed as soon as its properties are copied, so rows hold plain
             // values only.

@@ -132,7 +132,9 @@ public static partial class NetworkReader
                 {
                     // The IPv4 index comes first, with IPv6 as the fallback. An adapter whose
                     // index query throws is skipped rather than failing the whole read.
-                    index = props.GetIPv4Properties()?.Index ?? props.GetIPv6Properties().Index;
+                    index = nic.Supports(System.Net.NetworkInformation.NetworkInterfaceComponent.IPv4)
+                        ? props.GetIPv4Properties().Index
+                        : props.GetIPv6Properties().Index;
                 }
                 catch (System.Net.NetworkInformation.NetworkInformationException)
                 {

@@ -202,5 +202,5 @@ public sealed class SystemProtection
         Process.Start(new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "rstrui.exe"))
         {
             UseShellExecute = true,
-        });
+        })?.Dispose();
 }

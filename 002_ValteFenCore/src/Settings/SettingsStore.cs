@@ -58,8 +58,9 @@ public sealed class SettingsStore
 
     public AppSettings Update(Func<AppSettings, AppSettings> change)
     {
-        // The lock is taken separately by Load and Save. The normalized value is returned whether
-        // or not Save succeeded.
+        // The lock is held from Load to Save, so two updates cannot start from the same old
+        // settings. The normalized value is returned whether or not Save succeeded.
+        using var scope = _lock.EnterScope();
         var updated = change(Load()).Normalized();
         Save(updated);
         return updated;

@@ -239,8 +239,9 @@ public sealed class ExpertStartup
         if (string.IsNullOrWhiteSpace(imagePath)) return null;
         var path = imagePath.Trim();
         // Quoted paths keep the text inside the quotes. Unquoted ones are cut after the first
-        // ".exe": "C:\Svc\a.exe -k net" gives "C:\Svc\a.exe".
-        return path.StartsWith('"') ? path[1..].Split('"')[0] : path.Split(".exe", 2)[0] + ".exe";
+        // ".exe", in any case: "C:\Svc\a.exe -k net" gives "C:\Svc\a.exe".
+        return path.StartsWith('"') ? path[1..].Split('"')[0]
+            : path.IndexOf(".exe", StringComparison.OrdinalIgnoreCase) is >= 0 and var end ? path[..(end + 4)] : path + ".exe";
     }
 
     public Task<ApplyResult> SetServicesManualAsync(IReadOnlyList<ExpertStartupItem> services, CancellationToken ct = default)

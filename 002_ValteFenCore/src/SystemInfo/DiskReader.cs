@@ -33,7 +33,8 @@ static class DiskReader
         using ManagementObjectSearcher search = new(new ManagementScope(Scope), new ObjectQuery("SELECT * FROM MSFT_PhysicalDisk"),
             new System.Management.EnumerationOptions { Timeout = TimeSpan.FromSeconds(10), ReturnImmediately = true, Rewindable = false });
         // Forward-only, non-rewindable enumeration, so the results can be walked only once.
-        foreach (ManagementBaseObject raw in search.Get())
+        using ManagementObjectCollection found = search.Get();
+        foreach (ManagementBaseObject raw in found)
         {
             using ManagementObject disk = (ManagementObject)raw;
             // An unparsable DeviceId becomes uint.MaxValue, which skips the SMART and per-disk
