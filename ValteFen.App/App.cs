@@ -143,9 +143,8 @@ public partial class App : Application
     /// <summary>End-user licence agreement: shown until accepted; refused, the app stops.</summary>
     static bool EnsureEulaAccepted(ValteFen.Core.Settings.SettingsStore settings)
     {
-        // Exact string match. Changing this value, together with the one saved below, makes every
-        // user accept the agreement again.
-        if (settings.Load().EulaAcceptedVersion == "2026-09-19")
+        // Exact string match. Changing this value makes every user accept the agreement again.
+        if (settings.Load().EulaAcceptedVersion == ValteFen.Core.Legal.LegalTexts.EulaVersion)
         {
             return true;
         }
@@ -156,7 +155,7 @@ public partial class App : Application
         {
             settings.Update(s => s with
             {
-                EulaAcceptedVersion = "2026-09-19",
+                EulaAcceptedVersion = ValteFen.Core.Legal.LegalTexts.EulaVersion,
                 EulaAcceptedAt = DateTimeOffset.Now,
             });
         }
