@@ -102,7 +102,7 @@ public partial class App : Application
         _services.GetRequiredService<ValteFen.App.Services.MaintenanceService>().Start();
 
         // With "--tray" the window is created but not shown; only the tray icon appears.
-        if (e.Args.Contains("--tray", StringComparer.OrdinalIgnoreCase))
+        if (e.Args.Contains(ValteFen.Core.Settings.LogonTask.TrayArgument, StringComparer.OrdinalIgnoreCase))
         {
             tray.Refresh();
         }
@@ -241,8 +241,8 @@ public partial class App : Application
         // window. "--wait-for" with this process id lets the new copy wait for this one to exit
         // before taking the instance mutex.
         var arguments = ValteFen.Core.Safety.RelaunchArguments.Forwarded(Environment.GetCommandLineArgs().Skip(1).ToList())
-            .Where(a => !a.Equals("--tray", StringComparison.OrdinalIgnoreCase))
-            .Concat(["--wait-for", Environment.ProcessId.ToString()]);
+            .Where(a => !a.Equals(ValteFen.Core.Settings.LogonTask.TrayArgument, StringComparison.OrdinalIgnoreCase))
+            .Concat([ValteFen.Core.Safety.RelaunchArguments.Wait, Environment.ProcessId.ToString()]);
 
         // False when the user refused the prompt; this process then keeps running unchanged.
         if (!ValteFen.App.Services.ElevatedLauncher.TryStart(arguments))
