@@ -482,7 +482,7 @@ public partial class App : Application
 
         MessageBox.Show(
             $"Une erreur inattendue est survenue :\n\n{e.Exception.Message}\n\n" +
-            $"Le détail est enregistré. En cas de besoin, contactez {"Jean Exemple"} " +
+            $"Le détail est enregistré. En cas de besoin, contactez {ValteFen.Core.Support.SupportContact.Name} " +
             $"({"01 00 00 00 00"}) depuis la page Assistance.",
             "ValteFen",
             MessageBoxButton.OK,
