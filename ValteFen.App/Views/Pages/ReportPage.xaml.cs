@@ -8,9 +8,6 @@ namespace ValteFen.App.Views.Pages;
 /// <summary>La page Rapport.</summary>
 public partial class ReportPage : Page
 {
-    /// <summary>
-    /// Refresh runs on every Loaded event, so returning to the page re-reads the report.
-    /// </summary>
     private readonly ReportViewModel _viewModel;
 
     public ReportPage(ReportViewModel viewModel)
@@ -20,5 +17,8 @@ public partial class ReportPage : Page
         InitializeComponent();
     }
 
+    /// <summary>
+    /// Refresh runs on every Loaded event, so returning to the page re-reads the report.
+    /// </summary>
     private void OnLoaded(object sender, RoutedEventArgs e) => _viewModel.Refresh();
 }
