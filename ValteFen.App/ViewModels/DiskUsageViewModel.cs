@@ -266,12 +266,12 @@ public sealed partial class DiskUsageViewModel : ObservableObject
             // below only holds the ones worth opening.
             visible.Add(new UsageRow($"{folder.SmallFolderCount:N0} petit{(folder.SmallFolderCount > 1 ? "s" : "")} dossier{(folder.SmallFolderCount > 1 ? "s" : "")}",
                 folder.SmallFolderBytes, Pct(folder.SmallFolderBytes), SymbolRegular.MoreHorizontal24, null,
-                Note: "Dossiers de moins de " + Bytes.Format(1024L * 1024) + " chacun, regroupés ici."));
+                Note: "Dossiers de moins de " + Bytes.Format(DiskUsageScanner.DetailThreshold) + " chacun, regroupés ici."));
         }
         if (looseFiles > 0)
         {
             visible.Add(new UsageRow("Autres fichiers de ce dossier", looseFiles, Pct(looseFiles), SymbolRegular.Document16, null,
-                Note: "Fichiers de moins de " + Bytes.Format(100L * 1024 * 1024) + " placés directement ici."));
+                Note: "Fichiers de moins de " + Bytes.Format(DiskUsageScanner.LargeFileThreshold) + " placés directement ici."));
         }
         if (hidden > 0)
         {

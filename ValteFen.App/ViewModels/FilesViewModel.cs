@@ -277,7 +277,7 @@ public sealed partial class FilesViewModel : ObservableObject
             // aurait rendu l'estimation restante irréaliste.
             started.Restart();
             ProgressText = "Recherche des doublons…";
-            ShowFound(await _scanner.FindDuplicatesAsync(_listing.Files, 1024L * 1024, progress, cts.Token));
+            ShowFound(await _scanner.FindDuplicatesAsync(_listing.Files, FileScanner.MinDuplicateSize, progress, cts.Token));
             DuplicatesText = DuplicatesSummary(complete: true);
         }
         catch (OperationCanceledException)
