@@ -302,7 +302,7 @@ public sealed partial class BrowsersViewModel : ObservableObject
             return;
         }
         // Pour le hosts, la résolution des noms est gardée en cache : il faut la vider après l'annulation.
-        bool reHost = row.Title == HostsTitle;
+        bool flushDns = row.Title == HostsTitle;
 
         // The title was captured above, before the undo. The refresh at the end rebuilds the
         // sessions list from the engine.
@@ -316,7 +316,7 @@ public sealed partial class BrowsersViewModel : ObservableObject
             ? string.Join("\n", result.Errors)
             : "« " + row.Title + " » a été annulé : tout est remis comme avant.";
 
-        if (reHost)
+        if (flushDns)
         {
             await _commands.RunAsync("ipconfig.exe", "/flushdns");
         }
