@@ -181,8 +181,7 @@ public sealed partial class RepairViewModel : ObservableObject
             _ => (Summary(screens, shutdowns), screens > 0 ? Palette.Red : Palette.Orange),
         };
 
-        TimeSpan? typicalBoot = report.TypicalBootDuration;
-        BootText = typicalBoot is { } boot
+        BootText = report.TypicalBootDuration is { } boot
             ? "Durée habituelle du démarrage de Windows : " + DiagnosticAnalyzer.FormatDuration(boot) + "."
             : null;
 

@@ -142,8 +142,7 @@ public sealed partial class StartupViewModel : ObservableObject
                 PrimaryButtonText = "Désactiver quand même",
                 CloseButtonText = "Annuler",
             };
-            var r = await confirm.ShowDialogAsync();
-            if (r != Wpf.Ui.Controls.MessageBoxResult.Primary)
+            if (await confirm.ShowDialogAsync() != Wpf.Ui.Controls.MessageBoxResult.Primary)
             {
                 await RefreshAsync(); // resynchroniser l'interrupteur de l'UI
                 return;
@@ -169,8 +168,7 @@ public sealed partial class StartupViewModel : ObservableObject
             PrimaryButtonText = $"Désactiver ({rows.Count})",
             CloseButtonText = "Annuler",
         };
-        var r = await confirm.ShowDialogAsync();
-        if (r == Wpf.Ui.Controls.MessageBoxResult.Primary)
+        if (await confirm.ShowDialogAsync() == Wpf.Ui.Controls.MessageBoxResult.Primary)
         {
             await ApplyAsync(rows, false);
         }
