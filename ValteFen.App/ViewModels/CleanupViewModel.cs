@@ -233,7 +233,7 @@ internal static class Bytes
     };
 }
 
-/// <summary>Convertisseurs utilisés par les pages de la refonte.</summary>
+/// <summary>Convertisseurs utilisés par les pages.</summary>
 public static class Converters
 {
     public static System.Windows.Data.IValueConverter NotNull { get; } = new Lambda(v => v is not null);
