@@ -26,7 +26,7 @@ public sealed record PolicyRow(BrowserPolicy Policy)
 public sealed record HostsRow(HostsEntry Entry)
 {
     /// <summary>
-    /// Any kind other than Redirected is shown as blocked.
+    /// Any kind other than Redirect is shown as blocked.
     /// </summary>
     public string Title => Entry.Kind == HostsEntryKind.Redirect ? string.Join(", ", Entry.Hosts) + " → " + Entry.Address : string.Join(", ", Entry.Hosts) + " bloqué";
     public string Detail => Entry.Kind == HostsEntryKind.Redirect ? "Envoyé vers une autre adresse que le vrai site." : "Empêche Windows Update, Microsoft Defender ou l'antivirus de joindre leurs serveurs.";

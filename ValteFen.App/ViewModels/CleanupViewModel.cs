@@ -106,7 +106,7 @@ public sealed partial class CleanupViewModel : ObservableObject
 
     public long SelectedBytes => Rows.Where(r => r.IsSelected).Sum(r => r.Scan.Result!.Bytes);
     /// <summary>
-    /// Only rows with Ok availability count, ticked or not. The text is empty before the first
+    /// Only rows with Ready availability count, ticked or not. The text is empty before the first
     /// scan.
     /// </summary>
     public string TotalText =>

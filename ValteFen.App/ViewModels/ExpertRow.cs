@@ -12,7 +12,7 @@ namespace ValteFen.App.ViewModels;
 public sealed class ExpertRow
 {
     /// <summary>
-    /// An Orphan verdict has no arm of its own here, so it falls to the defaults: label "À
+    /// A Broken verdict has no arm of its own here, so it falls to the defaults: label "À
     /// vérifier" and an orange brush, unlike StartupRow.
     /// </summary>
     public ExpertRow(ExpertStartupItem item)

@@ -30,7 +30,7 @@ public sealed class StartupRow
     public string Reason => Entry.Reason;
 
     /// <summary>
-    /// Also gates IsRecommendedToDisable: a Safe or Orphan entry that is already disabled stays out
+    /// Also gates IsRecommendedToDisable: a Disable or Broken entry that is already disabled stays out
     /// of that group.
     /// </summary>
     public bool IsEnabled => Entry.Item.Enabled;
