@@ -26,11 +26,11 @@ public static partial class BrowserExtensionReader
     {
         List<BrowserExtension> result = [];
         foreach (BrowserInstall install in BrowserCleanup.Detect(localAppData).Where(b => b.UserData is not null))
-            foreach ((string name, string folder) in install.Profiles)
-                result.AddRange(ReadChromiumProfile(install.Name, folder, name));
+            foreach ((string folder, string name) in install.Profiles)
+                result.AddRange(ReadChromiumProfile(install.Name, name, folder));
 
-        foreach ((string name, string folder) in FirefoxProfiles(roamingAppData))
-            result.AddRange(ReadFirefoxProfile(folder, name));
+        foreach ((string folder, string name) in FirefoxProfiles(roamingAppData))
+            result.AddRange(ReadFirefoxProfile(name, folder));
 
         return result;
     }
@@ -233,7 +233,7 @@ public static partial class BrowserExtensionReader
     /// Profils Firefox de Roaming\Mozilla\Firefox\Profiles : dossier et nom du profil (la partie
     /// après le premier point du nom de dossier, à défaut le nom de dossier entier).
     /// </summary>
-    private static IEnumerable<(string Name, string Folder)> FirefoxProfiles(string roamingAppData)
+    private static IEnumerable<(string Folder, string Name)> FirefoxProfiles(string roamingAppData)
         => SafeDirectories(Path.Combine(roamingAppData, "Mozilla", "Firefox", "Profiles"))
             .Select(f => { string n = Path.GetFileName(f); int i = n.IndexOf('.'); return (f, i >= 0 && i < n.Length - 1 ? n[(i + 1)..] : Path.GetFileName(f)); });
 
