@@ -97,10 +97,10 @@ public static partial class ProgramInventory
     {
         // On no match FirstOrDefault yields the default tuple, whose Reason is null. The first
         // matching needle wins.
-        var needle = Keep.FirstOrDefault(k => name.Contains(k.Needle, StringComparison.OrdinalIgnoreCase)).Reason;
-        if (needle is not null)
+        var reason = Keep.FirstOrDefault(k => name.Contains(k.Needle, StringComparison.OrdinalIgnoreCase)).Reason;
+        if (reason is not null)
         {
-            return needle;
+            return reason;
         }
 
         // The manufacturer's own driver package, not the driver itself. A desktop carries "Intel
