@@ -271,7 +271,7 @@ public sealed class ExpertStartup
     public UndoResult Restore(ExpertStartupItem item) => engine.UndoTweak(item.TweakId);
 
     /// <summary>The tweak ids of the tasks and services already changed.</summary>
-    internal IReadOnlySet<string> ListServicesChangedIds() => ChangedByApp();
+    internal IReadOnlySet<string> ListChangedIds() => ChangedByApp();
 
     /// <summary>
     /// UndoRefused entries still count as changed, because the change is still in place. Only ids
