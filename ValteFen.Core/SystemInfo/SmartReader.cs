@@ -54,7 +54,7 @@ internal static class SmartReader
     {
         // Layout is an 8-byte query header, a 40-byte protocol descriptor, then the 512-byte log
         // page: 8 + 40 + 512 = 560 bytes.
-        var buffer = new byte[8 + ProtocolDataSize + 512];
+        var buffer = new byte[QueryHeaderSize + ProtocolDataSize + NvmeHealthLog.Size];
         foreach (int property in new[]
                  { StorageDeviceProtocolSpecificProperty, StorageAdapterProtocolSpecificProperty })
         {
@@ -62,12 +62,12 @@ internal static class SmartReader
             Array.Clear(buffer);
             var span = buffer.AsSpan();
             BinaryPrimitives.WriteInt32LittleEndian(span, property);
-            var data = span[8..];
+            var data = span[QueryHeaderSize..];
             BinaryPrimitives.WriteInt32LittleEndian(data, ProtocolTypeNvme);
             BinaryPrimitives.WriteInt32LittleEndian(data[4..], NvmeDataTypeLogPage);
             BinaryPrimitives.WriteInt32LittleEndian(data[8..], NvmeLogPageHealthInfo);
             BinaryPrimitives.WriteInt32LittleEndian(data[16..], ProtocolDataSize);
-            BinaryPrimitives.WriteInt32LittleEndian(data[20..], 512);
+            BinaryPrimitives.WriteInt32LittleEndian(data[20..], NvmeHealthLog.Size);
             if (!DeviceIoControl(disk, IoctlStorageQueryProperty, buffer, buffer.Length,
                     buffer, buffer.Length, out _, IntPtr.Zero))
                 continue;
@@ -76,9 +76,9 @@ internal static class SmartReader
             // offset is rejected.
             int dataOffset = BinaryPrimitives.ReadInt32LittleEndian(span[24..]);
             int dataLength = BinaryPrimitives.ReadInt32LittleEndian(span[28..]);
-            if (dataOffset >= ProtocolDataSize && dataLength >= 512 &&
-                8 + dataOffset + 512 <= buffer.Length)
-                return NvmeHealthLog.Parse(span.Slice(8 + dataOffset, 512));
+            if (dataOffset >= ProtocolDataSize && dataLength >= NvmeHealthLog.Size &&
+                QueryHeaderSize + dataOffset + NvmeHealthLog.Size <= buffer.Length)
+                return NvmeHealthLog.Parse(span.Slice(QueryHeaderSize + dataOffset, NvmeHealthLog.Size));
         }
         return null;
     }
