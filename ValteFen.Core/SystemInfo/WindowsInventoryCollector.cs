@@ -44,7 +44,7 @@ public sealed class WindowsInventoryCollector : IInventoryCollector
         }
 
         // Disks are read first because the temperature part reuses the same list.
-        var disks = Part("Disques", () => (IReadOnlyList<DiskDetails>)DiskReader.Read(systemDrive)) ?? Array.Empty<DiskDetails>();
+        var disks = Part("Disques", () => DiskReader.Read(systemDrive)) ?? Array.Empty<DiskDetails>();
         return new SystemInventory
         {
             IsAdministrator = Elevation.IsAdministrator(),
