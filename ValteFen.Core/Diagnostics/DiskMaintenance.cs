@@ -26,8 +26,8 @@ public static class DiskMaintenanceReader
         bool? trimDisabled;
         try
         {
-            using var OpenKey = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, RegistryView.Registry64);
-            using var key = OpenKey.OpenSubKey(TrimSetting.Key);
+            using var hklm = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, RegistryView.Registry64);
+            using var key = hklm.OpenSubKey(TrimSetting.Key);
             // Only a DWORD equal to 1 means disabled; a missing key or value reads as false, not
             // null.
             trimDisabled = key?.GetValue(TrimSetting.Name) is int value && value == 1;
