@@ -86,7 +86,7 @@ public static class InterventionReportBuilder
             rows.Add(new ComparisonRow("Durée du dernier démarrage",
                 before?.LastBootDuration is { } d ? DiagnosticAnalyzer.FormatDuration(d) : null,
                 DiagnosticAnalyzer.FormatDuration(bootAfter),
-                before?.LastBootDuration is { } gain ? TrendWithin((gain - bootAfter).TotalSeconds, 3) : Trend.None));
+                before?.LastBootDuration is { } bootBefore ? TrendWithin((bootBefore - bootAfter).TotalSeconds, 3) : Trend.None));
 
         if (after.MemoryLoadPercent is { } memAfter)
             rows.Add(new ComparisonRow("Mémoire utilisée",
