@@ -222,18 +222,18 @@ public sealed class SessionUser
             // A null domain becomes "", which leaves the account as a bare name, as for a
             // Microsoft account.
             NTAccount account = new(domain ?? "", sessionName);
-            string sid2 = ((SecurityIdentifier)account.Translate(typeof(SecurityIdentifier))).Value;
+            string sessionSid = ((SecurityIdentifier)account.Translate(typeof(SecurityIdentifier))).Value;
             // The same SID means the service already runs as the desktop user. The instance keeps
             // IsProcessUser true so the ordinary per-user APIs are used.
-            if (sid2.Equals(sid, StringComparison.OrdinalIgnoreCase))
+            if (sessionSid.Equals(sid, StringComparison.OrdinalIgnoreCase))
             {
                 return serviceUser;
             }
 
             // A SID without an existing profile folder falls back to the service user rather than
             // building paths under a folder that isn't there.
-            string? path = ProfilePathOf(sid2);
-            return path == null ? serviceUser : new SessionUser(sid2, account.Value, path, isProcessUser: false);
+            string? path = ProfilePathOf(sessionSid);
+            return path == null ? serviceUser : new SessionUser(sessionSid, account.Value, path, isProcessUser: false);
         }
         catch (Exception ex) when (ex is IdentityNotMappedException or System.SystemException)
         {
