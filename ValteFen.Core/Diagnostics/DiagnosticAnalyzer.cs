@@ -283,14 +283,14 @@ public static class DiagnosticAnalyzer
 
                 // Defender is left out of the count, so Defender running beside one other
                 // antivirus is not flagged. Two or more non-Defender products are flagged.
-                var third = active.Where(a => !a.IsDefender).ToList();
-                if (third.Count >= 2)
+                var thirdParty = active.Where(a => !a.IsDefender).ToList();
+                if (thirdParty.Count >= 2)
                     f.Add(new Finding(
                         "security.several-antiviruses",
                         FindingCategory.Security,
                         Severity.Warning,
-                        $"{third.Count} antivirus actifs en même temps",
-                        string.Join(", ", third.Select(a => a.Name))
+                        $"{thirdParty.Count} antivirus actifs en même temps",
+                        string.Join(", ", thirdParty.Select(a => a.Name))
                             + " : deux antivirus se gênent, ralentissent le PC et peuvent bloquer des fichiers.",
                         "N'en garder qu'un seul (Microsoft Defender suffit pour la plupart des usages).",
                         FindingTarget.Technician));
@@ -1013,8 +1013,8 @@ public static class DiagnosticAnalyzer
         {
             // Counts as tight when less than 25 GiB is free, or less than a fifth of the drive is
             // free. A 256 GiB drive with 40 GiB free is tight because 40 × 5 = 200 < 256.
-            bool tight = s.SystemDrive is { TotalBytes: > 0 } c0
-                && (c0.FreeBytes < 25 * GiB || c0.FreeBytes * 5 < c0.TotalBytes);
+            bool tight = s.SystemDrive is { TotalBytes: > 0 } drive
+                && (drive.FreeBytes < 25 * GiB || drive.FreeBytes * 5 < drive.TotalBytes);
 
             // The size is shown with one decimal in French style, with a comma. When the size is
             // unknown, the title says "plusieurs Go" instead of a number.
