@@ -146,10 +146,10 @@ public static class SecurityReader
                                                 ?? throw new InvalidOperationException("Agent Windows Update absent"))!;
         try
         {
-            object results = auto.Results.LastInstallationSuccessDate;
+            object lastSuccess = auto.Results.LastInstallationSuccessDate;
 
             // A non-DateTime value or a year up to 2000 is reported as no known installation.
-            if (results is not DateTime date || date.Year <= 2000) return null;
+            if (lastSuccess is not DateTime date || date.Year <= 2000) return null;
             return DateTime.SpecifyKind(date, DateTimeKind.Utc).ToLocalTime();
         }
         finally
