@@ -6,7 +6,7 @@ using System.Xml.Linq;
 namespace ValteFen.Core.Diagnostics;
 
 /// <summary>
-/// Lit les journaux système pour la stabilité du poste (§14.8) : écrans bleus
+/// Lit les journaux système pour la stabilité du poste : écrans bleus
 /// (1001 BugCheck / bit 41), plantages d'applications (1000), crashs noyau,
 /// et durée de démarrage (Diagnostics-Performance 100). Pas de WMI : on lit les
 /// .evtx via EventLogReader — quelques centaines d'événements sur 30 jours en
