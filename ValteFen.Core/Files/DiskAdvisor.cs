@@ -20,7 +20,7 @@ public sealed class DiskAdvisor
     /// </summary>
     private readonly List<(string Pattern, bool? File, DiskAdvice Value)> _names = [];
 
-    public DiskAdvisor(DiskLocations @at)
+    public DiskAdvisor(DiskLocations locations)
     {
         DiskAdviceTarget clean = DiskAdviceTarget.Cleanup;
 
@@ -30,12 +30,12 @@ public sealed class DiskAdvisor
             // Trailing backslashes are trimmed so a root such as "C:\" gives "C:\hiberfil.sys"
             // rather than a doubled separator. After Split, the drive becomes the first segment,
             // "C:".
-            string expanded = template.Replace("{Drive}", @at.SystemDrive.TrimEnd('\\'))
-                                      .Replace("{Windows}", @at.Windows.TrimEnd('\\'))
-                                      .Replace("{ProgramData}", @at.ProgramData.TrimEnd('\\'))
-                                      .Replace("{ProgramFilesX86}", @at.ProgramFilesX86.TrimEnd('\\'))
-                                      .Replace("{ProgramFiles}", @at.ProgramFiles.TrimEnd('\\'))
-                                      .Replace("{Users}", @at.Users.TrimEnd('\\'));
+            string expanded = template.Replace("{Drive}", locations.SystemDrive.TrimEnd('\\'))
+                                      .Replace("{Windows}", locations.Windows.TrimEnd('\\'))
+                                      .Replace("{ProgramData}", locations.ProgramData.TrimEnd('\\'))
+                                      .Replace("{ProgramFilesX86}", locations.ProgramFilesX86.TrimEnd('\\'))
+                                      .Replace("{ProgramFiles}", locations.ProgramFiles.TrimEnd('\\'))
+                                      .Replace("{Users}", locations.Users.TrimEnd('\\'));
             // Patterns are stored pre-split so For can compare them segment by segment. That way a
             // "*" matches exactly one folder name and never spans a separator.
             _paths.Add((Split(expanded), new DiskAdvice(label, text, target, keep)));
