@@ -134,11 +134,11 @@ public sealed class DiskAdvisor
         paths("{Users}\\*\\Downloads", "Téléchargements",
             "Souvent plein d'installateurs déjà utilisés et de fichiers oubliés. Faites le tri avec Gros fichiers et doublons.",
             DiskAdviceTarget.Files);
-        foreach ((string folder, string rangement) in new[]
+        foreach ((string folder, string label) in new[]
                  { ("Documents", "Documents"), ("Pictures", "Images"), ("Videos", "Vidéos"),
                    ("Music", "Musique"), ("Desktop", "Bureau") })
         {
-            paths($"{{Users}}\\*\\{folder}", rangement,
+            paths($"{{Users}}\\*\\{folder}", label,
                 "Fichiers personnels : ValteFen n'y touche jamais. Gros fichiers et doublons aide à retrouver les copies inutiles.",
                 DiskAdviceTarget.Files);
         }
@@ -157,10 +157,10 @@ public sealed class DiskAdvisor
             DiskAdviceTarget.RestorePoints, keep: true);
         names("WindowsApps", false, "Applications du Microsoft Store",
             "À désinstaller depuis Logiciels, jamais à la main.", DiskAdviceTarget.Software, keep: true);
-        foreach (string lilbrary in new[] { "steamapps", "SteamLibrary", "Epic Games", "Riot Games",
-                                            "XboxGames", "Ubisoft Game Launcher", "EA Games" })
+        foreach (string library in new[] { "steamapps", "SteamLibrary", "Epic Games", "Riot Games",
+                                           "XboxGames", "Ubisoft Game Launcher", "EA Games" })
         {
-            names(lilbrary, false, "Jeux",
+            names(library, false, "Jeux",
                 "Désinstallez les jeux terminés depuis leur lanceur (Steam, Epic, Xbox…) : ils se réinstallent " +
                 "quand vous voulez.");
         }
