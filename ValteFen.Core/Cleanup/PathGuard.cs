@@ -121,23 +121,23 @@ public static class PathGuard
 
         // Utilisateur de session distinct du processus : ses dossiers sont
         // proteges eux aussi
-        var inline = SessionUser.Current;
+        var sessionUser = SessionUser.Current;
         // GetFolderPath above resolves folders of the account running the process only.
-        if (!inline.IsProcessUser)
+        if (!sessionUser.IsProcessUser)
         {
-            roots.Add(inline.ProfilePath);
-            roots.Add(inline.LocalAppData);
-            roots.Add(inline.RoamingAppData);
-            roots.AddRange(inline.PersonalFolders);
+            roots.Add(sessionUser.ProfilePath);
+            roots.Add(sessionUser.LocalAppData);
+            roots.Add(sessionUser.RoamingAppData);
+            roots.AddRange(sessionUser.PersonalFolders);
         }
-        foreach (var envChunk in new[]
+        foreach (var variable in new[]
             {
                 "OneDrive",
                 "OneDriveConsumer",
                 "OneDriveCommercial",
             })
         {
-            var value = GetEnvironmentVariable(envChunk);
+            var value = GetEnvironmentVariable(variable);
             if (!string.IsNullOrEmpty(value))
             {
                 roots.Add(value);
