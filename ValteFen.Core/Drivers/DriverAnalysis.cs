@@ -10,8 +10,8 @@ public sealed record ProblemDevice(string Name, string ClassName, uint ErrorCode
     /// <summary>
     /// Both properties call Explain on the same code, so they always describe one problem.
     /// </summary>
-    public string Explanation => DriverAnalysis.Explain(ErrorCode).Item1;
-    public string Advice => DriverAnalysis.Explain(ErrorCode).Item2;
+    public string Explanation => DriverAnalysis.Explain(ErrorCode).Meaning;
+    public string Advice => DriverAnalysis.Explain(ErrorCode).Advice;
 }
 
 /// <summary>Un pilote installé avec sa signature.</summary>
