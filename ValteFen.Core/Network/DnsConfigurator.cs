@@ -108,11 +108,12 @@ public sealed partial class DnsConfigurator(IPowerShellRunner powerShell, DnsBac
     public async Task SetEncryptionAsync(DnsProvider? provider, CancellationToken ct = default)
     {
         // Stop turns cmdlet errors into terminating ones, so the script exits nonzero and RunAsync
-        // throws.
+        // throws. Only the Remove line is exempt.
         var lines = new List<string> { "$ErrorActionPreference = 'Stop'" };
 
         // Remembered entries are always restored first. An address this tool created is removed
-        // and then re-added below, so the script order matters.
+        // and then re-added below, so the script order matters. A later switch to another
+        // provider may have removed it already, which is not an error.
         foreach (var (address, original) in backup.LoadDoh())
         {
             lines.Add(original.Existed
@@ -120,7 +121,7 @@ public sealed partial class DnsConfigurator(IPowerShellRunner powerShell, DnsBac
                   $"-DohTemplate {QuoteTemplate(original.Template ?? "")} " +
                   $"-AutoUpgrade ${original.AutoUpgrade.ToString().ToLowerInvariant()} " +
                   $"-AllowFallbackToUdp ${original.AllowFallbackToUdp.ToString().ToLowerInvariant()}"
-                : $"Remove-DnsClientDohServerAddress -ServerAddress {Quote(address)} -Confirm:$false");
+                : $"Remove-DnsClientDohServerAddress -ServerAddress {Quote(address)} -Confirm:$false -ErrorAction SilentlyContinue");
         }
 
         if (provider is not null)

@@ -72,6 +72,15 @@ public sealed class NetworkTests : IDisposable
         Assert.Equal(3, shell.Scripts.Count);
         Assert.Contains("-ServerAddresses @('192.168.1.1') }\ncatch", shell.Scripts[2]);
         Assert.False(dns.HasOriginal(wifi));
+
+        // Encrypted too: the switch to Quad9 already removed the 1.1.1.2 entry created for
+        // Cloudflare Sécurité, so removing it again on restore must not stop the script.
+        await dns.SetEncryptionAsync(DnsProviders.All.Single(p => p.Id == "cloudflare-security"));
+        await dns.SetEncryptionAsync(DnsProviders.All.Single(p => p.Id == "quad9"));
+        await dns.SetEncryptionAsync(null);
+
+        Assert.Contains("Remove-DnsClientDohServerAddress -ServerAddress '1.1.1.2' -Confirm:$false -ErrorAction SilentlyContinue\n", shell.Scripts[^1]);
+        Assert.False(dns.HasEncryptionOriginal);
     }
 
     [Fact]
