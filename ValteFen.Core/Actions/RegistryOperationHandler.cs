@@ -69,8 +69,15 @@ public static class RegistryData
             }
         }
 
-        // Non-numbers and non-negative numbers compare by their raw JSON text.
-        return data.GetRawText();
+        // Strings compare by their decoded text (serialised again, so "\u00E7" matches "ç") and
+        // arrays element by element, so spacing does not count. Other values and non-negative
+        // numbers compare by their raw JSON text.
+        return data.ValueKind switch
+        {
+            JsonValueKind.String => JsonSerializer.Serialize(data.GetString()),
+            JsonValueKind.Array => "[" + string.Join(",", data.EnumerateArray().Select(e => Canonical(e, kind))) + "]",
+            _ => data.GetRawText(),
+        };
     }
 }
 
