@@ -208,9 +208,9 @@ public sealed partial class TweaksViewModel : ObservableObject
     public void Refresh()
     {
         var sessions = _engine.History();
-        // A tweak counts as changed even if its application failed.
+        // A tweak counts as changed even if its application or its undo failed.
         var changedIds = sessions.SelectMany(s => s.Entries)
-            .Where(e => e.Status is EntryStatus.Applied or EntryStatus.Failed)
+            .Where(e => e.Status is EntryStatus.Applied or EntryStatus.Failed or EntryStatus.UndoRefused)
             .Select(e => e.TweakId)
             .ToHashSet();
         // Below the Full level no state is read and every tweak is treated as supported.

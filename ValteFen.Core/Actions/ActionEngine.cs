@@ -118,7 +118,7 @@ public sealed class ActionEngine
         foreach (var session in sessions)
         {
             var entries = session.Entries
-                .Where(e => e.Status is EntryStatus.Pending or EntryStatus.Applied && match(e))
+                .Where(e => e.Status is EntryStatus.Pending or EntryStatus.Applied or EntryStatus.UndoRefused && match(e))
                 .Reverse()
                 .ToList();
             if (entries.Count == 0)
@@ -131,7 +131,7 @@ public sealed class ActionEngine
 
     /// <summary>
     /// Restores each entry from its captured state: Undone on success, UndoRefused when the
-    /// restore fails (the change then stays in place).
+    /// restore fails (the change then stays in place and the next undo tries it again).
     /// </summary>
     private int Restore(IEnumerable<JournalEntry> entries, List<string> errors)
     {

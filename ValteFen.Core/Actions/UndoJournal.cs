@@ -7,7 +7,7 @@ namespace ValteFen.Core.Actions;
 public enum EntryStatus
 {
     /// <summary>
-    /// Pending and Applied entries make a session undoable; Failed and Undone do not.
+    /// Pending, Applied and UndoRefused entries make a session undoable; Failed and Undone do not.
     /// </summary>
     Pending,
     Applied,
@@ -15,7 +15,7 @@ public enum EntryStatus
     Undone,
     /// <summary>Already in place before the run: nothing was changed, so nothing is undone.</summary>
     AlreadyDone,
-    /// <summary>The undo failed: the change is still in place.</summary>
+    /// <summary>The undo failed: the change is still in place, and the next undo tries it again.</summary>
     UndoRefused
 }
 
@@ -51,7 +51,7 @@ public sealed class JournalSession
     /// Derived from the entries, so it is not written to the journal file.
     /// </summary>
     [JsonIgnore]
-    public bool CanUndo => Entries.Any(e => e.Status is EntryStatus.Pending or EntryStatus.Applied);
+    public bool CanUndo => Entries.Any(e => e.Status is EntryStatus.Pending or EntryStatus.Applied or EntryStatus.UndoRefused);
 }
 
 public sealed class UndoJournal
